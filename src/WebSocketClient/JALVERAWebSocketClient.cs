@@ -134,7 +134,7 @@ namespace WebSocketClient
 
         private void ws_OnMessage(object sender, WebSocketSharp.MessageEventArgs e)
         {
-            if (e.Type == WebSocketSharp.Opcode.Binary)
+            if (e.IsBinary)
             {
                 lock (_handle)
                 {
@@ -161,7 +161,7 @@ namespace WebSocketClient
                     }
                 }
             }
-            else if (e.Type == WebSocketSharp.Opcode.Text)
+            else if (e.IsText)
             {
                 RPCFTLog.WriteLogFileWSstring(index.ToString() + " -> websock 1 str : " + e.Data);
 
@@ -264,11 +264,11 @@ namespace WebSocketClient
                 return false;
             }
 
-            if (ws.Send(strData) == false)
+            if (Sent(() => ws.Send(strData)) == false)
             {
                 System.Threading.Thread.Sleep(10);
 
-                if (ws.Send(strData) == false)
+                if (Sent(() => ws.Send(strData)) == false)
                 {
                     RPCFTLog.WriteLogFile(index.ToString() + " -> Send Failed... readyState of socket is " + ws.ReadyState.ToString());
                     throw new SocketException();
@@ -286,11 +286,11 @@ namespace WebSocketClient
                 return false;
             }
 
-            if (ws.Send(byteData) == false)
+            if (Sent(() => ws.Send(byteData)) == false)
             {
                 System.Threading.Thread.Sleep(10);
 
-                if (ws.Send(byteData) == false)
+                if (Sent(() => ws.Send(byteData)) == false)
                 {
                     RPCFTLog.WriteLogFile(index.ToString() + " -> Send Failed... readyState of socket is " + ws.ReadyState.ToString());
                     throw new SocketException();
@@ -298,6 +298,13 @@ namespace WebSocketClient
             }
 
             return true;
+        }
+
+        // websocket-sharp's Send returns nothing: a send went out when the socket is still open after it.
+        private bool Sent(Action send)
+        {
+            send();
+            return ws.ReadyState == WebSocketState.Open;
         }
 
         public void CloseConnection()

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using WebSocketClient;
+using WebSocketSharp;
+using WebSocketSharp.Server;
+using Xunit;
+
+namespace ObbeZa.Tests
+{
+    /// <summary>A broker of our own on loopback: it records what it gets and lets the test send.</summary>
+    public class BrokerBehavior : WebSocketBehavior
+    {
+        public static readonly BlockingCollection<object> Received = new BlockingCollection<object>();
+        public static BrokerBehavior Current;
+
+        protected override void OnOpen() { Current = this; }
+        protected override void OnMessage(MessageEventArgs e) { Received.Add(e.IsText ? (object)e.Data : e.RawData); }
+        public void SendText(string text) { Send(text); }
+        public void SendBinary(byte[] data) { Send(data); }
+        public void CloseSession() { Sessions.CloseSession(ID); }
+    }
+
+    public class WebSocketClientTests : IDisposable
+    {
+        private readonly WebSocketServer server;
+        private readonly JALVERAWebSocketClient client;
+
+        public WebSocketClientTests()
+        {
+            TestData.Use();
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new WebSocketServer(IPAddress.Loopback, port, false);
+            server.AddWebSocketService<BrokerBehavior>("/proxy");
+            server.Start();
+            client = new JALVERAWebSocketClient("ws://127.0.0.1:" + port + "/proxy", null, null, null, true, 3);
+            SpinWait.SpinUntil(() => BrokerBehavior.Current != null, 5000);
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+            BrokerBehavior.Current = null;
+        }
+
+        [Fact]
+        public void TextAndBinaryGoBothWaysOnceTheBrokerAccepts()
+        {
+            Assert.False(client.isConnected);
+            BrokerBehavior.Current.SendText("{\"success_code\":\"202\"}");
+            Assert.True(SpinWait.SpinUntil(() => client.isConnected, 5000));
+
+            BrokerBehavior.Current.SendText("{\"type\":\"listing\"}");
+            BrokerBehavior.Current.SendBinary(new byte[] { 1, 2, 250 });
+            Assert.Equal("{\"type\":\"listing\"}", client.RecieveDataAsString());
+            Assert.Equal(new byte[] { 1, 2, 250 }, client.RecieveDataAsBinary(3000));
+
+            Assert.True(client.SendData("hello host"));
+            Assert.True(client.SendData(new byte[] { 9, 8 }));
+            object first, second;
+            Assert.True(BrokerBehavior.Received.TryTake(out first, 5000));
+            Assert.True(BrokerBehavior.Received.TryTake(out second, 5000));
+            Assert.Equal("hello host", first);
+            Assert.Equal(new byte[] { 9, 8 }, second);
+        }
+
+        [Fact]
+        public void BrokerNotFoundDisconnects()
+        {
+            bool disconnected = false;
+            client.onDisconnected += (s, e) => disconnected = true;
+            BrokerBehavior.Current.SendText("{\"success_code\":\"202\"}");
+            Assert.True(SpinWait.SpinUntil(() => client.isConnected, 5000));
+
+            BrokerBehavior.Current.SendText("{\"error_code\":\"404\"}");
+            Assert.True(SpinWait.SpinUntil(() => disconnected, 5000));
+            Assert.False(client.isConnected);
+        }
+
+        [Fact]
+        public void ServerCloseEndsTheConnectionAndSendsFail()
+        {
+            BrokerBehavior.Current.SendText("{\"success_code\":\"202\"}");
+            Assert.True(SpinWait.SpinUntil(() => client.isConnected, 5000));
+
+            BrokerBehavior.Current.CloseSession();
+            Assert.True(SpinWait.SpinUntil(() => !client.isConnected, 5000));
+            Assert.Throws<SocketException>(() => client.SendData("late"));
+        }
+
+        [Fact]
+        public void BinaryReceiveTimesOut()
+        {
+            Assert.Throws<SocketException>(() => client.RecieveDataAsBinary(2500));
+        }
+    }
+}
