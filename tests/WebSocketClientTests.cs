@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using WebSocketClient;
 using WebSocketSharp;
@@ -23,22 +24,56 @@ namespace ObbeZa.Tests
         public void CloseSession() { Sessions.CloseSession(ID); }
     }
 
+    /// <summary>
+    /// The client speaks wss only and accepts only a certificate that validates, so the broker of
+    /// the tests uses a loopback certificate (CN 127.0.0.1, SAN localhost) that is trusted for the user
+    /// while the tests run.
+    /// </summary>
     public class WebSocketClientTests : IDisposable
     {
         private readonly WebSocketServer server;
         private readonly JALVERAWebSocketClient client;
+        private readonly X509Certificate2 certificate = LoadCertificate();
+
+        private static X509Certificate2 LoadCertificate()
+        {
+            using (var stream = typeof(WebSocketClientTests).Assembly.GetManifestResourceStream("loopback-test.pfx"))
+            using (var memory = new System.IO.MemoryStream())
+            {
+                stream.CopyTo(memory);
+                return new X509Certificate2(memory.ToArray(), "test");
+            }
+        }
+
+        // Mono's TLS reads the user's trusted roots from a folder of PEM files named by OpenSSL's subject hash.
+        private static readonly string trustedRootFile = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust", "88d0bdcb.0");
+
+        private void Trust(bool trusted)
+        {
+            if (trusted)
+            {
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(trustedRootFile));
+                System.IO.File.WriteAllText(trustedRootFile, "-----BEGIN CERTIFICATE-----\n"
+                    + Convert.ToBase64String(certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            }
+            else
+                System.IO.File.Delete(trustedRootFile);
+        }
 
         public WebSocketClientTests()
         {
             TestData.Use();
+            Trust(true);
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            server = new WebSocketServer(IPAddress.Loopback, port, false);
+            server = new WebSocketServer(IPAddress.Loopback, port, true);
+            server.SslConfiguration.ServerCertificate = certificate;
             server.AddWebSocketService<BrokerBehavior>("/proxy");
             server.Start();
-            client = new JALVERAWebSocketClient("ws://127.0.0.1:" + port + "/proxy", null, null, null, true, 3);
+            client = new JALVERAWebSocketClient("wss://localhost:" + port + "/proxy", null, null, null, true, 3);
             SpinWait.SpinUntil(() => BrokerBehavior.Current != null, 5000);
         }
 
@@ -46,6 +81,7 @@ namespace ObbeZa.Tests
         {
             server.Stop();
             BrokerBehavior.Current = null;
+            Trust(false);
         }
 
         [Fact]

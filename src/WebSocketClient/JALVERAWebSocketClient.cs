@@ -300,10 +300,18 @@ namespace WebSocketClient
             return true;
         }
 
-        // websocket-sharp's Send returns nothing: a send went out when the socket is still open after it.
+        // websocket-sharp's Send returns nothing and throws when the socket is not open: a send
+        // went out when it did not throw and the socket is still open after it.
         private bool Sent(Action send)
         {
-            send();
+            try
+            {
+                send();
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
             return ws.ReadyState == WebSocketState.Open;
         }
 
