@@ -1,0 +1,25 @@
+// Stand-in for the GongSolutions.Wpf.DragDrop library, which no registry here serves:
+// what a drop handler is told about a drag-over or drop.
+
+using System.Windows;
+
+namespace GongSolutions.Wpf.DragDrop
+{
+    /// <summary>
+    /// Describes a drag-over or drop on a drop target.
+    /// </summary>
+    public interface IDropInfo
+    {
+        /// <summary>The dragged data: the dragged item, or a list of them when several were dragged.</summary>
+        object Data { get; }
+
+        /// <summary>The item under the mouse in the target, or null.</summary>
+        object TargetItem { get; }
+
+        /// <summary>The element the DragDrop.IsDropTarget property is set on.</summary>
+        UIElement VisualTarget { get; }
+
+        /// <summary>The effect the handler allows; it is passed back to the drag-and-drop operation.</summary>
+        DragDropEffects Effects { get; set; }
+    }
+}
