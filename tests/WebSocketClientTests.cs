@@ -73,7 +73,7 @@ namespace ObbeZa.Tests
             server.SslConfiguration.ServerCertificate = certificate;
             server.AddWebSocketService<BrokerBehavior>("/proxy");
             server.Start();
-            client = new JALVERAWebSocketClient("wss://localhost:" + port + "/proxy", null, null, null, true, 3);
+            client = new JALVERAWebSocketClient("wss://localhost:" + port + "/proxy", string.Empty, string.Empty, string.Empty, true, 3);
             SpinWait.SpinUntil(() => BrokerBehavior.Current != null, 5000);
         }
 
