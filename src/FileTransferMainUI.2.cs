@@ -132,8 +132,8 @@ namespace ObbeZa
         private int updconnectionretry;
         private int updsecondconnectionretry;
 
-        public JALVERANinjaWebSocketClient webSock;
-        public JALVERANinjaWebSocketClient webSock2;
+        public JALVERAWebSocketClient webSock;
+        public JALVERAWebSocketClient webSock2;
         public bool Flag_NeedWebSock2 = false;
         public bool IsWSConnSuccess = false;
 
@@ -301,7 +301,7 @@ namespace ObbeZa
             bool ReturnValue = true;
             if (!reconnection)
             {
-                if (App.ViewerModule == ApplicationModule.Main)
+                if (App.ViewerModule == ModuleType.FileTransfer)
                 {
                     UpdateMultipleTransferLogsUI("Authenticating");
                 }
@@ -310,7 +310,7 @@ namespace ObbeZa
                 // overwrite a false ReturnValue with true.
                 ReturnValue = HostKeyAuthentication(ReturnValue);
 
-                if (App.ViewerModule == ApplicationModule.Main)
+                if (App.ViewerModule == ModuleType.FileTransfer)
                 {
                     if (ReturnValue)
                     {
@@ -327,7 +327,7 @@ namespace ObbeZa
 
             
 
-            if (App.ViewerModule == ApplicationModule.Main)
+            if (App.ViewerModule == ModuleType.FileTransfer)
             {
                 //Send FT Viewer command type as 223
                 byte[] methodtype = new byte[1];

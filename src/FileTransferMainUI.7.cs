@@ -672,7 +672,7 @@ namespace ObbeZa
             }
         }
 
-        public void CheckForReconnection(String sMsg, int con)
+        public void CheckForReconnection(String sMsg, int con = 0)
         {
             try
             {
@@ -771,7 +771,7 @@ namespace ObbeZa
             }
         }
 
-        public void InitiateReconnection(String sMsg, int con, String sEx)
+        public void InitiateReconnection(String sMsg, int con = 0, String sEx = "")
         {
             // The lock makes reconnections run one at a time, so several channels that fail
             // together do not close and reopen the same sockets in parallel.

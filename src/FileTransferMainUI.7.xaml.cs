@@ -964,12 +964,12 @@ namespace ObbeZa
                 // A connected websocket is reused; a missing or disconnected one is replaced.
                 if (webSock == null)
                 {
-                    webSock = new JALVERANinjaWebSocketClient(strUrl, strProxyUrl, username, pass, 0);
+                    webSock = new JALVERAWebSocketClient(strUrl, strProxyUrl, username, pass, false, 0);
                     RPCFTLog.WriteLogFile("new websocket.");
                 }
                 else if (!webSock.isConnected)
                 {
-                    webSock = new JALVERANinjaWebSocketClient(strUrl, strProxyUrl, username, pass, 0);
+                    webSock = new JALVERAWebSocketClient(strUrl, strProxyUrl, username, pass, false, 0);
                     RPCFTLog.WriteLogFile("websocket reconnection.");
                 }
                 else
@@ -1170,12 +1170,12 @@ namespace ObbeZa
 
                 if (webSock2 == null)
                 {
-                    webSock2 = new JALVERANinjaWebSocketClient(strUrl2, strProxyUrl, strusername, strpassword, 2);
+                    webSock2 = new JALVERAWebSocketClient(strUrl2, strProxyUrl, strusername, strpassword, false, 2);
                     RPCFTLog.WriteLogFile("new websocket 2.");
                 }
                 else if (!webSock2.isConnected)
                 {
-                    webSock2 = new JALVERANinjaWebSocketClient(strUrl2, strProxyUrl, strusername, strpassword, 2);
+                    webSock2 = new JALVERAWebSocketClient(strUrl2, strProxyUrl, strusername, strpassword, false, 2);
                     RPCFTLog.WriteLogFile("websocket 2 reconnection.");
                 }
                 else

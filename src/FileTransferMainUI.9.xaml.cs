@@ -521,14 +521,14 @@ namespace ObbeZa
                     RPCFTLog.WriteLogFile("SuiteReconnect: true");
                     App.SuiteReconnect = true;
                     RPCFTLog.WriteLogFile("initializeGeneralFlow 2");
-                    this.InitializeGeneralFlow(isSuiteReconnection: true);
+                    this.InitializeGeneralFlow(reconection: true);
                 }
 
                 if (App.connType == 2)
                 {
                     App.connType = 4;
                     RPCFTLog.WriteLogFile("StartConnection 1");
-                    this.StartConnection(isSuiteReconnection: true);
+                    this.StartConnection(isReconnection: true);
                 }
 
                 // The reference is cleared once the work is finished, so a new reconnection thread

@@ -863,12 +863,12 @@ namespace ObbeZa
             // replaced with a new client on the URL built above.
             if (webSock == null)
             {
-                webSock = new JALVERANinjaWebSocketClient(strWebSockURL, pacproxyURL, pacproxyusrname, pacproxypwd, 0);
+                webSock = new JALVERAWebSocketClient(strWebSockURL, pacproxyURL, pacproxyusrname, pacproxypwd, false, 0);
                 RPCFTLog.WriteLogFile("new websocket for print.");
             }
             else if (!webSock.isConnected)
             {
-                webSock = new JALVERANinjaWebSocketClient(strWebSockURL, pacproxyURL, pacproxyusrname, pacproxypwd, 0);
+                webSock = new JALVERAWebSocketClient(strWebSockURL, pacproxyURL, pacproxyusrname, pacproxypwd, false, 0);
                 RPCFTLog.WriteLogFile("print websocket reconnection.");
             }
             else
