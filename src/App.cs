@@ -237,6 +237,7 @@ namespace ObbeZa
         {
             ReadLaunchArguments(args);
             RPCFTLog.WriteLogFile("Start : module " + ViewerModule + ", connection type " + connType + ", " + NoOfArguements + " arguments");
+            new System.Windows.Application().Run(new FileTransferMainUI());
         }
         #endregion
     }

@@ -245,7 +245,13 @@ namespace ObbeZa
                 CancelProcess();
             }
 
-
+            // Up and Down walk the command history into the input box.
+            if (e.Key == Key.Up || e.Key == Key.Down)
+            {
+                InputCommandTextBox.Text = e.Key == Key.Up ? GetPreviousCommand() : GetNextCommand();
+                InputCommandTextBox.CaretIndex = InputCommandTextBox.Text.Length;
+                e.Handled = true;
+            }
 
             if (e.Key == Key.Return)
             {

@@ -26,11 +26,10 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.Forms.MessageBox;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
+using IDropTarget = GongSolutions.Wpf.DragDrop.IDropTarget;
 using PrintDialog = System.Windows.Controls.PrintDialog;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;
-using static ObbeZa.FTSockets;
-using static ObbeZa.useful;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Documents;
@@ -40,10 +39,8 @@ using System.Windows.Xps.Packaging;
 using PageOrientation = System.Printing.PageOrientation;
 using Collation = System.Printing.Collation;
 using System.Windows.Xps;
-using BitDepth = System.Windows.Media.Imaging.BitDepth;
 using Rectangle = System.Drawing.Rectangle;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
-using static ObbeZa.MultipleFileTransfer;
 using System.Threading;
 
 namespace ObbeZa

@@ -23,7 +23,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using GongSolutions.Wpf.DragDrop;
 using Newtonsoft.Json;
-using Ninja.WebSockets;
 using ObbeZa.Properties;
 using WebSocketClient;
 using Application = System.Windows.Application;
@@ -45,7 +44,11 @@ namespace ObbeZa
     {
         LAN,
         TCP,
-        VPN
+        VPN,
+        none,
+        server,
+        dynamicserver,
+        dynamicclient
     }
 
     public partial class FileTransferMainUI : Window, INotifyPropertyChanged, IDropTarget

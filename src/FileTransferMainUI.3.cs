@@ -19,7 +19,6 @@ using System.Xml;
 using System.Xml.Linq;
 using GongSolutions.Wpf.DragDrop;
 using System.Drawing.Printing;
-using Shell32;
 using Microsoft.Win32;
 using System.Printing;
 using System.Management;

@@ -14,14 +14,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.IO.Ports;
-using SuiteClientCore;
 using System.Windows.Interop;
 using System.Globalization;
 using Newtonsoft.Json;
 using System.Windows.Controls;
 using System.IO.Compression;
 using System.Reflection;
-using Ninja.WebSockets;
 using System.Runtime.CompilerServices;
 
 namespace ObbeZa

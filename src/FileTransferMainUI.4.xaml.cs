@@ -1,4 +1,3 @@
-using DLLWrapper;
 using GongSolutions.Wpf.DragDrop;
 using GongSolutions.Wpf.DragDrop.Utilities;
 using Newtonsoft.Json;

@@ -10,7 +10,6 @@ using GongSolutions.Wpf.DragDrop;
 using Newtonsoft.Json;
 using ObbeZa.Properties;
 using static ObbeZa.FileTransferMainUI;
-using static ObbeZa.NativeMethods;
 
 namespace ObbeZa
 {

@@ -23,12 +23,10 @@ using Color = System.Drawing.Color;
 using DataObject = System.Windows.DataObject;
 using Point = System.Windows.Point;
 using System.Globalization;
-using WNF;
 using Etier.IconHelper;
 using Size = System.Drawing.Size;
 using Image = System.Drawing.Image;
 using System.Runtime.CompilerServices;
-using GlobalHotKey;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices.ComTypes;
 

@@ -17,7 +17,6 @@ using System.Windows.Forms;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using zlib;
 using DataTable = System.Data.DataTable;
 using File = System.IO.File;
 using MessageBox = System.Windows.MessageBox;

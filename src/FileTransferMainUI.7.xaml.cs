@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
+using WebSocketClient;
 using System.IO;
 using System.Web.Script.Serialization;
 using System.Windows;
@@ -19,7 +20,6 @@ using System.Threading;
 using System.Text.RegularExpressions;
 using ObbeZa;
 using GongSolutions.Wpf.DragDrop;
-using Ninja.WebSockets;
 using ObbeZa.Properties;
 using System.Management;
 using System.Runtime.CompilerServices;
@@ -27,7 +27,6 @@ using System.Printing;
 using System.Security.Cryptography.X509Certificates;
 using Spire.Pdf;
 using System.Xml.Serialization;
-using ObbeZa.ViewerDir;
 using System.Xml.XPath;
 using System.Net.WebSockets;
 using System.Threading.Tasks;
@@ -47,8 +46,6 @@ using IDropTarget = GongSolutions.Wpf.DragDrop.IDropTarget;
 using System.Net.Sockets;
 using System.Drawing.Printing;
 using Size = System.Drawing.Size;
-using ObbeZa.models;
-using static ObbeZa.JALVERANativeMethods;
 
 namespace ObbeZa
 {

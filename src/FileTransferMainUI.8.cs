@@ -12,16 +12,10 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Xml.Linq;
 using Borgstrup.EditableTextBlock;
-using CommonLib;
 using GongSolutions.Wpf.DragDrop;
 using GongSolutions.Wpf.DragDrop.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ObbeZa.CustomClass;
-using ObbeZa.XMLConfiguration;
-using RPFT;
-using RPFTMessageQueue;
-using ObbeZa.Preferences.GeneralTab;
 using Spire.Pdf;
 using WebSocketSharp.Server;
 
@@ -73,9 +67,9 @@ namespace ObbeZa
         /// <summary>
         /// Runs on a worker thread: it sleeps, then settles one transfer's list entry. Only stopped
         /// transfers are removed here; completed and failed entries stay in the list and are
-        /// updated.
+        /// updated, and a completed one is removed by RemoveCompletedItemFromListAfter30Secs.
         /// </summary>
-        private void RemoveCompletedItemFromListAfter30Secs(int itransferindex)
+        private void SettleCompletedItemInList(int itransferindex)
         {
             // The configured period is in seconds, so 30 gives 30000 ms.
             int timer = Convert.ToInt32(ToolPlatform.Instance.GetRemoveGuiCompletedTimerPeriod()) * 1000;
@@ -111,8 +105,8 @@ namespace ObbeZa
                             PushProgressBarOnComplete(itransferindex);
 
 
-                            // A successful entry schedules this same check again, after another
-                            // full delay, on a fresh STA thread.
+                            // A successful entry schedules its removal from the list, after
+                            // another 30 seconds, on a fresh STA thread.
                             Thread RemoveItemFromList = new Thread(() => RemoveCompletedItemFromListAfter30Secs(itransferindex));
                             RemoveItemFromList.SetApartmentState(ApartmentState.STA);
                             RemoveItemFromList.Start();

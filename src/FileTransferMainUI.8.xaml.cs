@@ -12,9 +12,7 @@ using GongSolutions.Wpf.DragDrop;
 using Newtonsoft.Json;
 using ObbeZa.Common;
 using ObbeZa.Properties;
-using static ObbeZa.NinjaWebSocket;
 using System.Web;
-using ObbeZa.View.Management;
 using System.Management;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
@@ -788,6 +786,10 @@ namespace ObbeZa
                     ClearAllValuesFromDicAfterTransfer(itransferindex);
                     // Releasing the queue lets the next waiting transfer start.
                     MultipleTransferQue.GetInstance.ReleaseMessage();
+
+                    Thread settleThread = new Thread(() => SettleCompletedItemInList(itransferindex));
+                    settleThread.SetApartmentState(ApartmentState.STA);
+                    settleThread.Start();
 
                     RPCFTLog.WriteLogFile("UpdateMultipleTransferEnd itransferindex : " + itransferindex.ToString());
                 }

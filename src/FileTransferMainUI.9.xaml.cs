@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows.Input;
 using System.Windows.Controls;
-using zlib;
 using System.Threading;
 using System.Diagnostics;
 using System.Windows.Media.Imaging;
@@ -18,13 +17,10 @@ using System.Linq;
 using System.Management;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using ProgressBarTutorial;
 using System.IO.Pipes;
-using Common;
 using ObbeZa.Properties;
 using System.Printing;
 using Spire.Pdf;
-using Spire.Pdf.Graphics;
 using System.Xml.Linq;
 using System.Windows.Shapes;
 using System.Windows.Media.Converters;
@@ -119,6 +115,7 @@ namespace ObbeZa
         private List<string> SystemDrivers = new List<string>();
         public Dictionary<int, ViewerMainClass> ViewerMainClassDic = new Dictionary<int, ViewerMainClass>();
         private DispatcherTimer backupTimer = new DispatcherTimer();
+        private ImageSource LocalRemotePCImage;
 
         private bool _isFolderInRename { get; set; }
         private double previousleftColumnWidth { get; set; }

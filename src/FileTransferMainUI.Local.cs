@@ -50,7 +50,7 @@ namespace ObbeZa
             // flag passed by the caller, where 1 selects the small icon.
             SHGetStockIconInfo(type, 256u | size, ref iconInfo);
 
-            return Icon.FromHandle(iconInfo.hIcon);
+            return System.Drawing.Icon.FromHandle(iconInfo.hIcon);
         }
 
         //Local Refresh (to refresh the Local Folder or File)
@@ -766,7 +766,7 @@ namespace ObbeZa
                     LocalRename(sender);
                     anyWhereClick = false;
                 }
-                RightName.Width = 130;
+                LeftName.Width = 130;
             }
             catch (Exception ex)
             {
