@@ -90,18 +90,7 @@ namespace ObbeZa
                 openOption.IsChecked = true;
             }
 
-            StackPanel buttonRow = new StackPanel
-            {
-                Orientation = Orientation.Horizontal,
-                HorizontalAlignment = HorizontalAlignment.Right,
-                Margin = new Thickness(0, 16, 0, 0)
-            };
-            Button ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Padding = new Thickness(8, 2, 8, 2) };
-            ok.Click += Ok_Click;
-            Button cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75, Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(8, 0, 0, 0) };
-            buttonRow.Children.Add(ok);
-            buttonRow.Children.Add(cancel);
-            body.Children.Add(buttonRow);
+            body.Children.Add(PromptForHostKey.OkCancelRow(Ok_Click));
 
             Content = body;
         }

@@ -50,6 +50,15 @@ namespace ObbeZa
             ShowError(error);
             body.Children.Add(errorText);
 
+            body.Children.Add(OkCancelRow(Ok_Click));
+
+            Content = body;
+            Loaded += (sender, e) => keyBox.Focus();
+        }
+
+        /// <summary>The OK and Cancel buttons at the foot of the small dialogs.</summary>
+        internal static StackPanel OkCancelRow(RoutedEventHandler onOk)
+        {
             StackPanel buttonRow = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -57,14 +66,11 @@ namespace ObbeZa
                 Margin = new Thickness(0, 16, 0, 0)
             };
             Button ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75, Padding = new Thickness(8, 2, 8, 2) };
-            ok.Click += Ok_Click;
+            ok.Click += onOk;
             Button cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75, Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(8, 0, 0, 0) };
             buttonRow.Children.Add(ok);
             buttonRow.Children.Add(cancel);
-            body.Children.Add(buttonRow);
-
-            Content = body;
-            Loaded += (sender, e) => keyBox.Focus();
+            return buttonRow;
         }
 
         private void ShowError(string error)
