@@ -130,6 +130,34 @@ namespace ObbeZa.Tests
         }
 
         [Fact]
+        public void SocketCommunicationOverTheWebSocketSplitsAndJoinsFrames()
+        {
+            int savedConnType = App.connType;
+            App.connType = (int)ConnectionType.JALVERAPrivateDirect;
+            try
+            {
+                SocketCommunication.GetInstance.SetSocketObject(client, 21);
+                BrokerBehavior.Current.SendBinary(new byte[] { 5, 0, 0, 0, 1, 2 });
+                BrokerBehavior.Current.SendBinary(new byte[] { 3, 4, 5 });
+
+                byte[] length = new byte[4];
+                SocketCommunication.GetInstance.Receive(ref length, 4, 0, 21);
+                byte[] data = new byte[5];
+                SocketCommunication.GetInstance.Receive(ref data, BitConverter.ToInt32(length, 0), 0, 21);
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, data);
+
+                SocketCommunication.GetInstance.SendIntValue(7, 21);
+                object sent;
+                Assert.True(BrokerBehavior.Received.TryTake(out sent, 5000));
+                Assert.Equal(BitConverter.GetBytes(7), sent);
+            }
+            finally
+            {
+                App.connType = savedConnType;
+            }
+        }
+
+        [Fact]
         public void BinaryReceiveTimesOut()
         {
             Assert.Throws<SocketException>(() => client.RecieveDataAsBinary(2500));
