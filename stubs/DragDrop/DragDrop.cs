@@ -190,18 +190,26 @@ namespace GongSolutions.Wpf.DragDrop
 
         private static void OnTargetDragOver(object sender, DragEventArgs e)
         {
-            var target = (UIElement)sender;
-            DropInfo dropInfo = CreateDropInfo(target, e);
-            GetDropHandler(target)?.DragOver(dropInfo);
-            e.Effects = dropInfo.Effects & e.AllowedEffects;
-            e.Handled = true;
+            HandToTarget(sender, e, false);
         }
 
         private static void OnTargetDrop(object sender, DragEventArgs e)
         {
+            HandToTarget(sender, e, true);
+        }
+
+        private static void HandToTarget(object sender, DragEventArgs e, bool drop)
+        {
             var target = (UIElement)sender;
             DropInfo dropInfo = CreateDropInfo(target, e);
-            GetDropHandler(target)?.Drop(dropInfo);
+            IDropTarget handler = GetDropHandler(target);
+            if (handler != null)
+            {
+                if (drop)
+                    handler.Drop(dropInfo);
+                else
+                    handler.DragOver(dropInfo);
+            }
             e.Effects = dropInfo.Effects & e.AllowedEffects;
             e.Handled = true;
         }
