@@ -69,7 +69,7 @@ namespace ObbeZa
         /// transfers are removed here; completed and failed entries stay in the list and are
         /// updated, and a completed one is removed by RemoveCompletedItemFromListAfter30Secs.
         /// </summary>
-        private void SettleCompletedItemInList(int itransferindex)
+        private void SettleCompletedItemInList(int itransferindex, bool bStopped)
         {
             // The configured period is in seconds, so 30 gives 30000 ms.
             int timer = Convert.ToInt32(ToolPlatform.Instance.GetRemoveGuiCompletedTimerPeriod()) * 1000;
@@ -87,7 +87,7 @@ namespace ObbeZa
                 {
                     // A stopped transfer is dropped and taken off the job count instead of being
                     // shown as completed or failed.
-                    if (App.GetstopFT(currentpgv.TransferIndex) || App.GetH2VStop(currentpgv.TransferIndex))
+                    if (bStopped)
                     {
 
                         MultipleFTList.Remove(currentpgv);

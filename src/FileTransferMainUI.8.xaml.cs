@@ -783,11 +783,13 @@ namespace ObbeZa
                     RemoveSizeFilesValuesFromDic(itransferindex);
                     UpdateMultipleTransferJobs(); 
                     UpdateMultipleTransferTimeLeft();
+                    // The stop flags are cleared next, so the settle step gets them as they are now.
+                    bool bStopped = App.GetstopFT(itransferindex) || App.GetH2VStop(itransferindex);
                     ClearAllValuesFromDicAfterTransfer(itransferindex);
                     // Releasing the queue lets the next waiting transfer start.
                     MultipleTransferQue.GetInstance.ReleaseMessage();
 
-                    Thread settleThread = new Thread(() => SettleCompletedItemInList(itransferindex));
+                    Thread settleThread = new Thread(() => SettleCompletedItemInList(itransferindex, bStopped));
                     settleThread.SetApartmentState(ApartmentState.STA);
                     settleThread.Start();
 

@@ -245,14 +245,19 @@ namespace ObbeZa
                     // Each of these background threads is started without IsBackground, so each
                     // one keeps the process alive until it returns. Shutdown therefore goes
                     // through Environment.Exit or Process.Kill.
-                    Thread abortThread = new Thread(() =>
+                    // Channel 0 is the main transfer slot; 3, 5 and 7 are the channels whose rows'
+                    // cancel buttons set their own stop events.
+                    foreach (int channel in new[] { 0, 3, 5, 7 })
                     {
-                        // Index 0 is the main transfer slot. ExecuteWithDelay also treats index 0
-                        // as the transfer that owns the LAN main socket and the window.
-                        StopFileTransferEvent(0);
-                    });
-                    abortThread.SetApartmentState(ApartmentState.STA);
-                    abortThread.Start();
+                        Thread abortThread = new Thread(() =>
+                        {
+                            // Index 0 is the main transfer slot. ExecuteWithDelay also treats index 0
+                            // as the transfer that owns the LAN main socket and the window.
+                            StopFileTransferEvent(channel);
+                        });
+                        abortThread.SetApartmentState(ApartmentState.STA);
+                        abortThread.Start();
+                    }
 
                     Thread readThread = new Thread(ReadTransferMessages);
                     readThread.SetApartmentState(ApartmentState.STA);
