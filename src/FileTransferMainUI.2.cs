@@ -72,7 +72,7 @@ namespace ObbeZa
         int proxyretrycount;
 
         Socket LANMainSocket;
-        Socket LANServerSocket;
+        internal Socket LANServerSocket;
         public Socket LANStringSocket;
         public Socket LANDualSocket;
 

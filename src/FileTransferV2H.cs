@@ -33,7 +33,7 @@ namespace ObbeZa
         private Dictionary<string, bool> skipFileListV2H = new Dictionary<string, bool>();
         private bool isRemAllChkdForOvrride_VTH = false;
         private bool remDlgResultForOvrride_VTH = true;
-        private bool bOverrideCancelled = false;
+        internal bool bOverrideCancelled = false;
         public long nFolders;
         public long nFiles;
         private Stopwatch m_stopwatch;

@@ -267,7 +267,7 @@ namespace ObbeZa
                 {
                     if (hostItem != null && !string.IsNullOrEmpty(hostItem.filepath) && hostItem.type == (int)SharedConstant.NodeType.PLAIN_FILE)
                     {
-                        hostFiles[CommonEnum.GetInstance.WindowsPath(hostItem.filepath)] = hostItem;
+                        hostFiles[BInstance.WindowsPath(hostItem.filepath)] = hostItem;
                     }
                 }
             }
@@ -304,6 +304,7 @@ namespace ObbeZa
                 });
                 remDlgResultForOvrride = bOverride;
             }
+            v2hTransfer.bOverrideCancelled = !bOverride;
             if (!bOverride)
             {
                 BInstance.UpdateProgress(Properties.strings.Text_Skipped + " : " + path, channelnumber);

@@ -74,8 +74,9 @@ namespace ObbeZa
 
         /// <summary>
         /// A dynamic client connects to the host's port; every other case listens, as the side
-        /// that picked freeport with GetOpenPort. Hosts too old to take a port (freeport 0) are
-        /// waited for on the window's LAN port App.port.
+        /// that picked freeport with GetOpenPort. Hosts too old to take a port (freeport 0) connect
+        /// to the window's LAN port, so the window's listener, which still holds it, accepts them;
+        /// without that listener App.port is listened on anew.
         /// </summary>
         private bool StartLanConnection(int freeport)
         {
@@ -84,6 +85,10 @@ namespace ObbeZa
             {
                 string ip = string.IsNullOrEmpty(owner.DynamicServerHostIPAdd) ? App.IP : owner.DynamicServerHostIPAdd;
                 socket = ConnectLan(ip, freeport);
+            }
+            else if (freeport == 0 && owner.LANServerSocket != null)
+            {
+                socket = AcceptOnWindowListener(owner.LANServerSocket);
             }
             else
             {
@@ -134,6 +139,22 @@ namespace ObbeZa
             {
                 CloseLanListener();
             }
+        }
+
+        // Polls before accepting, so a timeout leaves no pending accept on the window's listener.
+        private Socket AcceptOnWindowListener(Socket listener)
+        {
+            try
+            {
+                if (listener.Poll(LanWaitMs * 1000, SelectMode.SelectRead))
+                    return listener.Accept();
+                RPCFTLog.WriteLogFile(channelnumber + " -> LAN accept on the window's listener 3 secs Timeout");
+            }
+            catch (Exception ex)
+            {
+                RPCFTLog.WriteLogFile(channelnumber + " -> E @ ViewerMainClass AcceptOnWindowListener : " + ex.ToString());
+            }
+            return null;
         }
 
         private Socket ConnectLan(string ip, int port)
