@@ -103,7 +103,7 @@ namespace ObbeZa
         private const uint SHGSI_LARGEICON = 0x000000000;
         private const uint SHGSI_SMALLICON = 0x000000001;
 
-        public ImageSource LocalCalvaBexImage;
+        public ImageSource LocalRemotePCImage;
 
         bool bLocalHeaderChangeFromListing = false;
         public bool LeftEdit = false;

@@ -351,7 +351,7 @@ namespace ObbeZa
                 ImageSource ImgForComboBox = null;
                 if (sFolderPath == "Computer" || sFolderPath == global::ObbeZa.Properties.strings.Header_Computer || sFolderPath == "\\")
                 {
-                    ImgForComboBox = LocalCalvaBexImage;
+                    ImgForComboBox = LocalRemotePCImage;
                 }
                 else if (RemoteDropDownDrivesDict.ContainsKey(sFolderPath) ||
                     RemoteDropDownDrivesDict.ContainsKey(sFolderPath + "\\") ||

@@ -115,7 +115,6 @@ namespace ObbeZa
         private List<string> SystemDrivers = new List<string>();
         public Dictionary<int, ViewerMainClass> ViewerMainClassDic = new Dictionary<int, ViewerMainClass>();
         private DispatcherTimer backupTimer = new DispatcherTimer();
-        private ImageSource LocalRemotePCImage;
 
         private bool _isFolderInRename { get; set; }
         private double previousleftColumnWidth { get; set; }

@@ -706,7 +706,7 @@ namespace ObbeZa
         }
 
         /// <summary>
-        /// Every change, creation or deletion relists the whole folder, so a burst of changes
+        /// Every change, creation or deletion relists the whole folder, with no new Back entry, so a burst of changes
         /// triggers one relisting per event.
         /// </summary>
         private void OnFolderChanged(Object source, FileSystemEventArgs e)
@@ -716,7 +716,7 @@ namespace ObbeZa
                 FileSystemWatcher watch = source as FileSystemWatcher;
                 if (watch != null)
                 {
-                    LocalFilesFolderListing(watch.Path, true, true);
+                    LocalFilesFolderListing(watch.Path, true, false);
                 }
             }
             catch (Exception ex)

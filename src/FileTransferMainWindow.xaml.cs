@@ -352,6 +352,17 @@ namespace ObbeZa
                 if (bUpdatePreviousPath)
                     UpdatePreviousPathToLocalQueue(path);
 
+                // The listed folder is watched for changes made outside; the Computer view is not.
+                if (path == "Computer" && LocalWatcher != null)
+                {
+                    LocalWatcher.Dispose();
+                    LocalWatcher = null;
+                }
+                else if (path != "Computer" && (LocalWatcher == null || LocalWatcher.Path != path))
+                {
+                    AddWatcherToLocalListing(path);
+                }
+
                 // Every listing, including "Computer", becomes the remembered folder for the next
                 // start.
                 SaveLocalDirectory(path);

@@ -14,15 +14,15 @@ namespace Borgstrup.EditableTextBlock
     /// <summary>
     /// Shows Text in a TextBlock; while IsInEditMode is true it shows a TextBox instead, focused
     /// with its text selected. Enter commits and Escape restores the text from before the edit;
-    /// both, and a loss of keyboard focus, end edit mode. The text box writes Text on every
-    /// keystroke, so KeyDown handlers on this control already read the typed text when Enter
-    /// bubbles up to them; edit mode ends only after those handlers have run.
+    /// both, and a loss of keyboard focus, end edit mode. Text is bound one way: the typed text
+    /// becomes its current value without reaching the bound item, so KeyDown and
+    /// LostKeyboardFocus handlers on this control read it; edit mode ends only after those
+    /// handlers have run, and Text is then read again from its binding.
     /// </summary>
     public class EditableTextBlock : UserControl
     {
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register(
-            nameof(Text), typeof(string), typeof(EditableTextBlock),
-            new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            nameof(Text), typeof(string), typeof(EditableTextBlock), new PropertyMetadata(string.Empty));
 
         public static readonly DependencyProperty IsEditableProperty = DependencyProperty.Register(
             nameof(IsEditable), typeof(bool), typeof(EditableTextBlock),
@@ -41,18 +41,14 @@ namespace Borgstrup.EditableTextBlock
             textBlock.SetBinding(TextBlock.TextProperty, new Binding(nameof(Text)) { Source = this, Mode = BindingMode.OneWay });
 
             EditableTextBox = new TextBox { Name = "PART_EditableTextBox", Visibility = Visibility.Collapsed };
-            EditableTextBox.SetBinding(TextBox.TextProperty, new Binding(nameof(Text))
+            // SetCurrentValue keeps Text's binding, where SetValue would replace it.
+            EditableTextBox.TextChanged += (s, e) =>
             {
-                Source = this,
-                Mode = BindingMode.TwoWay,
-                UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged,
-            });
+                if (IsInEditMode)
+                    SetCurrentValue(TextProperty, EditableTextBox.Text);
+            };
             EditableTextBox.KeyDown += OnTextBoxKeyDown;
             EditableTextBox.LostKeyboardFocus += OnTextBoxLostKeyboardFocus;
-
-            // Own name scope, so that FindName("PART_EditableTextBox") on this control finds the box.
-            NameScope.SetNameScope(this, new NameScope());
-            RegisterName(EditableTextBox.Name, EditableTextBox);
 
             var panel = new Grid();
             panel.Children.Add(textBlock);
@@ -98,6 +94,7 @@ namespace Borgstrup.EditableTextBlock
             if ((bool)e.NewValue)
             {
                 block.textBeforeEdit = block.Text;
+                block.EditableTextBox.Text = block.Text;
                 block.textBlock.Visibility = Visibility.Collapsed;
                 block.EditableTextBox.Visibility = Visibility.Visible;
                 // The box can take focus only once it has been laid out as visible.
@@ -112,6 +109,7 @@ namespace Borgstrup.EditableTextBlock
             }
             else
             {
+                block.GetBindingExpression(TextProperty)?.UpdateTarget();
                 block.EditableTextBox.Visibility = Visibility.Collapsed;
                 block.textBlock.Visibility = Visibility.Visible;
             }
@@ -121,7 +119,7 @@ namespace Borgstrup.EditableTextBlock
         {
             if (e.Key == Key.Escape)
             {
-                Text = textBeforeEdit;
+                SetCurrentValue(TextProperty, textBeforeEdit);
             }
             else if (e.Key != Key.Return)
             {
@@ -130,12 +128,17 @@ namespace Borgstrup.EditableTextBlock
 
             // The key is not marked handled: KeyDown handlers on this control see it first, with
             // Text already up to date, and edit mode ends afterwards.
-            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => IsInEditMode = false));
+            EndEditModeLater();
         }
 
         private void OnTextBoxLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
-            IsInEditMode = false;
+            EndEditModeLater();
+        }
+
+        private void EndEditModeLater()
+        {
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => IsInEditMode = false));
         }
     }
 }
