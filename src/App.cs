@@ -200,7 +200,7 @@ namespace ObbeZa
 
             strProductname = arg(0);
             ModuleType module;
-            if (Enum.TryParse(arg(1), true, out module))
+            if (Enum.TryParse(arg(1), true, out module) && Enum.IsDefined(typeof(ModuleType), module))
                 ViewerModule = module;
             int.TryParse(arg(2), out connType);
             hostdesc = arg(3);

@@ -10,7 +10,8 @@ namespace ObbeZa
     /// this computer or open it. OK sets App.SelectedPrinter, App.P2LP / App.P2D and
     /// App.bContinue, and writes the choice to section "JALVERAPrinter" of JALVERASettings.ini
     /// (DefaultPrinter, PrintDocument_, OpenDocument_ and DontShowPrintDailoge_ per host), where
-    /// the print code reads it. Cancel or the close button leave App.bContinue false.
+    /// the print code reads it. Cancel or the close button leave App.bContinue false, and closing
+    /// sets App.bCancel to match, so the print code reports the printing as cancelled.
     /// </summary>
     public class PrinterDailog : Window
     {
@@ -119,6 +120,12 @@ namespace ObbeZa
                 RPCFTLog.WriteLogFile("E @ PrinterDailog OK : " + ex.ToString());
             }
             DialogResult = true;
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            App.bCancel = !App.bContinue;
+            base.OnClosed(e);
         }
     }
 }

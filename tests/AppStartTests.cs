@@ -47,6 +47,16 @@ namespace ObbeZa.Tests
         }
 
         [Fact]
+        public void AModuleNumberThatNamesNoModuleKeepsFileTransfer()
+        {
+            App.ReadLaunchArguments(new[] { "JALVERA", "5", "2" });
+            Assert.Equal(ModuleType.FileTransfer, App.ViewerModule);
+            App.ReadLaunchArguments(new[] { "JALVERA", "2", "2" });
+            Assert.Equal(ModuleType.CommandLine, App.ViewerModule);
+            App.ViewerModule = ModuleType.FileTransfer;
+        }
+
+        [Fact]
         public void LogLinesGoToAFileThatOldLogCleanupRecognises()
         {
             RPCFTLog.WriteLogFile("first line");

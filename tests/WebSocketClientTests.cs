@@ -74,7 +74,8 @@ namespace ObbeZa.Tests
             server.AddWebSocketService<BrokerBehavior>("/proxy");
             server.Start();
             client = new JALVERAWebSocketClient("wss://localhost:" + port + "/proxy", string.Empty, string.Empty, string.Empty, true, 3);
-            SpinWait.SpinUntil(() => BrokerBehavior.Current != null, 5000);
+            // The broker opens its side after the TLS handshake, which is slow under Mono on a busy machine.
+            Assert.True(SpinWait.SpinUntil(() => BrokerBehavior.Current != null, 60000), "the broker saw no client");
         }
 
         public void Dispose()
