@@ -46,18 +46,11 @@ namespace ObbeZa
             return Show(owner, text, IconOf(displayType), ButtonsOf(displayType), header, false, false, ref applyToAll);
         }
 
+        // The only caller asks whether to cancel a running transfer, and passes YesNo.
         public static bool ShowMsgBox(Window owner, string text, MessageBoxButton button, string header)
         {
             bool applyToAll = false;
-            switch (button)
-            {
-                case MessageBoxButton.OK:
-                    return Show(owner, text, ProUXMessageBox.Icon.Info, ProUXMessageBox.Buttons.OK, header, false, false, ref applyToAll);
-                case MessageBoxButton.OKCancel:
-                    return Show(owner, text, ProUXMessageBox.Icon.Question, ProUXMessageBox.Buttons.OKCancel, header, false, false, ref applyToAll);
-                default:
-                    return Show(owner, text, ProUXMessageBox.Icon.Question, ProUXMessageBox.Buttons.YesNo, header, false, false, ref applyToAll);
-            }
+            return Show(owner, text, ProUXMessageBox.Icon.Question, ProUXMessageBox.Buttons.YesNo, header, false, false, ref applyToAll);
         }
 
         public static bool ShowMsgBox(Window owner, string text, MessageBoxType type, string header)

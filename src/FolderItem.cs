@@ -31,7 +31,6 @@ namespace ObbeZa
             {
                 Set(ref folder, value);
                 Raise(nameof(DisplayName));
-                Raise(nameof(DisplayNameSort));
             }
         }
 
@@ -40,14 +39,10 @@ namespace ObbeZa
             get { return folder; }
         }
 
-        /// <summary>
-        /// The sort key of the name column. The remote listing sets "2" + name for drives; otherwise
-        /// folders sort as "1" + name and files as "3" + name, so folders come first, then drives,
-        /// then files.
-        /// </summary>
+        /// <summary>The sort key that the remote listing sets for drives ("2" + name).</summary>
         public string DisplayNameSort
         {
-            get { return displayNameSort ?? (folderFlag ? "1" : "3") + folder; }
+            get { return displayNameSort; }
             set { Set(ref displayNameSort, value); }
         }
 

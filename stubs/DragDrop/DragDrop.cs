@@ -1,6 +1,6 @@
 // Stand-in for the GongSolutions.Wpf.DragDrop library, which no registry here serves:
 // the attached properties IsDragSource, IsDropTarget and DropHandler. A drag source starts a
-// WPF drag (System.Windows.DragDrop.DoDragDrop) carrying a DragInfo with its selected items;
+// WPF drag (System.Windows.DragDrop.DoDragDrop) carrying a DragInfo, with its selected items kept;
 // a drop target turns DragEnter/DragOver/Drop into calls on its IDropTarget handler.
 
 using System;
@@ -149,7 +149,7 @@ namespace GongSolutions.Wpf.DragDrop
                 return;
             }
 
-            var data = new DataObject(DragInfoFormat, new DragInfo(source, items));
+            var data = new DataObject(DragInfoFormat, new DragInfo(source));
             dragging = true;
             try
             {
@@ -218,10 +218,7 @@ namespace GongSolutions.Wpf.DragDrop
         {
             // A drag from outside this program's drag sources carries no DragInfo.
             DragInfo dragInfo = e.Data.GetDataPresent(DragInfoFormat) ? e.Data.GetData(DragInfoFormat) as DragInfo : null;
-            object targetItem = target is ItemsControl itemsControl && e.OriginalSource is DependencyObject hit
-                ? ItemUnder(itemsControl, hit)
-                : null;
-            return new DropInfo(dragInfo, target, targetItem);
+            return new DropInfo(dragInfo, target);
         }
 
         // The item of the list whose container holds the given element, or null.

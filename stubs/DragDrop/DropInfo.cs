@@ -11,21 +11,17 @@ namespace GongSolutions.Wpf.DragDrop
     /// </summary>
     public class DropInfo : IDropInfo
     {
-        public DropInfo(DragInfo dragInfo, UIElement visualTarget, object targetItem)
+        public DropInfo(DragInfo dragInfo, UIElement visualTarget)
         {
             DragInfo = dragInfo;
             VisualTarget = visualTarget;
-            TargetItem = targetItem;
             Effects = DragDropEffects.None;
         }
 
         /// <summary>The drag this drop belongs to, or null for a drag from elsewhere.</summary>
         public DragInfo DragInfo { get; }
 
-        public object Data => DragInfo?.Data;
-
-        public object TargetItem { get; }
-
+        /// <summary>The element the DragDrop.IsDropTarget property is set on.</summary>
         public UIElement VisualTarget { get; }
 
         public DragDropEffects Effects { get; set; }

@@ -10,15 +10,6 @@ namespace GongSolutions.Wpf.DragDrop
     /// </summary>
     public interface IDropInfo
     {
-        /// <summary>The dragged data: the dragged item, or a list of them when several were dragged.</summary>
-        object Data { get; }
-
-        /// <summary>The item under the mouse in the target, or null.</summary>
-        object TargetItem { get; }
-
-        /// <summary>The element the DragDrop.IsDropTarget property is set on.</summary>
-        UIElement VisualTarget { get; }
-
         /// <summary>The effect the handler allows; it is passed back to the drag-and-drop operation.</summary>
         DragDropEffects Effects { get; set; }
     }

@@ -22,7 +22,6 @@ namespace Etier.IconHelper
 
         public enum FolderType
         {
-            Open,
             Closed,
         }
 
@@ -52,11 +51,10 @@ namespace Etier.IconHelper
             return ReadIcon(name, FileAttributeNormal, Flags(size) | ShgfiUseFileAttributes) ?? Fallback();
         }
 
-        /// <summary>The shell's open or closed folder icon for the folder at path, as a frozen WPF image.</summary>
+        /// <summary>The shell's closed folder icon for the folder at path, as a frozen WPF image.</summary>
         public static BitmapSource GetFolderIcon(string path, IconSize size, FolderType folderType)
         {
-            uint flags = Flags(size) | ShgfiUseFileAttributes | (folderType == FolderType.Open ? ShgfiOpenIcon : 0);
-            using (Icon icon = ReadIcon(path, FileAttributeDirectory, flags) ?? Fallback())
+            using (Icon icon = ReadIcon(path, FileAttributeDirectory, Flags(size) | ShgfiUseFileAttributes) ?? Fallback())
             {
                 BitmapSource image = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                 image.Freeze();
@@ -91,7 +89,6 @@ namespace Etier.IconHelper
         private const uint ShgfiIcon = 0x000000100;
         private const uint ShgfiLargeIcon = 0x000000000;
         private const uint ShgfiSmallIcon = 0x000000001;
-        private const uint ShgfiOpenIcon = 0x000000002;
         private const uint ShgfiUseFileAttributes = 0x000000010;
         private const uint FileAttributeDirectory = 0x00000010;
         private const uint FileAttributeNormal = 0x00000080;
