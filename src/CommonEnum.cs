@@ -131,32 +131,5 @@ namespace ObbeZa
             }
         }
         #endregion
-
-        /// <summary>
-        /// A host path in Windows form, as the window's WindowsPath makes it ("/C/Users/a" gives
-        /// "C:\Users\a"), without its case for a host that reported OS type 7, which only the window knows.
-        /// </summary>
-        public string WindowsPath(string filepath)
-        {
-            if (filepath == null || App.hostOsType == "1")
-                return filepath;
-            if (filepath.Contains("/"))
-                filepath = filepath.Replace("\\", "").Replace(":", "");
-            filepath = filepath.Replace('/', '\\');
-            if (filepath == "\\")
-                return filepath;
-            filepath = filepath.TrimStart('\\');
-            if (App.strProductname == "Helpdesk" && App.ISHostMAC)
-                return filepath;
-            if (App.hostOsType != "4" && !filepath.Contains(":"))
-            {
-                int pos = filepath.IndexOf('\\');
-                if (pos != -1)
-                    filepath = filepath.Insert(pos, ":");
-                else if (filepath.Length == 1)
-                    filepath = filepath + ":\\";
-            }
-            return filepath;
-        }
     }
 }

@@ -244,16 +244,12 @@ namespace ObbeZa
                     // Each of these background threads is started without IsBackground, so each
                     // one keeps the process alive until it returns. Shutdown therefore goes
                     // through Environment.Exit or Process.Kill.
-                    // Channel 0 is the main transfer slot; 3, 5 and 7 are the channels whose rows'
-                    // cancel buttons set their own stop events.
+                    // Index 0 is the main transfer slot. ExecuteWithDelay also treats index 0
+                    // as the transfer that owns the LAN main socket and the window. 3, 5 and 7 are
+                    // the channels whose rows' cancel buttons set their own stop events.
                     foreach (int channel in new[] { 0, 3, 5, 7 })
                     {
-                        Thread abortThread = new Thread(() =>
-                        {
-                            // Index 0 is the main transfer slot. ExecuteWithDelay also treats index 0
-                            // as the transfer that owns the LAN main socket and the window.
-                            StopFileTransferEvent(channel);
-                        });
+                        Thread abortThread = new Thread(() => StopFileTransferEvent(channel));
                         abortThread.SetApartmentState(ApartmentState.STA);
                         abortThread.Start();
                     }

@@ -865,7 +865,7 @@ namespace ObbeZa
 
                                         if (v2hresume_receivedfiledataList != null)
                                         {
-                                            v2hresume_receivedfiledataList = v2hresume_receivedfiledataList.Select(x => new TransferFileDetails { filepath = CommonEnum.GetInstance.WindowsPath(x.filepath), lmd = x.lmd, size = x.size, type = x.type }).ToList();
+                                            v2hresume_receivedfiledataList = v2hresume_receivedfiledataList.Select(x => new TransferFileDetails { filepath = BInstance.WindowsPath(x.filepath), lmd = x.lmd, size = x.size, type = x.type }).ToList();
                                         }
 
                                         foreach (LatestFileDetails resumeitem in ResumePathsList)
