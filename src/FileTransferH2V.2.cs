@@ -17,6 +17,7 @@ namespace ObbeZa
                 try
                 {
                     H2VBackupList.Clear();
+                    nFolders = 0;
                     App.CheckIsUdpConnection(con1);
                     SocketCommunication.GetInstance.SendOneByteProtocol(21, con1, bUDPtransfer);
                     if (SendH2VSelectedPaths(m_InputList.m_strList, itansferindex, con1, bUDPtransfer))
@@ -201,7 +202,7 @@ namespace ObbeZa
                     }
                     if (strNewPathEncode.Length >= 248)
                     {
-                        skipFileListH2V.Add(strPath, true);
+                        skipFileListH2V[strPath] = true;
                         BInstance.UpdateProgress("Skip the File " + ClipedDestpath, channelnumber);
                         BInstance.UpdateMultipleTransferLogsUI(strPath + " skipped transfer to local computer due to long path");
                         RPCFTLog.WriteLogFile("Skip the particular File : " + strNewPath);
@@ -217,15 +218,15 @@ namespace ObbeZa
                             string fileTimeStamp = fileInfo.LastWriteTime.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                             if ((filesize == size) && (strlmd.Trim() == fileTimeStamp.Trim()))
                             {
-                                TotalSizeToSkipH2V = TotalSizeToSkipH2V + filesize;
                                 if (!skipFileListH2V.Keys.Contains(strPath))
                                 {
+                                    TotalSizeToSkipH2V = TotalSizeToSkipH2V + filesize;
                                     skipFileListH2V.Add(strPath, false);
                                 }
                             }
                             else
                             {
-                                ExistingItemDictionary.Add(strPath, true);
+                                ExistingItemDictionary[strPath] = true;
                                 if (!FileSizeArray.ContainsKey(strPath))
                                     FileSizeArray.Add(strPath, size);
                             }

@@ -161,7 +161,7 @@ namespace ObbeZa
                         string fileTimeStamp = fileInfo.LastWriteTime.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                         if (fileInfo.Length == hostItem.size && (hostItem.lmd ?? "").Trim() == fileTimeStamp)
                         {
-                            owner.TotalSizeToSkipH2V += fileInfo.Length;
+                            owner.TotalSizeToSkipH2V += owner.skipFileListH2V.ContainsKey(strPath) ? 0 : fileInfo.Length;
                             SkipItem(strPath, false);
                             continue;
                         }

@@ -265,7 +265,8 @@ namespace ObbeZa
             }
             catch (Exception ex)
             {
-
+                App.H2VPartialTransferFailureDic[itansferindex] = true;
+                RPCFTLog.WriteLogFile("Exception while H2V download files : " + ex.ToString());
             }
 
         }
@@ -511,6 +512,7 @@ namespace ObbeZa
                 }
                 catch (UnauthorizedAccessException ex)
                 {
+                    App.H2VPartialTransferFailureDic[itansferindex] = true;
                     RPCFTLog.WriteLogFile("Download_File UnauthorizedAccessException : " + ex.ToString());
                 }
                 catch (ObjectDisposedException ex)
@@ -525,6 +527,7 @@ namespace ObbeZa
                 }
                 catch (IOException ex)
                 {
+                    App.H2VPartialTransferFailureDic[itansferindex] = true;
                     RPCFTLog.WriteLogFile("Download_File IOException : " + ex.ToString());
                 }
                 catch (Exception ex)
@@ -616,7 +619,7 @@ namespace ObbeZa
                                 }
                                 catch (Exception)
                                 {
-                                    response = true;
+                                    throw;
                                 }
                             } while (response);
 
@@ -642,7 +645,7 @@ namespace ObbeZa
                                 }
                                 catch (Exception)
                                 {
-                                    response = true;
+                                    throw;
                                 }
                             } while (response);
                             break;
@@ -864,14 +867,14 @@ namespace ObbeZa
             {
                 if (App.TestingLogEnable) RPCFTLog.WriteLogFile("Entered into new 0 kb flow");
                 if (App.TestingLogEnable) RPCFTLog.WriteLogFile("fileLen < 0");
-                CreateZeroKBFileForMAC(strNewPath, tempFilePath);
+                CreateZeroKBFileForMAC(strNewPath, tempFilePath, itansferindex);
                 return bTransferSuccess;
             }
             else if (fileLen < 1 && BInstance.VersionCheckForAckFix() < 0 || fileLen < 1 && App.ISHostMAC == true)
             {
                 if (App.TestingLogEnable) RPCFTLog.WriteLogFile("Entered into old 0 kb flow");
                 if (App.TestingLogEnable) RPCFTLog.WriteLogFile("fileLen < 1");
-                CreateZeroKBFileForMAC(strNewPath, tempFilePath);
+                CreateZeroKBFileForMAC(strNewPath, tempFilePath, itansferindex);
 
                 long bytes_transferred_ = 0;
                 FileDetails fileDetails = new FileDetails();
@@ -913,7 +916,7 @@ namespace ObbeZa
             return StartRestoreEngine(strNewPath, fileLen, lmdFile, strNewPathTemp, ref stopwatch, con, itansferindex);
         }
 
-        private void CreateZeroKBFileForMAC(string filePath, string tempFilePath)
+        private void CreateZeroKBFileForMAC(string filePath, string tempFilePath, int itansferindex)
         {
 
             try
@@ -959,7 +962,8 @@ namespace ObbeZa
             }
             catch (Exception ex)
             {
-
+                App.H2VPartialTransferFailureDic[itansferindex] = true;
+                RPCFTLog.WriteLogFile("Couldnot create the file at " + filePath + "\n e: " + ex.Message.ToString());
             }
 
         }
@@ -1339,7 +1343,7 @@ namespace ObbeZa
                 {
                     RPCFTLog.WriteLogFile("last write for " + filePath + " couldnot be updated updated. Exception: " + ex.Message.ToString());
                 }
-                nFiles++;
+                Interlocked.Increment(ref nFiles);
             }
             else
             {

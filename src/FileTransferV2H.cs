@@ -1132,9 +1132,9 @@ namespace ObbeZa
             temp_FTDict = new Dictionary<string, Int64>();
             V2HFileDict = v2hfiledataList
                         .Select((x, index) => new { Item = x.filepath, Index = index })
-                        .Where(pair => !V2HFileDict.ContainsKey(pair.Item))
+                        .GroupBy(pair => pair.Item).Select(g => g.First())
                         .ToDictionary(pair => pair.Item, pair => pair.Index);
-            temp_FTDict = v2hfiledataList.ToDictionary(m => m.filepath, m => m.size);
+            temp_FTDict = v2hfiledataList.GroupBy(m => m.filepath).ToDictionary(g => g.Key, g => g.First().size);
 
             if (!App.GetabortFT(itansferindex) && !App.GetH2VStop(itansferindex) && !App.GetstopFT(itansferindex) && !App.GetabortInsufficientSpace(itansferindex) && !App.GetV2HDestPerIssue(itansferindex))
             {
@@ -1468,7 +1468,8 @@ namespace ObbeZa
             }
             catch (Exception ex)
             {
-
+                App.abortFTDic[itansferindex] = true;
+                RPCFTLog.WriteLogFile("E @ ViewerToHost_Upload_Files - Exception while uploading : " + ex.ToString());
             }
         }
 
@@ -1722,9 +1723,10 @@ namespace ObbeZa
                 RPCFTLog.WriteLogFile("StartFileTransfer with con : " + con + " and Remote Path : " + TempItem);
             }
 
+            FileStream srcfile = null;
             try
             {
-                FileStream srcfile = new FileStream(strSourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                srcfile = new FileStream(strSourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 // Send File details (name,size)
                 if (ResumeTransfer)
@@ -1736,7 +1738,7 @@ namespace ObbeZa
                     SendFileDetailsToHost(con, TempItem, fileLen, lmdFile);
                 }
 
-                long upper_limit = Math.Min((long)_bufferSize, srcfile.Length);
+                long upper_limit = Math.Min((long)_bufferSize, Math.Max(0, srcfile.Length - srcfile.Position));
                 byte[] srcfile_buffer = new byte[upper_limit];
                 int len = (int)upper_limit;
 
@@ -1746,7 +1748,7 @@ namespace ObbeZa
                 }
                 catch (Exception)
                 {
-                    bytesRead = 0;
+                    throw;
                 }
 
                 while (bytesRead > 0)
@@ -1800,7 +1802,7 @@ namespace ObbeZa
                     }
                     catch (Exception)
                     {
-                        bytesRead = 0;
+                        throw;
                     }
 
                     if (bytesRead < _bufferSize && bytesRead > 0)
@@ -1901,7 +1903,7 @@ namespace ObbeZa
                     App.JsonArray.Add(jsonData);
                 }
 
-                nFiles = nFiles + 1;
+                Interlocked.Increment(ref nFiles);
 
                 if (App.TestingLogEnable)
                 {
@@ -1928,6 +1930,13 @@ namespace ObbeZa
                 BInstance.UpdateMultipleTransferLogsUI(strSourceFilePath + " local to remote transfer failed");
                 SocketCommunication.GetInstance.Send(BitConverter.GetBytes(0), 4, con, true);
                 return istransfersuccess;
+            }
+            finally
+            {
+                if (srcfile != null)
+                {
+                    srcfile.Dispose();
+                }
             }
 
             return istransfersuccess;
