@@ -427,9 +427,11 @@ namespace ObbeZa
                             {
                                 // A named, manual-reset global event keyed by App.uniqueid and the
                                 // channel lets any handle opened under the same name see the stop
-                                // signal. The entry itself is not removed here.
+                                // signal; the channel's listener holds it and resets it, so this
+                                // handle is closed once set. The entry itself is not removed here.
                                 System.Threading.EventWaitHandle myUAPauseEvent = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, "Global\\StopFileTransfer" + App.uniqueid + "_" + SelectedProgressBarViewModel.ChannelNumber.ToString());
                                 myUAPauseEvent.Set();
+                                myUAPauseEvent.Dispose();
                             }
                             else
                             {

@@ -306,7 +306,7 @@ namespace ObbeZa
                 {
                     long minutes = timeValue % 60;
                     timeValue = timeValue / 60;
-                    sConcat = GetConvertedHours(timeValue) + GetConvertedMinutes(minutes);
+                    sConcat = GetConvertedHours(timeValue) + " " + GetConvertedMinutes(minutes);
                 }
             }
             return sConcat;
@@ -545,22 +545,25 @@ namespace ObbeZa
                     App.IsUdpConnectionDic[con2] = true;
                 }
                 
+                FileTransferV2H f = null;
                 try
                 {
-                    FileTransferV2H f = new FileTransferV2H(this);
+                    f = new FileTransferV2H(this);
 
                     // DoUpload blocks until the upload ends or throws. The inner catch makes sure
-                    // the cleanup below always runs.
+                    // the cleanup below always runs, and the finally disposes the transfer.
                     f.DoUpload(m_InputList, leftpath, rightpath, itansferindex, channelnumber, con1, con2, bUDPtransfer);
-
-                    if (f != null)
-                        f.Dispose();
 
                     RPCFTLog.WriteLogFile("EndFTV2H : " + itansferindex.ToString());
                 }
                 catch (Exception e)
                 {
                     RPCFTLog.WriteLogFile("E @ StartFTV2H DoUpload : " + e.ToString());
+                }
+                finally
+                {
+                    if (f != null)
+                        f.Dispose();
                 }
 
                 // Sockets are marked free and the need flag is cleared before the end updates, so

@@ -818,11 +818,11 @@ namespace ObbeZa
                     RPCFTLog.WriteLogFile("Completed item after 30 secs exists so remove: " + itransferindex.ToString());
                     if (currentpgv.TransferType == "v2h")
                     {
-                        UpdateMultipleTransferLogsUI(GetMultipleTransferProgressItemDisplayName(TransferIndex) + " set local to remote transfer closed");
+                        UpdateMultipleTransferLogsUI(GetMultipleTransferProgressItemDisplayName(itransferindex) + " set local to remote transfer closed");
                     }
                     else if (currentpgv.TransferType == "h2v")
                     {
-                        UpdateMultipleTransferLogsUI(GetMultipleTransferProgressItemDisplayName(TransferIndex) + " set remote to local transfer closed");
+                        UpdateMultipleTransferLogsUI(GetMultipleTransferProgressItemDisplayName(itransferindex) + " set remote to local transfer closed");
                     }
 
                     // The collection is bound to the UI, so removal goes through the application

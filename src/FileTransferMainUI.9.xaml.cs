@@ -929,11 +929,14 @@ namespace ObbeZa
         public Dictionary<int, bool> ResumeTransferDic = new Dictionary<int, bool>();
 
         /// <summary>
-        /// A missing index reads as false. This read takes no lock, unlike SetResumeTransfer.
+        /// A missing index reads as false. This read takes the same lock as SetResumeTransfer.
         /// </summary>
         public bool GetResumeTransfer(int index)
         {
-            return ResumeTransferDic.ContainsKey(index) && ResumeTransferDic[index];
+            lock (_ResumeTransferDictLock)
+            {
+                return ResumeTransferDic.ContainsKey(index) && ResumeTransferDic[index];
+            }
         }
 
         public void SetResumeTransfer(int index, bool value)

@@ -953,7 +953,7 @@ namespace ObbeZa
                 }
                 catch (Exception ex)
                 {
-
+                    RPCFTLog.WriteLogFile("exception while writing comments text : " + ex.Message);
                 }
             }
             catch (Exception ex)
