@@ -21,6 +21,9 @@ namespace ObbeZa
         private int inputStart = 0;
         Thread Inputthread = null;
         Thread Cancelthread;
+        // Held for each whole frame sent to the host, so frames from the UI and worker threads
+        // do not interleave.
+        private readonly object sendLock = new object();
         public bool bMarkEnabled = false;
         public bool bIsTextSelected = false;
         public int Counter { get; private set; }
@@ -148,15 +151,18 @@ namespace ObbeZa
                 string sData = string.Empty;
                 sData = input;
                 // The frame sent to the host is one command byte, a 4-byte length, then the UTF-8
-                // payload. These go out in three sends whose order must be kept.
+                // payload. These go out in three sends whose order must be kept, under sendLock.
                 byte[] TEstCommandNum = new byte[1] { 101 };
                 byte[] buffer1 = Encoding.UTF8.GetBytes(sData);
                 int DataLength = buffer1.Length;
-                SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
-                // The length counts UTF-8 bytes, not characters: "dir" is 3 and "é" is 2.
-                // BitConverter uses machine byte order, which is little-endian on x86 and x64.
-                SocketCommunication.GetInstance.Send(BitConverter.GetBytes(DataLength), 4, 0, false);
-                SocketCommunication.GetInstance.Send(buffer1, (int)DataLength, 0, false);
+                lock (sendLock)
+                {
+                    SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
+                    // The length counts UTF-8 bytes, not characters: "dir" is 3 and "é" is 2.
+                    // BitConverter uses machine byte order, which is little-endian on x86 and x64.
+                    SocketCommunication.GetInstance.Send(BitConverter.GetBytes(DataLength), 4, 0, false);
+                    SocketCommunication.GetInstance.Send(buffer1, (int)DataLength, 0, false);
+                }
 
                 #endregion
             }
@@ -164,9 +170,10 @@ namespace ObbeZa
 
             catch (Exception e)
             {
-                // Failures are only logged. The command still goes into history and the console
-                // echo stays.
+                // Failures are logged and shown in the console. The command still goes into
+                // history and the console echo stays.
                 RPCFTLog.WriteLogFile("Error While writing the command -WriteInput " + e);
+                WriteOutput(global::ObbeZa.Properties.strings.Text_Connectionfailedtryagain + "\r\n", Colors.Red);
             }
         }
         #endregion
@@ -200,7 +207,10 @@ namespace ObbeZa
         internal void LoadWelcome()
         {
             byte[] TEstCommandNum = new byte[1] { 111 };
-            SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
+            lock (sendLock)
+            {
+                SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
+            }
             RPCFTLog.WriteLogFile("Load Welcome : Sent Start command");
         }
 
@@ -208,7 +218,18 @@ namespace ObbeZa
         {
             // Sends the single command byte 104 with no length or payload.
             byte[] TEstCommandNum = new byte[1] { 104 };
-            SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
+            try
+            {
+                lock (sendLock)
+                {
+                    SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
+                }
+            }
+            catch (Exception e)
+            {
+                RPCFTLog.WriteLogFile("Error While sending the cancel command -CancelProcess " + e);
+                WriteOutput(global::ObbeZa.Properties.strings.Text_Connectionfailedtryagain + "\r\n", Colors.Red);
+            }
         }
 
 

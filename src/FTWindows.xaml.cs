@@ -102,7 +102,7 @@ namespace ObbeZa
             catch (Exception ex)
             {
                 RPCFTLog.WriteLogFile("Exception while deleting the file " + filePath + ex.ToString());
-                filePath = DataPath + "\\RemotePC\\" + GenerateRandomName() + ".pdf";
+                filePath = DataPath + "\\RemotePC\\" + GenerateRandomName() + Path.GetExtension(filePath);
                 RPCFTLog.WriteLogFile("FilePath: " + filePath);
             }
             fs = new FileStream(filePath, FileMode.Append, FileAccess.Write);
@@ -195,13 +195,27 @@ namespace ObbeZa
             {
                 RPCFTLog.WriteLogFile("Could not load file or assembly 'Spire.Pdf, Opening pdf file with default viewer [" + e1.ToString() + "]");
 
-                Process printJob = new Process();
-                printJob.StartInfo.FileName = filePath.Trim();
-                printJob.Start();
+                OpenPrintedDocument(filePath);
             }
             
 
 
+        }
+
+        // The file name comes from the remote computer, so only the document kinds this print path
+        // handles (PDF, XPS and TIFF) are opened with their default viewer.
+        private static readonly string[] OpenableDocumentExtensions = { ".pdf", ".xps", ".tif", ".tiff" };
+
+        private void OpenPrintedDocument(string strFilePath)
+        {
+            if (OpenableDocumentExtensions.Contains(Path.GetExtension(strFilePath.Trim()).ToLower()))
+            {
+                new Process { StartInfo = { FileName = strFilePath.Trim() } }.Start();
+            }
+            else
+            {
+                RPCFTLog.WriteLogFile("Not opening the printed file, not a PDF, XPS or TIFF document [" + strFilePath.Trim() + "]");
+            }
         }
 
         public string GenerateRandomName()
@@ -270,6 +284,7 @@ namespace ObbeZa
                                 try
                                 {
                                     objPrintImage = System.Drawing.Image.FromFile(strFilePath);
+                                    intPage = 0;
                                     objDimension = new System.Drawing.Imaging.FrameDimension(default(Guid));
                                     PrintDocument pd = new PrintDocument();
                                     pd.PrinterSettings.PrinterName = App.SelectedPrinter;
@@ -284,7 +299,12 @@ namespace ObbeZa
                                 catch (Exception ex)
                                 {
                                     RPCFTLog.WriteLogFile("[Jalvera-Printing] Unable to print TIF: " + ex.ToString());
-                                    Process.Start(strFilePath);
+                                    OpenPrintedDocument(strFilePath);
+                                }
+                                finally
+                                {
+                                    objPrintImage?.Dispose();
+                                    objPrintImage = null;
                                 }
                             }
                             else
@@ -307,6 +327,7 @@ namespace ObbeZa
                                         else
                                         {
                                             byte[] p = System.IO.File.ReadAllBytes(strFilePath.Trim());
+                                            temppath = strFilePath.Trim();
                                         }
 
                                         RPCFTLog.WriteLogFile("jalvera xps path [" + strFilePath.Trim() + "]");
@@ -376,8 +397,8 @@ namespace ObbeZa
                                                     RPCFTLog.WriteLogFile("Paper size modified successfully to: " + pageMediaName);
                                                 }
                                                 ticket.Duplexing = duplex ? Duplexing.TwoSidedLongEdge : Duplexing.OneSided;
-                                                ticket.CopyCount = paper_count;
-                                                ticket.PagesPerSheet = pages_PerSheet;
+                                                ticket.CopyCount = paper_count > 0 ? paper_count : ticket.CopyCount;
+                                                ticket.PagesPerSheet = pages_PerSheet > 0 ? pages_PerSheet : ticket.PagesPerSheet;
                                                 RPCFTLog.WriteLogFile("printTicket.PageOrientation: " + ticket.PageOrientation);
                                                 RPCFTLog.WriteLogFile("printTicket.OutputColor: " + ticket.OutputColor);
                                                 RPCFTLog.WriteLogFile("printTicket.Duplexing: " + ticket.Duplexing);
@@ -394,7 +415,7 @@ namespace ObbeZa
                                     else
                                     {
                                         RPCFTLog.WriteLogFile("Opening the printed file since current OS is Windows 7 and below [" + strFilePath.Trim() + "]");
-                                        new Process { StartInfo = { FileName = strFilePath.Trim() } }.Start();
+                                        OpenPrintedDocument(strFilePath);
                                     }
 
 
@@ -404,7 +425,7 @@ namespace ObbeZa
                                 catch (Exception e)
                                 {
                                     RPCFTLog.WriteLogFile("[Jalvera-Printing] Unable to print: " + e.ToString() + Environment.NewLine + "Opening file to be printed...");
-                                    new Process { StartInfo = { FileName = strFilePath.Trim() } }.Start();
+                                    OpenPrintedDocument(strFilePath);
                                 }
                             }
 
@@ -419,7 +440,7 @@ namespace ObbeZa
                     else if (App.P2D == true)
                     {
                         RPCFTLog.WriteLogFile("User selected Open Document Option, printed file opened with default viewer");
-                        new Process { StartInfo = { FileName = strFilePath.Trim() } }.Start();
+                        OpenPrintedDocument(strFilePath);
                     }
 
                 }
@@ -431,7 +452,7 @@ namespace ObbeZa
             catch (Exception ex)
             {
                 RPCFTLog.WriteLogFile("Exception in PrintImage: " + ex.ToString());
-                new Process { StartInfo = { FileName = strFilePath.Trim() } }.Start();
+                OpenPrintedDocument(strFilePath);
             }
         }
 
