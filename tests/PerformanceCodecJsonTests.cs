@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using PerformanceCodec;
 using Xunit;
 
@@ -50,6 +51,40 @@ namespace ObbeZa.Tests
             codec.UpdateJsonSettingPersonalKey("HOST-A", string.Empty);
             Assert.Null(Machine("HOST-A").authentication.personalKey);
             Assert.Null(Machine("HOST-A").authentication.personalKeyV2);
+        }
+
+        [Fact]
+        public void KeysSavedAtOnceForDifferentMachinesAreAllKept()
+        {
+            PerformanceCodecJson codec = PerformanceCodecJson.Instance;
+            codec.UpdateJsonSettingPersonalKey("HOST-0", "key");
+            Barrier start = new Barrier(2);
+            Action<string> save = prefix =>
+            {
+                start.SignalAndWait();
+                for (int i = 0; i < 20; i++)
+                    codec.UpdateJsonSettingPersonalKey(prefix + i, "key" + i);
+            };
+            System.Threading.Tasks.Parallel.Invoke(() => save("HOST-A"), () => save("HOST-B"));
+
+            for (int i = 0; i < 20; i++)
+            {
+                Assert.NotNull(Machine("HOST-A" + i));
+                Assert.NotNull(Machine("HOST-B" + i));
+            }
+        }
+
+        [Fact]
+        public void AKeyThatCannotBeEncryptedLeavesTheSavedKey()
+        {
+            PerformanceCodecJson codec = PerformanceCodecJson.Instance;
+            codec.UpdateJsonSettingPersonalKey("HOST-A", "keyA");
+            string saved = Machine("HOST-A").authentication.personalKey;
+            new IniFile("JALVERASettings.ini").Write("SeaPerformance", "not base64!", "General Settings");
+
+            codec.UpdateJsonSettingPersonalKey("HOST-A", "keyA2");
+
+            Assert.Equal(saved, Machine("HOST-A").authentication.personalKey);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 using WebSocketClient;
 using WebSocketSharp;
 using WebSocketSharp.Server;
@@ -162,6 +163,14 @@ namespace ObbeZa.Tests
         public void BinaryReceiveTimesOut()
         {
             Assert.Throws<SocketException>(() => client.RecieveDataAsBinary(2500));
+        }
+
+        [Fact]
+        public async Task StringReceiveTimesOut()
+        {
+            Task<string> receive = Task.Run(() => client.RecieveDataAsString(2500));
+            Assert.Same(receive, await Task.WhenAny(receive, Task.Delay(30000)));
+            await Assert.ThrowsAsync<SocketException>(() => receive);
         }
     }
 }

@@ -29,7 +29,8 @@ namespace PerformanceCodec
                     {
                         lock (_lockMoveObject)
                         {
-                            instance = new PerformanceCodecJson();
+                            if (instance == null)
+                                instance = new PerformanceCodecJson();
                         }
                     }
 
@@ -68,6 +69,7 @@ namespace PerformanceCodec
             catch (Exception ex)
             {
                 RPCFTLog.WriteLogFile("Performance Codec- - CreateJsonPerformanceSettingFiles retries : " + ex.ToString());
+                throw;
             }
         }
 
@@ -120,78 +122,81 @@ namespace PerformanceCodec
 
         public void UpdateJsonSettingPersonalKey(string MachineId, string personalKey)
         {
-            try
+            lock (lockMethodCreateJsonPerformanceSettingFiles)
             {
-
-                bool ReadJsonSettingsFile = false;
-                PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
-
-                if (jsonObject != null)
+                try
                 {
-                    if (jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault() != null)
+
+                    bool ReadJsonSettingsFile = false;
+                    PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
+
+                    if (jsonObject != null)
                     {
-                        if (jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication == null)
+                        if (jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault() != null)
                         {
-                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication = new authentication();
-                        }
+                            if (jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication == null)
+                            {
+                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication = new authentication();
+                            }
 
-                        if (personalKey != string.Empty)
-                        {
-                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKey = AESEncrypted(personalKey);
-                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
-                        }
-                        else
-                        {
-                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKey = null;
-                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKeyV2 = null;
-                        }
+                            if (personalKey != string.Empty)
+                            {
+                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKey = AESEncrypted(personalKey);
+                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
+                            }
+                            else
+                            {
+                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKey = null;
+                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKeyV2 = null;
+                            }
 
-                        CreateJsonPerformanceSettingFiles(jsonObject);
+                            CreateJsonPerformanceSettingFiles(jsonObject);
+                        }
+                        else //if jsonObject.sessionSettings doesn't have the entry for machineID create entry and save it with updated PK
+                        {
+                            SessionSettings ss = new SessionSettings();
+
+                            ss.machineID = MachineId;
+
+                            ss.authentication = new authentication();
+
+                            if (personalKey != string.Empty)
+                            {
+                                ss.authentication.personalKey = AESEncrypted(personalKey);
+                                ss.authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
+                            }
+                            else
+                            {
+                                ss.authentication.personalKey = null;
+                                ss.authentication.personalKeyV2 = null;
+                            }
+
+                            jsonObject.sessionSettings.Add(ss);
+                            CreateJsonPerformanceSettingFiles(jsonObject);
+                        }
                     }
-                    else //if jsonObject.sessionSettings doesn't have the entry for machineID create entry and save it with updated PK
+                    else if (ReadJsonSettingsFile)
                     {
-                        SessionSettings ss = new SessionSettings();
+                        //Create new json file if file doesn't exits and update PK
+                        PerformanceSettingsJsonData newJsonObject = new PerformanceSettingsJsonData();
 
-                        ss.machineID = MachineId;
+                        newJsonObject.registration = new PerformanceRegistration();
 
-                        ss.authentication = new authentication();
+                        newJsonObject.sessionSettings = new List<SessionSettings>();
 
-                        if (personalKey != string.Empty)
-                        {
-                            ss.authentication.personalKey = AESEncrypted(personalKey);
-                            ss.authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
-                        }
-                        else
-                        {
-                            ss.authentication.personalKey = null;
-                            ss.authentication.personalKeyV2 = null;
-                        }
-
-                        jsonObject.sessionSettings.Add(ss);
-                        CreateJsonPerformanceSettingFiles(jsonObject);
+                        SessionSettings newSs = new SessionSettings();
+                        newSs.machineID = MachineId;
+                        newSs.authentication = new authentication();
+                        newSs.authentication.personalKey = AESEncrypted(personalKey);
+                        newSs.authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
+                        newJsonObject.sessionSettings.Add(newSs);
+                        CreateJsonPerformanceSettingFiles(newJsonObject);
                     }
                 }
-                else if (ReadJsonSettingsFile)
+                catch (Exception ex)
                 {
-                    //Create new json file if file doesn't exits and update PK
-                    PerformanceSettingsJsonData newJsonObject = new PerformanceSettingsJsonData();
-
-                    newJsonObject.registration = new PerformanceRegistration();
-
-                    newJsonObject.sessionSettings = new List<SessionSettings>();
-
-                    SessionSettings newSs = new SessionSettings();
-                    newSs.machineID = MachineId;
-                    newSs.authentication = new authentication();
-                    newSs.authentication.personalKey = AESEncrypted(personalKey);
-                    newSs.authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
-                    newJsonObject.sessionSettings.Add(newSs);
-                    CreateJsonPerformanceSettingFiles(newJsonObject);
+                    RPCFTLog.WriteLogFile("Exception @ Performance Codec-UpdateJsonSettingsAuthenticationPersonalKey [" + ex.ToString() + "]");
                 }
-            }
-            catch (Exception ex)
-            {
-                RPCFTLog.WriteLogFile("Exception @ Performance Codec-UpdateJsonSettingsAuthenticationPersonalKey [" + ex.ToString() + "]");
             }
         }
 
@@ -215,32 +220,35 @@ namespace PerformanceCodec
             catch (Exception ex)
             {
                 RPCFTLog.WriteLogFile("Exception @ Performance Codec-AESEncrypted [" + ex.Message + "]");
-                return encrypted;
+                throw;
             }
         }
 
         public void RemoveJsonSettingAuthentication(string MachineID)
         {
-            try
+            lock (lockMethodCreateJsonPerformanceSettingFiles)
             {
-                bool ReadJsonSettingsFile = false;
-                PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
-
-
-                if (jsonObject != null)
+                try
                 {
-                    jsonObject.sessionSettings.Where(a => a.machineID == MachineID).ToList().ForEach(x =>
-                    {
-                        jsonObject.sessionSettings.Remove(x);
-                    });
+                    bool ReadJsonSettingsFile = false;
+                    PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
 
-                    CreateJsonPerformanceSettingFiles(jsonObject);
-                    RPCFTLog.WriteLogFile("RemoveJsonSettingAuthentication called for [" + MachineID + "]");
+
+                    if (jsonObject != null)
+                    {
+                        jsonObject.sessionSettings.Where(a => a.machineID == MachineID).ToList().ForEach(x =>
+                        {
+                            jsonObject.sessionSettings.Remove(x);
+                        });
+
+                        CreateJsonPerformanceSettingFiles(jsonObject);
+                        RPCFTLog.WriteLogFile("RemoveJsonSettingAuthentication called for [" + MachineID + "]");
+                    }
                 }
-            }
-            catch (Exception ex)
-            {
-                RPCFTLog.WriteLogFile("Exception @ Performance Codec-UpdateJsonSettingsAuthentication [" + ex.ToString() + "]");
+                catch (Exception ex)
+                {
+                    RPCFTLog.WriteLogFile("Exception @ Performance Codec-UpdateJsonSettingsAuthentication [" + ex.ToString() + "]");
+                }
             }
         }
     }

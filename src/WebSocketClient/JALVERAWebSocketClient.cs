@@ -248,9 +248,19 @@ namespace WebSocketClient
         public string RecieveDataAsString(int nTimeout = 0)
         {
             var strResult = string.Empty;
+            int nTimeoutCount = 0;
 
+            nTimeout = nTimeout > -1 ? (nTimeout > 20 * 100 ? nTimeout / 50 : 20 * 20) : -1;
             while (_textMessageQueue.Count <= 0)
+            {
                 Thread.Sleep(50);
+
+                if (nTimeout > -1 && ++nTimeoutCount > nTimeout)
+                {
+                    RPCFTLog.WriteLogFile(index.ToString() + " -> timeout exception in RDAS " + nTimeoutCount + " > " + nTimeout);
+                    throw new SocketException();
+                }
+            }
 
             _textMessageQueue.TryDequeue(out strResult);
             return strResult;
