@@ -456,9 +456,9 @@ namespace ObbeZa
                 {
                     if (string.IsNullOrEmpty(App.hostkey))
                     {
-                        // The default key is the first four characters of the username. Substring
-                        // throws if the username is shorter than 4.
-                        App.hostkey = App.username.Substring(0, 4);
+                        // The default key is the first four characters of the username, or all of
+                        // a shorter username.
+                        App.hostkey = App.username.Substring(0, Math.Min(4, App.username.Length));
                     }
                     else
                     {
@@ -468,7 +468,7 @@ namespace ObbeZa
                         {
                             if (objIni.Read("ispkdefault",App.hostMacID) == "true")
                             {
-                                App.hostkey = App.username.Substring(0, 4);
+                                App.hostkey = App.username.Substring(0, Math.Min(4, App.username.Length));
                             }
                         }
                     }
@@ -603,10 +603,9 @@ namespace ObbeZa
                     else if (Hostkeyviewer == PK_WRONG_MSG)
                     {
                         State = 1;
-                        // On the last attempt, a wrong key ends the session. The totalAttempts
-                        // check keeps single-attempt (older) hosts from exiting here, so they fall
-                        // out of the loop with returnValue unchanged.
-                        if (i == (totalAttempts - 1) && totalAttempts != 1)
+                        // On the last attempt, a wrong key ends the session, also on the single
+                        // attempt of an older host.
+                        if (i == (totalAttempts - 1))
                         {
                             AddToHostDescriptionXML(App.decodedhostdesc, "");//Clearing Personal Key in XML if it pk wrong 
                             if (App.strProductname == "JALVERA")

@@ -210,8 +210,10 @@ namespace ObbeZa
         {
             // The name must match the one the transfer side waits on. The Global\ prefix puts the
             // event in the machine-wide namespace, and ManualReset keeps it signalled after Set.
+            // The stop listener of channel 0 holds the event open, so this handle is closed after Set.
             EventWaitHandle handle = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\StopFileTransfer" + App.uniqueid + '_' + 0);
             handle.Set();
+            handle.Close();
             // This blocks the UI thread for 500 ms before the panels change.
             Thread.Sleep(500);
 
@@ -463,11 +465,11 @@ namespace ObbeZa
                         {
                             return false;
                         }
-                        // The logoff watcher reads the next broker message on its own STA thread
-                        // while this method continues.
+                        // The logoff watcher reads the next broker message on its own STA thread.
+                        // It starts after any wait for the best proxy below, so the two never read
+                        // the broker at the same time.
                         tlogoff = new Thread(LogoffFlow);
                         tlogoff.SetApartmentState(ApartmentState.STA);
-                        tlogoff.Start();
                         //3. Receive Data
 
                         if (!string.IsNullOrEmpty(bestProxy))
@@ -482,6 +484,7 @@ namespace ObbeZa
                             //best proxy not found process further
                             success = GentrateBestProxyUsingWebSocketCall();
                         }
+                        tlogoff.Start();
                     }
                 }
             }
@@ -579,9 +582,8 @@ namespace ObbeZa
                 // Command-line runs produce a machine id of the form "<MACID>_FTCL".
                 machine_id += "CL";
             }
-            // The joined text is used as a format string, so a value containing '{' or '}' makes
-            // string.Format throw a FormatException.
-            websockUrl = string.Format("wss://" + App.WebSocketBroker + "/proxy/remotehosts?" + username + token_owner + action + machine_id + helpdesk + token);
+            // The values are passed as arguments, so a '{' or '}' in them is copied as it is.
+            websockUrl = string.Format("wss://{0}/proxy/remotehosts?{1}{2}{3}{4}{5}{6}", App.WebSocketBroker, username, token_owner, action, machine_id, helpdesk, token);
             return websockUrl;
         }
 
@@ -737,9 +739,10 @@ namespace ObbeZa
             try
             {
                 string brokerResponce = null;
-                // A message is read only when connected and VersionCheckForlogOut returns 0 or
+                // A message is read only when the logged-out reply has not already been taken
+                // by the best proxy wait, when connected and VersionCheckForlogOut returns 0 or
                 // more. IsHostLogOffState keeps any earlier value when no message is read.
-                if (newWebSockBroker.isConnected && (VersionCheckForlogOut() >= 0))
+                if (!IsHostLogOffState && newWebSockBroker.isConnected && (VersionCheckForlogOut() >= 0))
                 {
                     brokerResponce = newWebSockBroker.ReceiveDataForBroker();
                     RPCFTLog.WriteLogFile("Broker Reaponce for log out state");
@@ -839,8 +842,9 @@ namespace ObbeZa
             bool success = false;
             try
             {
-                // Reads continue until isConnected turns false or a "bestproxy" message for this
-                // host arrives. All other message types are only logged or ignored.
+                // Reads continue until isConnected turns false, a "bestproxy" message for this
+                // host arrives or the host is reported logged out. All other message types are
+                // only logged or ignored.
                 while (newWebSockBroker.isConnected)
                 {
                     string output = newWebSockBroker.ReceiveDataForBroker();
@@ -906,6 +910,13 @@ namespace ObbeZa
                                         break;
                                     default:
                                         RPCFTLog.WriteLogFile("Unknown type " + type + " received from broker");
+                                        // A logged-out reply taken here is handed to the logoff
+                                        // watcher, which starts when this wait ends.
+                                        if (HostlogoffState(output))
+                                        {
+                                            IsHostLogOffState = true;
+                                            return success;
+                                        }
                                         break;
                                 }
                             }
@@ -970,9 +981,12 @@ namespace ObbeZa
 
                 try
                 {
-                    System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("Select MACAddress,PNPDeviceID FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL AND PNPDeviceID IS NOT NULL");
-
-                    foreach (System.Management.ManagementObject result1 in searcher.Get())
+                    // The searcher, the collection and each adapter object hold WMI COM objects,
+                    // so they are disposed when the loop leaves them.
+                    using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("Select MACAddress,PNPDeviceID FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL AND PNPDeviceID IS NOT NULL"))
+                    using (System.Management.ManagementObjectCollection adapters = searcher.Get())
+                    foreach (System.Management.ManagementObject result1 in adapters)
+                    using (result1)
                     {
                         if (result1["PNPDeviceID"].ToString().Contains("PCI\\"))
                         {
@@ -1040,9 +1054,12 @@ namespace ObbeZa
             {
                 try
                 {
-                    System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("Select MACAddress,PNPDeviceID FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL AND PNPDeviceID IS NOT NULL");
-
-                    foreach (System.Management.ManagementObject result1 in searcher.Get())
+                    // The searcher, the collection and each adapter object hold WMI COM objects,
+                    // so they are disposed when the loop leaves them.
+                    using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("Select MACAddress,PNPDeviceID FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL AND PNPDeviceID IS NOT NULL"))
+                    using (System.Management.ManagementObjectCollection adapters = searcher.Get())
+                    foreach (System.Management.ManagementObject result1 in adapters)
+                    using (result1)
                     {
                         if (result1["PNPDeviceID"].ToString().Contains("PCI\\"))
                         {

@@ -139,6 +139,9 @@ namespace ObbeZa
                                                 string xmlDecPassword = string.Empty;
                                                 HDValue = HostDes.Trim() + "|" + xmlDecPassword;
                                             }
+                                            // Windows credentials saved for the host are kept beside the new key.
+                                            if (z.Attributes.GetNamedItem("Hostwinuser") != null && z.Attributes.GetNamedItem("Hostwinpass") != null)
+                                                HDValue += "|" + z.Attributes.GetNamedItem("Hostwinuser").Value.Trim() + "|" + z.Attributes.GetNamedItem("Hostwinpass").Value.Trim();
                                             IsHostFound = true;
                                         }
                                         else if (z.Attributes.Count == 3 && !string.IsNullOrEmpty(z.Attributes.GetNamedItem("Hostkey").Value.Trim()))

@@ -902,7 +902,7 @@ namespace ObbeZa
                 // Binding to address 0 and port 0 lets the system choose the local interface and
                 // port for the UDP send.
                 IPEndPoint ep = new IPEndPoint(0, 0);
-                Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP);
+                using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
                 if (sender != null)
                 {
                     sender.Bind(ep);
@@ -1002,12 +1002,13 @@ namespace ObbeZa
                 {
                     try
                     {
-                        // Only the thread is aborted on failure. The listening socket is not
-                        // closed here.
+                        // On failure the thread is aborted and the listening socket closed, so a
+                        // late connection cannot arrive after the fallback has started.
                         if (tempThread != null && tempThread.IsAlive)
                         {
                             tempThread.Abort();
                         }
+                        CloseLanServerIfRunning();
                     }
                     catch (Exception) { }
                 }

@@ -353,10 +353,12 @@ namespace ObbeZa
                             return false;
                         }
                         // The named global event signals the other process that a retry is under
-                        // way. The 1 s sleep gives it time to react before the TCP attempt starts.
+                        // way. The 1 s sleep gives it time to react before the TCP attempt starts,
+                        // and the handle is closed after it.
                         EventWaitHandle handle = new EventWaitHandle(false, EventResetMode.ManualReset, "Global\\CalvaBexFileTransferRetry");
                         handle.Set();
                         System.Threading.Thread.Sleep(1000);
+                        handle.Close();
                         RPCFTLog.WriteLogFile("FT-Initiator : Connection trying through TCP.");
                         App.connType = (int)ConnectionMode.TCP;
                         // Returning true makes the caller's loop run again with connType now TCP.
@@ -616,12 +618,14 @@ namespace ObbeZa
                                 #region Receive Exactly Helper
                                 // Receives exactly one byte. The loop keeps calling Receive until
                                 // the byte arrives, and the offset is 1 - size, which is 0 for
-                                // this single byte.
+                                // this single byte. Zero bytes means the host closed the channel.
                                 int size = 1;
                                 do
                                 {
                                     int offset = 1 - size;
                                     int recievedSize = LANStringSocket.Receive(data, offset, size, SocketFlags.None);
+                                    if (recievedSize == 0)
+                                        return;
                                     size -= recievedSize;
                                 } while (size > 0);
                                 #endregion

@@ -254,7 +254,9 @@ namespace ObbeZa
 
                 RPCFTLog.WriteLogFile("Start Lan Dual Engine Lan Connection Port : " + LanPort.ToString());
 
-                Socket LANSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+                // The listener is only needed for the one accept; it is closed after it, or on an
+                // exception, so the port is free for a later attempt.
+                using (Socket LANSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP))
                 if (LANSocket != null)
                 {
                     IPEndPoint LocalEndPoint = new IPEndPoint(IPAddress.Any, LanPort);
