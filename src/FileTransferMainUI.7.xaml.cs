@@ -662,10 +662,10 @@ namespace ObbeZa
 
         public bool VersionCheckForOptimizedDeleteSupport()
         {
-            // Dots are stripped and the digits read as one number, so "7.6.63" gives 7663.
-            int iHostVersion = Convert.ToInt32(App.hostVersion.Replace(".", "").Trim());
+            // Compared part by part, so "8.0.0" passes like "7.6.63", and "7.6.9" does not.
+            System.Version hostVersion = new System.Version(App.hostVersion.Trim());
 
-            if (App.hostOsType == "1" && iHostVersion >= 7663)
+            if (App.hostOsType == "1" && hostVersion >= new System.Version("7.6.63"))
             {
                 return true;
             }
@@ -766,21 +766,21 @@ namespace ObbeZa
         {
             try
             {
-                // Version digits are joined as in VersionCheckForOptimizedDeleteSupport. An
-                // unparsable version lands in the catch and gives false.
-                int iHostVersion = Convert.ToInt32(App.hostVersion.Replace(".", "").Trim());
+                // The version is compared part by part as in VersionCheckForOptimizedDeleteSupport.
+                // An unparsable version lands in the catch and gives false.
+                System.Version hostVersion = new System.Version(App.hostVersion.Trim());
                 if (App.strProductname == "JALVERA")
                 {
                     IniFile global = new IniFile("JALVERASettings.ini");
                     string strAttended = global.Read("Attended", App.hostMacID);
 
                     // For product "JALVERA", an Attended flag of "1" for this host raises the type "1"
-                    // threshold from 7677 to 7678. Any product name other than "JALVERA" or "Helpdesk"
+                    // threshold from 7.6.77 to 7.6.78. Any product name other than "JALVERA" or "Helpdesk"
                     // gets false.
                     if (strAttended == "1")
                     {
-                        if ((App.hostOsType == "1" && iHostVersion >= 7678)
-                            || (App.hostOsType == "2" && iHostVersion >= 7729)
+                        if ((App.hostOsType == "1" && hostVersion >= new System.Version("7.6.78"))
+                            || (App.hostOsType == "2" && hostVersion >= new System.Version("7.7.29"))
                             )
                         {
                             return true;
@@ -788,8 +788,8 @@ namespace ObbeZa
                     }
                     else
                     {
-                        if ((App.hostOsType == "1" && iHostVersion >= 7677)
-                            || (App.hostOsType == "2" && iHostVersion >= 7729)
+                        if ((App.hostOsType == "1" && hostVersion >= new System.Version("7.6.77"))
+                            || (App.hostOsType == "2" && hostVersion >= new System.Version("7.7.29"))
                             )
                         {
                             return true;
@@ -798,8 +798,8 @@ namespace ObbeZa
                 }
                 else if (App.strProductname == "Helpdesk")
                 {
-                    if ((App.hostOsType == "1" && iHostVersion >= 7679)
-                        || (App.hostOsType == "2" && iHostVersion >= 7730)
+                    if ((App.hostOsType == "1" && hostVersion >= new System.Version("7.6.79"))
+                        || (App.hostOsType == "2" && hostVersion >= new System.Version("7.7.30"))
                         )
                     {
                         return true;
@@ -1117,15 +1117,19 @@ namespace ObbeZa
             else
                 RPCFTLog.WriteLogFile("WebSock Connec Success : timeout check");
         }
+        // The second websocket's own failure flag: the main connection's flags are already set
+        // when this wait starts, so they cannot end it.
+        private bool WS2Failed = false;
+
         /// <summary>
-        /// Shares IsWSConnSuccess and WSFailed with the main connection and starts no fallback.
+        /// Ends the second websocket's wait through WS2Failed and starts no fallback.
         /// </summary>
         private void TimeOutForWS_Con2(object state)
         {
-            if (!IsWSConnSuccess)
+            if (webSock2 == null || !webSock2.isConnected)
             {
                 RPCFTLog.WriteLogFile("WebSock Timeout");
-                WSFailed = true;
+                WS2Failed = true;
                 try
                 {
                     if (webSock2 != null)
@@ -1141,8 +1145,7 @@ namespace ObbeZa
 
         /// <summary>
         /// Uses strUrl2, which InitializeClientSocketForWebSocket builds, so that method must have
-        /// run first. WSFailed is not reset here, so it must be false on entry or the wait ends at
-        /// once.
+        /// run first.
         /// </summary>
         public void StartParallel_SecTCPConnection()
         {
@@ -1182,16 +1185,19 @@ namespace ObbeZa
 
                 RPCFTLog.WriteLogFile("Waiting for websocket 2 connection.");
 
+                WS2Failed = false;
                 System.Threading.Timer timerws2 = new System.Threading.Timer(TimeOutForWS_Con2, null, (int)20000, -1);
                 while (!webSock2.isConnected)
                 {
-                    if (WSFailed)
+                    if (WS2Failed)
                     {
                         break;
                     }
                     System.Threading.Thread.Sleep(150);
                 }
-                if (!WSFailed)
+                // Disposed only here, so the timer stays referenced until the wait ends.
+                timerws2.Dispose();
+                if (!WS2Failed)
                 {
                     IsWSConnSuccess = true;
                     RPCFTLog.WriteLogFile("Websocket 2 connection established.");

@@ -278,6 +278,8 @@ namespace ObbeZa
                     updateXferSessionStartTimeEvent.Close();
                     RPCFTLog.WriteLogFile("Exception @ UpdateSessionStartTimeEvent : " + e.ToString());
                 }
+                // The wait is over, so the trigger's handle is no longer needed.
+                Interlocked.Exchange(ref sessionStartTimeTriggerEvent, null)?.Close();
             }
             catch (Exception e)
             {
@@ -285,14 +287,19 @@ namespace ObbeZa
             }
         }
 
+        // The last trigger's handle, kept until UpdateSessionStartTimeEvent has waited.
+        private EventWaitHandle sessionStartTimeTriggerEvent;
+
         public void TriggerUpdateSessionStartTimeEvent()
         {
             try
             {
                 // Set on a manual-reset event stays signalled, so a signal given before the waiter
-                // opens the event is not lost while the handle exists.
+                // opens the event is not lost while the handle exists. The handle is held in
+                // sessionStartTimeTriggerEvent, and the one it replaces is closed.
                 EventWaitHandle updateXferSessionStartTimeEvent = new EventWaitHandle(false, EventResetMode.ManualReset, "Global\\UpdateFileTransferSessionStartTime" + App.uniqueid);
                 updateXferSessionStartTimeEvent.Set();
+                Interlocked.Exchange(ref sessionStartTimeTriggerEvent, updateXferSessionStartTimeEvent)?.Close();
             }
             catch (Exception e)
             {
@@ -331,7 +338,8 @@ namespace ObbeZa
                             string sReturnError = string.Empty;
 
                             // On success any pending end time and session id are cleared; on
-                            // failure they are saved so the next launch can resend them first.
+                            // failure they are saved so the next launch can resend them first. A
+                            // failed resend keeps the ones already saved.
                             if (apiCall.ExecutePostURL(sURL, sPostdata, sContentHeader, ref sResult, ref sReturnErrorCode, ref sReturnError))
                             {
                                 RPCFTLog.WriteLogFile("Remove Session Id and End time from the ");
@@ -339,7 +347,7 @@ namespace ObbeZa
                                 ini.Write("PreviousEndTime", "", "General Settings");
                                 ini.Write("PreviousSessionId", "", "General Settings");
                             }
-                            else
+                            else if (!PreviousUpdateTime)
                             {
                                 RPCFTLog.WriteLogFile("No Internet conntion. Save Session Id and End time in ini");
 
