@@ -679,7 +679,7 @@ namespace ObbeZa
                         {
                             if (bUpdateHeader)
                             {
-                                if (!string.IsNullOrEmpty(filePath) || filePath != "\\")
+                                if (!string.IsNullOrEmpty(filePath) && filePath != "\\")
                                     JALVERAConstants.RightSourcePath = filePath;
                                 else
                                     JALVERAConstants.RightSourcePath = "Computer";

@@ -78,6 +78,11 @@ namespace ObbeZa
 				try
 				{
 					int nType = 3;
+					// A resent request starts its counts and lists afresh.
+					Foldercount = 0;
+					FileCount = 0;
+					RFilesList.Clear();
+					RFoldersList.Clear();
 					// The trailing backslash is required because the root check against "\\" below
 					// depends on it. An empty path becomes the root listing.
 					if (!filePath.EndsWith("\\"))
@@ -397,7 +402,8 @@ namespace ObbeZa
 										// When IsSpecialCharacter reports true, the length is
 										// measured on the URL-encoded path. Encoding can lengthen
 										// it: one "é" becomes "%c3%a9". Items whose measured path
-										// is 248 characters or more are not added to the lists.
+										// is 248 characters or more are not added to the lists
+										// nor counted.
 										bResult = IsSpecialCharacter(fi.Path, ref bResult);
 										//Client checks for folders with path more than 248 length.				
 										if (bResult)
@@ -413,9 +419,9 @@ namespace ObbeZa
 											{
 												RFoldersList.Add(fi);
 												RightFolderList.Add(fi);
+												Foldercount++;
 											}
 										}));
-										Foldercount++;
 									}
 								}
 								else if (hv.nType == 0)
@@ -444,11 +450,11 @@ namespace ObbeZa
 
 										try
 										{
-											// The extension starts at the first dot, so "a.tar.gz"
-											// gives ".tar.gz". A name without a dot makes
+											// The extension starts at the last dot, so "a.tar.gz"
+											// gives ".gz". A name without a dot makes
 											// Substring throw, and the catch falls back to the
 											// generic file icon.
-											string strExt = hv.m_name.Substring(hv.m_name.IndexOf("."));
+											string strExt = hv.m_name.Substring(hv.m_name.LastIndexOf("."));
 											ImageSource icon = null;
 											if (localIconCollection.ContainsKey(strExt))
 											{
@@ -530,10 +536,10 @@ namespace ObbeZa
 											{
 												RightFolderList.Add(newEntry);
 												RFilesList.Add(newEntry);
+												FileCount++;
 											}
 
 										}));
-										FileCount++;
 									}
 								}
 								else if (hv.nType == 3)

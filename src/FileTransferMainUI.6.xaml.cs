@@ -43,7 +43,7 @@ namespace ObbeZa
             set
             {
                 remoteDropDownList = value;
-                NotifyPropertyChanged("remoteDropDownList");
+                NotifyPropertyChanged("RemoteDropDownList");
             }
         }
 
@@ -277,7 +277,7 @@ namespace ObbeZa
                 }
                 if (nType == 0)         // for files
                 {
-                    string sMName = m_name.Substring(m_name.IndexOf("."));
+                    string sMName = m_name.Substring(m_name.LastIndexOf("."));
 
                     if (RemoteIconCollection.ContainsKey(sMName))
                     {
@@ -455,7 +455,7 @@ namespace ObbeZa
                              bRemoteHeaderChangeFromListing = true;
                              RightHeader.Text = path;
                              bRemoteHeaderChangeFromListing = false;
-                             UpdateRightComboboxIcon(JALVERAConstants.RightSourcePath);
+                             UpdateRightComboboxIcon(path.Trim());
                          }
 
                          JALVERAConstants.RightSourcePath = path.Trim();
@@ -484,7 +484,7 @@ namespace ObbeZa
                             {
                                 bRemoteHeaderChangeFromListing = true;
                                 RightHeader.Text = path;
-                                UpdateRightComboboxIcon(JALVERAConstants.RightSourcePath);
+                                UpdateRightComboboxIcon(path.Trim());
                                 bRemoteHeaderChangeFromListing = false;
                             }
                             JALVERAConstants.RightSourcePath = path.Trim();
@@ -501,8 +501,10 @@ namespace ObbeZa
                     }));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                RPCFTLog.WriteLogFile("Exception in PopulateRemoteFolders  " + ex.ToString());
+                bUpdatePreviousPath = false;
             }
             if (bUpdatePreviousPath)
             {
@@ -561,10 +563,13 @@ namespace ObbeZa
                 try
                 {
                     // scroll top of the list wehnever the folder content is refreshed
-                    if (RightFolderListing != null && RightFolderListing.Items.Count > 0)
+                    Dispatcher.Invoke(new System.Action(() =>
                     {
-                        RightFolderListing.ScrollIntoView(RightFolderListing.Items[0]);
-                    }
+                        if (RightFolderListing != null && RightFolderListing.Items.Count > 0)
+                        {
+                            RightFolderListing.ScrollIntoView(RightFolderListing.Items[0]);
+                        }
+                    }));
                 }
                 catch (Exception)
                 {

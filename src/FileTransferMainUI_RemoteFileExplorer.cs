@@ -404,7 +404,7 @@ namespace ObbeZa
                     RightFolderListing.ScrollIntoView(RightFolderListing.SelectedItem);
                     RightFolderListing.UpdateLayout();
                     // The new folder is put straight into edit mode so the user can type its name.
-                    // waitBeforeClose is cleared only once that is done.
+                    // waitBeforeClose is cleared once that is done, or when the folder is not found.
                     SetCurrentRightItemInEditMode(true, null);
 
                     waitBeforeClose = false;
@@ -412,6 +412,7 @@ namespace ObbeZa
             }
             catch (Exception ex)
             {
+                waitBeforeClose = false;
                 RPCFTLog.WriteLogFile("E @ CreateNewFolderRemoteListingAsync : " + ex.ToString());
             }
         }
@@ -427,6 +428,9 @@ namespace ObbeZa
                 string foldername = RightHeader.Text.ToString();
                 if (string.IsNullOrEmpty(foldername))
                 {
+                    waitBeforeClose = false;
+                    Mouse.OverrideCursor = Cursors.Arrow;
+                    App.IsWebSocketFreeDic[0] = true;
                     return;
                 }
                 if (!foldername.EndsWith("\\"))
@@ -778,7 +782,7 @@ namespace ObbeZa
                         {
                             RenameSuccessFlag = RemoteRenameFileAsync(sourceDirectory, destinationDirectory);
                             bRefreshList = true;
-                            (RightFolderListing.SelectedItem as FolderItem).Folder = RemotefolderNewName;
+                            RightCurrentContextItem.Folder = RemotefolderNewName;
                         }
                         else
                         {

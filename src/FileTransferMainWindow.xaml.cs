@@ -104,7 +104,7 @@ namespace ObbeZa
             set
             {
                 localDropDownList = value;
-                NotifyPropertyChanged("localDropDownList");
+                NotifyPropertyChanged("LocalDropDownList");
             }
         }
 
@@ -635,7 +635,7 @@ namespace ObbeZa
             LocalFileFoldersDetails.AddRange(Files);
 
             // filter out temp files rpctemp
-            System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(".rpctemp",
+            System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(@"\.rpctemp",
                                    System.Text.RegularExpressions.RegexOptions.Compiled);
 
             // The filter runs on folders as well as files, because it tests the display name of
@@ -706,11 +706,11 @@ namespace ObbeZa
                 }
                 else if (nType == 0)//"files")
                 {
-                    // The extension runs from the first dot, so "a.tar.gz" gives ".tar.gz" and
-                    // shares an icon cache entry with names that have the same tail. A name with
-                    // no dot makes IndexOf return -1, Substring throws, and the fallback image is
+                    // The extension runs from the last dot, so "a.tar.gz" gives ".gz" and
+                    // shares an icon cache entry with every name of that extension. A name with
+                    // no dot makes LastIndexOf return -1, Substring throws, and the fallback image is
                     // returned.
-                    string extension = m_name.Substring(m_name.IndexOf("."));
+                    string extension = m_name.Substring(m_name.LastIndexOf("."));
 
                     if (localIconCollection.ContainsKey(extension))
                     {
