@@ -222,9 +222,9 @@ namespace ObbeZa
 
         private void Yes_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            // Mouse.OverrideCursor overrides every element. While the window's own cursor is Wait,
-            // it is left untouched.
-            if (this.Cursor != Cursors.Wait)
+            // Mouse.OverrideCursor overrides every element. While it is Wait, it is left
+            // untouched.
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -232,7 +232,7 @@ namespace ObbeZa
 
         private void Yes_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -240,7 +240,7 @@ namespace ObbeZa
 
         private void No_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -248,7 +248,7 @@ namespace ObbeZa
 
         private void No_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -268,7 +268,7 @@ namespace ObbeZa
 
         private void Cancel_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -276,7 +276,7 @@ namespace ObbeZa
 
         private void Cancel_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -284,7 +284,7 @@ namespace ObbeZa
 
         private void StackPanel_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }

@@ -601,9 +601,9 @@ namespace ObbeZa
 
         private void UIElement_OnMouseEnter(object sender, MouseEventArgs e)
         {
-            // While the window shows the wait cursor, the override is left unchanged so the wait
-            // cursor stays visible.
-            if (this.Cursor != Cursors.Wait)
+            // While the override is the wait cursor, it is left unchanged so the wait cursor
+            // stays visible.
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.SizeWE;
             }
@@ -611,7 +611,7 @@ namespace ObbeZa
 
         private void UIElement_OnMouseLeave(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }

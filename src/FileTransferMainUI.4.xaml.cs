@@ -910,6 +910,7 @@ namespace ObbeZa
             }
             catch (Exception ex)
             {
+                System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
                 RPCFTLog.WriteLogFile("E @ LeftFolderListing_KeyDown : " + ex.ToString());
             }
         }

@@ -77,13 +77,13 @@ namespace ObbeZa
         #region ------ UnOptimised Functions ------
         private void RightTopPanelDeleteBtn_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
                 Mouse.OverrideCursor = Cursors.Hand;
         }
 
         private void RightTopPanelDeleteBtn_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
                 Mouse.OverrideCursor = Cursors.Arrow;
         }
 
@@ -423,7 +423,7 @@ namespace ObbeZa
 
         private void ReceiveText_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Hand;
         }
 

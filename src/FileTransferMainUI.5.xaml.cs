@@ -291,11 +291,8 @@ namespace ObbeZa
 												}
 												else
 												{
-													icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-													Etier.IconHelper.IconReader.GetDefaultFolderIcon(IconReader.IconSize.Small).ToBitmap().GetHbitmap(),
-													IntPtr.Zero,
-													Int32Rect.Empty,
-													BitmapSizeOptions.FromEmptyOptions());
+													icon = BitmapSourceFromIcon(
+													Etier.IconHelper.IconReader.GetDefaultFolderIcon(IconReader.IconSize.Small));
 													icon.Freeze();
 													localIconCollection.Add("Folder", icon);
 												}
@@ -312,12 +309,8 @@ namespace ObbeZa
 												}
 												else
 												{
-													IntPtr myIcon = Etier.IconHelper.IconReader.GetDefaultDriveIcon(IconReader.IconSize.Small).ToBitmap().GetHbitmap();
-													wpfBitmap = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-													myIcon,
-													IntPtr.Zero,
-													Int32Rect.Empty,
-													BitmapSizeOptions.FromEmptyOptions());
+													wpfBitmap = BitmapSourceFromIcon(
+													Etier.IconHelper.IconReader.GetDefaultDriveIcon(IconReader.IconSize.Small));
 
 													localIconCollection.Add("Drive", wpfBitmap);
 												}
@@ -349,11 +342,8 @@ namespace ObbeZa
 												}
 												else
 												{
-													icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-													Etier.IconHelper.IconReader.GetDefaultDriveIcon(IconReader.IconSize.Small).ToBitmap().GetHbitmap(),
-													IntPtr.Zero,
-													Int32Rect.Empty,
-													BitmapSizeOptions.FromEmptyOptions());
+													icon = BitmapSourceFromIcon(
+													Etier.IconHelper.IconReader.GetDefaultDriveIcon(IconReader.IconSize.Small));
 
 													localIconCollection.Add("Drive", icon);
 												}
@@ -370,11 +360,8 @@ namespace ObbeZa
 												}
 												else
 												{
-													icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-													Etier.IconHelper.IconReader.GetDefaultFolderIcon(IconReader.IconSize.Small).ToBitmap().GetHbitmap(),
-													IntPtr.Zero,
-													Int32Rect.Empty,
-													BitmapSizeOptions.FromEmptyOptions());
+													icon = BitmapSourceFromIcon(
+													Etier.IconHelper.IconReader.GetDefaultFolderIcon(IconReader.IconSize.Small));
 													icon.Freeze();
 													localIconCollection.Add("Folder", icon);
 												}
@@ -456,11 +443,8 @@ namespace ObbeZa
 											}
 											else
 											{
-												icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-												Etier.IconHelper.IconReader.IconFromExtension(strExt, IconReader.IconSize.Small).ToBitmap().GetHbitmap(),
-												IntPtr.Zero,
-												Int32Rect.Empty,
-												BitmapSizeOptions.FromEmptyOptions());
+												icon = BitmapSourceFromIcon(
+												Etier.IconHelper.IconReader.IconFromExtension(strExt, IconReader.IconSize.Small));
 												localIconCollection.Add(strExt, icon);
 											}
 											icon.Freeze();

@@ -255,7 +255,7 @@ namespace ObbeZa
                     }
                     else
                     {
-                        returnImage = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(IconReader.GetDefaultFolderIcon(IconReader.IconSize.Small).ToBitmap().GetHbitmap(), System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                        returnImage = BitmapSourceFromIcon(IconReader.GetDefaultFolderIcon(IconReader.IconSize.Small));
                         RemoteIconCollection.Add("Folder", returnImage);
                     }
                     returnImage.Freeze();
@@ -269,7 +269,7 @@ namespace ObbeZa
                     }
                     else
                     {
-                        returnImage = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(IconReader.GetDefaultDriveIcon(IconReader.IconSize.Small).ToBitmap().GetHbitmap(), System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                        returnImage = BitmapSourceFromIcon(IconReader.GetDefaultDriveIcon(IconReader.IconSize.Small));
                         RemoteIconCollection.Add("Drive", returnImage);
                     }
                     returnImage.Freeze();
@@ -285,7 +285,7 @@ namespace ObbeZa
                     }
                     else
                     {
-                        returnImage = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(IconReader.IconFromExtension(sMName, IconReader.IconSize.Small).ToBitmap().GetHbitmap(), System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                        returnImage = BitmapSourceFromIcon(IconReader.IconFromExtension(sMName, IconReader.IconSize.Small));
                         RemoteIconCollection.Add(sMName, returnImage);
                     }
                     returnImage.Freeze();
@@ -337,7 +337,7 @@ namespace ObbeZa
             else if (LocaltoRemoteSpecialIconPathsMapping.ContainsKey(foldername))
             {
                 string path = LocaltoRemoteSpecialIconPathsMapping[foldername];
-                ImageSource retrieveIcon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(ExtractIconsFromPath(path).ToBitmap().GetHbitmap(), System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                ImageSource retrieveIcon = BitmapSourceFromIcon(ExtractIconsFromPath(path));
                 RemoteSpecialIconCollection.Add(foldername, retrieveIcon);
                 retrieveIcon.Freeze();
                 return retrieveIcon;
@@ -751,7 +751,7 @@ namespace ObbeZa
         // remote refresh mouse enter event
         private void RemoteRefresh_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -760,7 +760,7 @@ namespace ObbeZa
         // remote refresh mouse leave event
         private void RemoteRefresh_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -816,7 +816,7 @@ namespace ObbeZa
         // remote home button mouse enter event
         private void RemoteHome_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -825,7 +825,7 @@ namespace ObbeZa
         // remote home button mouse leave event
         private void RemoteHome_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -935,7 +935,7 @@ namespace ObbeZa
         // previous button mouse enter event
         private void RemoteFolderPrevious_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -944,7 +944,7 @@ namespace ObbeZa
         // previous button mouse leave event
         private void RemoteFolderPrevious_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }

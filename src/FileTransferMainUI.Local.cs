@@ -33,6 +33,11 @@ namespace ObbeZa
                     IntPtr.Zero,
                     Int32Rect.Empty,
                     BitmapSizeOptions.FromEmptyOptions());
+            // WPF has copied the pixels, so the HBITMAP, the Bitmap and the shell's icon handle
+            // (which Icon.FromHandle does not own) are released here.
+            DeleteObject(hBitmap);
+            bitmap.Dispose();
+            DestroyIcon(icon.Handle);
             // A frozen BitmapSource is immutable and can be read from threads other than the one
             // that created it.
             wpfBitmap.Freeze();
@@ -51,6 +56,28 @@ namespace ObbeZa
             SHGetStockIconInfo(type, 256u | size, ref iconInfo);
 
             return System.Drawing.Icon.FromHandle(iconInfo.hIcon);
+        }
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
+        // Makes a WPF image of an icon that the caller no longer needs: the icon, its Bitmap and
+        // the HBITMAP made for the conversion are all released once WPF has copied the pixels.
+        private static BitmapSource BitmapSourceFromIcon(Icon icon)
+        {
+            using (icon)
+            using (Bitmap bitmap = icon.ToBitmap())
+            {
+                IntPtr hBitmap = bitmap.GetHbitmap();
+                try
+                {
+                    return Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                }
+                finally
+                {
+                    DeleteObject(hBitmap);
+                }
+            }
         }
 
         //Local Refresh (to refresh the Local Folder or File)
@@ -95,7 +122,7 @@ namespace ObbeZa
         {
             // Hover effects leave a Wait cursor in place, so a long operation keeps its busy
             // cursor while the mouse moves over buttons.
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -104,7 +131,7 @@ namespace ObbeZa
         //to change the mouse hover effect of Refresh button
         private void LocalRefresh_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -129,7 +156,7 @@ namespace ObbeZa
         //to change the mouse hover effect of Home button
         private void LocalHome_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -138,7 +165,7 @@ namespace ObbeZa
         //to change the mouse hover effect of Home button
         private void LocalHome_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -219,7 +246,7 @@ namespace ObbeZa
         //To change the mouse hover effect of Previous button
         private void LocalFolderPrevious_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -228,7 +255,7 @@ namespace ObbeZa
         //To change the mouse hover effect of Previous button
         private void LocalFolderPrevious_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -368,7 +395,7 @@ namespace ObbeZa
         //To change the mouse hover effect of Up button
         private void LocalFolderUp_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -377,7 +404,7 @@ namespace ObbeZa
         //To change the mouse hover effect of Up button
         private void LocalFolderUp_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -508,6 +535,7 @@ namespace ObbeZa
 
                 if (string.IsNullOrEmpty(strParentPath))
                 {
+                    Mouse.OverrideCursor = Cursors.Arrow;
                     return;
                 }
 
@@ -622,6 +650,7 @@ namespace ObbeZa
                 string strParentPath = LeftHeader.Text;
                 if (string.IsNullOrEmpty(strParentPath))
                 {
+                    Mouse.OverrideCursor = Cursors.Arrow;
                     return;
                 }
 
@@ -712,7 +741,7 @@ namespace ObbeZa
         //to change the mouse hover effect of New Folder button
         private void LeftTopPanelCreateNewFolderBtn_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -721,7 +750,7 @@ namespace ObbeZa
         //to change the mouse hover effect of New Folder button
         private void LeftTopPanelCreateNewFolderBtn_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }

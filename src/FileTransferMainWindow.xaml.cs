@@ -74,9 +74,9 @@ namespace ObbeZa
 
         private void viewerToHost_MouseLeave(object sender, MouseEventArgs e)
         {
-            // The cursor is not overridden while this window is waiting, so the busy cursor stays
+            // The cursor is not overridden while the wait cursor is set, so the busy cursor stays
             // visible.
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -84,7 +84,7 @@ namespace ObbeZa
 
         private void viewerToHost_MouseEnter_1(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -92,7 +92,7 @@ namespace ObbeZa
 
         private void viewerToHost_MouseLeave_1(object sender, MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -684,7 +684,7 @@ namespace ObbeZa
                     }
                     else
                     {
-                        ImgSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(Etier.IconHelper.IconReader.GetDefaultFolderIcon(Etier.IconHelper.IconReader.IconSize.Small).ToBitmap().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        ImgSource = BitmapSourceFromIcon(Etier.IconHelper.IconReader.GetDefaultFolderIcon(Etier.IconHelper.IconReader.IconSize.Small));
                         localIconCollection.Add("Folder", ImgSource);
                     }
                     ImgSource.Freeze();
@@ -698,7 +698,7 @@ namespace ObbeZa
                     }
                     else
                     {
-                        ImgSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(Etier.IconHelper.IconReader.GetDefaultDriveIcon(Etier.IconHelper.IconReader.IconSize.Small).ToBitmap().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        ImgSource = BitmapSourceFromIcon(Etier.IconHelper.IconReader.GetDefaultDriveIcon(Etier.IconHelper.IconReader.IconSize.Small));
                         localIconCollection.Add("Drive", ImgSource);
                     }
                     ImgSource.Freeze();
@@ -718,7 +718,7 @@ namespace ObbeZa
                     }
                     else
                     {
-                        ImgSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(Etier.IconHelper.IconReader.IconFromExtension(extension, Etier.IconHelper.IconReader.IconSize.Small).ToBitmap().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        ImgSource = BitmapSourceFromIcon(Etier.IconHelper.IconReader.IconFromExtension(extension, Etier.IconHelper.IconReader.IconSize.Small));
                         localIconCollection.Add(extension, ImgSource);
                     }
                     ImgSource.Freeze();
@@ -879,7 +879,7 @@ namespace ObbeZa
             }
             if (Local)
             {
-                ImageSource imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(ExtractIconsFromPath(folderpath).ToBitmap().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                ImageSource imageSource = BitmapSourceFromIcon(ExtractIconsFromPath(folderpath));
                 SpecialIconCollection.Add(foldername, imageSource);
                 imageSource.Freeze();
                 return imageSource;
@@ -898,7 +898,7 @@ namespace ObbeZa
             //saving local foldername as key and folderpath as Value used while sending data in loaddirectory command
             if (!LocaltoRemoteSpecialIconPathsMapping.ContainsKey(foldername))
                 LocaltoRemoteSpecialIconPathsMapping.Add(foldername, folderpath);
-            ImageSource imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(ExtractIconsFromPath(folderpath).ToBitmap().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            ImageSource imageSource = BitmapSourceFromIcon(ExtractIconsFromPath(folderpath));
             LocalSpecialIconCollection.Add(foldername, imageSource);
             imageSource.Freeze();
             return imageSource;
@@ -909,7 +909,10 @@ namespace ObbeZa
             SHFILEINFO hIcn = new SHFILEINFO();
             // 0x101 requests the small shell icon for the path.
             SHGetFileInfo(path, 0, ref hIcn, (uint)Marshal.SizeOf(hIcn), 0x101u); // SHGFI_ICON | SHGFI_SMALLICON
-            return System.Drawing.Icon.FromHandle(hIcn.hIcon);
+            // The caller gets a copy that owns its handle, so the shell's handle is destroyed here.
+            System.Drawing.Icon icon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(hIcn.hIcon).Clone();
+            DestroyIcon(hIcn.hIcon);
+            return icon;
         }
 
         private void UpdateLeftComboboxIcon(string sFolderPath)
@@ -956,7 +959,7 @@ namespace ObbeZa
         private ImageSource GetDefaulrFolderImageSourceIcon()
         {
             // Built fresh on every call and never cached.
-            System.Windows.Media.Imaging.BitmapSource imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(Etier.IconHelper.IconReader.GetDefaultFolderIcon(Etier.IconHelper.IconReader.IconSize.Small).ToBitmap().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            System.Windows.Media.Imaging.BitmapSource imageSource = BitmapSourceFromIcon(Etier.IconHelper.IconReader.GetDefaultFolderIcon(Etier.IconHelper.IconReader.IconSize.Small));
             imageSource.Freeze();
             return imageSource;
         }
