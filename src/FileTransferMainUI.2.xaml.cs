@@ -224,9 +224,9 @@ namespace ObbeZa
 
         private void Yes_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            // Mouse.OverrideCursor overrides every element. While the window's own cursor is Wait,
-            // it is left untouched.
-            if (this.Cursor != Cursors.Wait)
+            // Mouse.OverrideCursor overrides every element. While it is Wait, it is left
+            // untouched.
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -234,7 +234,7 @@ namespace ObbeZa
 
         private void Yes_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -242,7 +242,7 @@ namespace ObbeZa
 
         private void No_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -250,7 +250,7 @@ namespace ObbeZa
 
         private void No_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -270,7 +270,7 @@ namespace ObbeZa
 
         private void Cancel_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
@@ -278,7 +278,7 @@ namespace ObbeZa
 
         private void Cancel_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
             }
@@ -286,7 +286,7 @@ namespace ObbeZa
 
         private void StackPanel_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
             {
                 Mouse.OverrideCursor = Cursors.Hand;
             }
