@@ -122,81 +122,81 @@ namespace PerformanceCodec
 
         public void UpdateJsonSettingPersonalKey(string MachineId, string personalKey)
         {
+            // One lock around the read, the change and the write, so two updates do not each
+            // write back their own stale copy.
             lock (lockMethodCreateJsonPerformanceSettingFiles)
+            try
             {
-                try
+
+                bool ReadJsonSettingsFile = false;
+                PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
+
+                if (jsonObject != null)
                 {
-
-                    bool ReadJsonSettingsFile = false;
-                    PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
-
-                    if (jsonObject != null)
+                    if (jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault() != null)
                     {
-                        if (jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault() != null)
+                        if (jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication == null)
                         {
-                            if (jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication == null)
-                            {
-                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication = new authentication();
-                            }
-
-                            if (personalKey != string.Empty)
-                            {
-                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKey = AESEncrypted(personalKey);
-                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
-                            }
-                            else
-                            {
-                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKey = null;
-                                jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKeyV2 = null;
-                            }
-
-                            CreateJsonPerformanceSettingFiles(jsonObject);
+                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication = new authentication();
                         }
-                        else //if jsonObject.sessionSettings doesn't have the entry for machineID create entry and save it with updated PK
+
+                        if (personalKey != string.Empty)
                         {
-                            SessionSettings ss = new SessionSettings();
-
-                            ss.machineID = MachineId;
-
-                            ss.authentication = new authentication();
-
-                            if (personalKey != string.Empty)
-                            {
-                                ss.authentication.personalKey = AESEncrypted(personalKey);
-                                ss.authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
-                            }
-                            else
-                            {
-                                ss.authentication.personalKey = null;
-                                ss.authentication.personalKeyV2 = null;
-                            }
-
-                            jsonObject.sessionSettings.Add(ss);
-                            CreateJsonPerformanceSettingFiles(jsonObject);
+                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKey = AESEncrypted(personalKey);
+                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
                         }
+                        else
+                        {
+                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKey = null;
+                            jsonObject.sessionSettings.Where(a => a.machineID == MachineId).FirstOrDefault().authentication.personalKeyV2 = null;
+                        }
+
+                        CreateJsonPerformanceSettingFiles(jsonObject);
                     }
-                    else if (ReadJsonSettingsFile)
+                    else //if jsonObject.sessionSettings doesn't have the entry for machineID create entry and save it with updated PK
                     {
-                        //Create new json file if file doesn't exits and update PK
-                        PerformanceSettingsJsonData newJsonObject = new PerformanceSettingsJsonData();
+                        SessionSettings ss = new SessionSettings();
 
-                        newJsonObject.registration = new PerformanceRegistration();
+                        ss.machineID = MachineId;
 
-                        newJsonObject.sessionSettings = new List<SessionSettings>();
+                        ss.authentication = new authentication();
 
-                        SessionSettings newSs = new SessionSettings();
-                        newSs.machineID = MachineId;
-                        newSs.authentication = new authentication();
-                        newSs.authentication.personalKey = AESEncrypted(personalKey);
-                        newSs.authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
-                        newJsonObject.sessionSettings.Add(newSs);
-                        CreateJsonPerformanceSettingFiles(newJsonObject);
+                        if (personalKey != string.Empty)
+                        {
+                            ss.authentication.personalKey = AESEncrypted(personalKey);
+                            ss.authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
+                        }
+                        else
+                        {
+                            ss.authentication.personalKey = null;
+                            ss.authentication.personalKeyV2 = null;
+                        }
+
+                        jsonObject.sessionSettings.Add(ss);
+                        CreateJsonPerformanceSettingFiles(jsonObject);
                     }
                 }
-                catch (Exception ex)
+                else if (ReadJsonSettingsFile)
                 {
-                    RPCFTLog.WriteLogFile("Exception @ Performance Codec-UpdateJsonSettingsAuthenticationPersonalKey [" + ex.ToString() + "]");
+                    //Create new json file if file doesn't exits and update PK
+                    PerformanceSettingsJsonData newJsonObject = new PerformanceSettingsJsonData();
+
+                    newJsonObject.registration = new PerformanceRegistration();
+
+                    newJsonObject.sessionSettings = new List<SessionSettings>();
+
+                    SessionSettings newSs = new SessionSettings();
+                    newSs.machineID = MachineId;
+                    newSs.authentication = new authentication();
+                    newSs.authentication.personalKey = AESEncrypted(personalKey);
+                    newSs.authentication.personalKeyV2 = PerformanceV2.Instance.encryptV2(personalKey);
+                    newJsonObject.sessionSettings.Add(newSs);
+                    CreateJsonPerformanceSettingFiles(newJsonObject);
                 }
+            }
+            catch (Exception ex)
+            {
+                RPCFTLog.WriteLogFile("Exception @ Performance Codec-UpdateJsonSettingsAuthenticationPersonalKey [" + ex.ToString() + "]");
             }
         }
 
@@ -227,28 +227,26 @@ namespace PerformanceCodec
         public void RemoveJsonSettingAuthentication(string MachineID)
         {
             lock (lockMethodCreateJsonPerformanceSettingFiles)
+            try
             {
-                try
+                bool ReadJsonSettingsFile = false;
+                PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
+
+
+                if (jsonObject != null)
                 {
-                    bool ReadJsonSettingsFile = false;
-                    PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
-
-
-                    if (jsonObject != null)
+                    jsonObject.sessionSettings.Where(a => a.machineID == MachineID).ToList().ForEach(x =>
                     {
-                        jsonObject.sessionSettings.Where(a => a.machineID == MachineID).ToList().ForEach(x =>
-                        {
-                            jsonObject.sessionSettings.Remove(x);
-                        });
+                        jsonObject.sessionSettings.Remove(x);
+                    });
 
-                        CreateJsonPerformanceSettingFiles(jsonObject);
-                        RPCFTLog.WriteLogFile("RemoveJsonSettingAuthentication called for [" + MachineID + "]");
-                    }
+                    CreateJsonPerformanceSettingFiles(jsonObject);
+                    RPCFTLog.WriteLogFile("RemoveJsonSettingAuthentication called for [" + MachineID + "]");
                 }
-                catch (Exception ex)
-                {
-                    RPCFTLog.WriteLogFile("Exception @ Performance Codec-UpdateJsonSettingsAuthentication [" + ex.ToString() + "]");
-                }
+            }
+            catch (Exception ex)
+            {
+                RPCFTLog.WriteLogFile("Exception @ Performance Codec-UpdateJsonSettingsAuthentication [" + ex.ToString() + "]");
             }
         }
     }
