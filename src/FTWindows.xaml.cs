@@ -652,6 +652,7 @@ namespace ObbeZa
                                    
                                     backupTimer.Interval = TimeSpan.FromMilliseconds(3000);
                                     backupTimer.IsEnabled = true;
+                                    backupTimer.Tick -= backupTimer_Tick;
                                     backupTimer.Tick += backupTimer_Tick;
                                 }
 

@@ -362,7 +362,7 @@ namespace ObbeZa
             packetType[0] = (byte)52; //FT_H2V_END  
             SocketCommunication.GetInstance.Send(packetType, 1, con, true);
 
-            if (Convert.ToInt32(App.hostVersion.Replace(".", "").Trim()) > 731 || BInstance.JALVERA_FT_H_OSTYPE == 7 || App.hostOsType == "6" || App.hostOsType == "4")
+            if (new Version(App.hostVersion.Trim()) > new Version("7.3.1") || BInstance.JALVERA_FT_H_OSTYPE == 7 || App.hostOsType == "6" || App.hostOsType == "4")
             {
                 byte[] b_response_ack = new byte[4];
                 RPCFTLog.WriteLogFile("Waiting for ack from host (H2V)");

@@ -387,9 +387,9 @@ namespace ObbeZa
         private bool HostKeyAuthentication(bool returnValue)
         {
             IniFile objIni = new IniFile("JALVERASettings.ini");
-            // Dots are removed so a dotted version becomes one integer; for example "4.5.0" gives
-            // 450.
-            string sHostVersion = App.hostVersion.Replace(".", "");
+            // The dotted version is compared part by part with 4.4.9 (MAC_AUTH), so "4.5.0" and
+            // "10.0" are above it and "4.4.9" is not.
+            string sHostVersion = App.hostVersion.Trim();
             // Defaults to 450, just above MAC_AUTH, so an unparsable version is handled as a host
             // that supports the newer key flow.
             int iHostVersion = 450;
@@ -411,7 +411,7 @@ namespace ObbeZa
 
             try
             {
-                iHostVersion = Convert.ToInt32(sHostVersion.Trim());
+                iHostVersion = new Version(sHostVersion) > new Version("4.4.9") ? MAC_AUTH + 1 : MAC_AUTH;
             }
             catch (Exception)
             {

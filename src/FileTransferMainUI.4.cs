@@ -956,14 +956,15 @@ namespace ObbeZa
         }
 
         /// <summary>
-        /// This runs only for hosts above the version limits or with host OS type "6" or "4".
+        /// This runs only for hosts above the version limits (7.6.11, or 7.6.4 for a Mac host,
+        /// compared part by part) or with host OS type "6" or "4".
         /// Viewer version 15 is sent as a 4-byte int after the opcode, and the host replies with
         /// its own 4-byte version. If that exchange throws, m_iFTHostVersion keeps its previous
         /// value.
         /// </summary>
         private void SendViewerVer_GetHostVer()
         {
-            if ((!App.ISHostMAC && iJALVERAVersionNo > 7611) || (App.ISHostMAC && iJALVERAVersionNo > 764) || (App.hostOsType == "6") || (App.hostOsType == "4"))
+            if ((!App.ISHostMAC && new Version(App.hostVersion) > new Version("7.6.11")) || (App.ISHostMAC && new Version(App.hostVersion) > new Version("7.6.4")) || (App.hostOsType == "6") || (App.hostOsType == "4"))
             {
                 RPCFTLog.WriteLogFile("FT-Initiator : Viewer Version : [" + 15 + "]");
                 try

@@ -480,6 +480,9 @@ namespace ObbeZa
             }
             catch (Exception ex)
             {
+                // Shutdown throws on a listening socket, which is never connected; it is closed
+                // here so the port is freed.
+                LANServerSocket.Close();
 
             }
             LANServerSocket = null;
@@ -716,7 +719,7 @@ namespace ObbeZa
 
         private void LeftTopPanelDeleteBtn_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != System.Windows.Input.Cursors.Wait)
+            if (System.Windows.Input.Mouse.OverrideCursor != System.Windows.Input.Cursors.Wait)
             {
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Hand;
             }
@@ -724,7 +727,7 @@ namespace ObbeZa
 
         private void LeftTopPanelDeleteBtn_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.Cursor != System.Windows.Input.Cursors.Wait)
+            if (System.Windows.Input.Mouse.OverrideCursor != System.Windows.Input.Cursors.Wait)
             {
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
             }

@@ -511,7 +511,7 @@ namespace ObbeZa
             {
                 // The hand cursor is not applied while the window shows the wait cursor, so a busy
                 // state is not hidden by hovering.
-                if (this.Cursor != System.Windows.Input.Cursors.Wait)
+                if (System.Windows.Input.Mouse.OverrideCursor != System.Windows.Input.Cursors.Wait)
                     System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Hand;
             }
             catch (Exception ex)
@@ -523,7 +523,7 @@ namespace ObbeZa
         {
             try
             {
-                if (this.Cursor != System.Windows.Input.Cursors.Wait)
+                if (System.Windows.Input.Mouse.OverrideCursor != System.Windows.Input.Cursors.Wait)
                     System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
             }
             catch (Exception ex)

@@ -594,6 +594,8 @@ namespace ObbeZa
 
         private void backupTimer_Tick(object sender, EventArgs e)
         {
+            // One tick clears the message; the timer is started again by the next click.
+            backupTimer.Stop();
             ReconnectionMessage.Text = string.Empty;
         }
 

@@ -949,7 +949,7 @@ namespace ObbeZa
                                     // Directory.Move also moves a single file within the same
                                     // volume, so it renames files here as well.
                                     Directory.Move(sourceDirectory, destinationDirectory);
-                                    (LeftFolderListing.SelectedItem as FolderItem).Folder =
+                                    LeftCurrentContextItem.Folder =
                                         fileName;
                                     isFolderlistUpdate = true;
                                     UpdateMultipleTransferLogsUI("File path " + sourceDirectory + " renamed to " + destinationDirectory);

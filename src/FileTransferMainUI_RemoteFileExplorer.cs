@@ -145,13 +145,13 @@ namespace ObbeZa
 
         private void RemoteFolderUp_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
                 Mouse.OverrideCursor = Cursors.Hand;
         }
 
         private void RemoteFolderUp_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
                 Mouse.OverrideCursor = Cursors.Arrow;
         }
 
@@ -628,13 +628,13 @@ namespace ObbeZa
 
         private void RightTopPanelCreateNewFolderBtn_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
                 Mouse.OverrideCursor = Cursors.Hand;
         }
 
         private void RightTopPanelCreateNewFolderBtn_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (Cursor != Cursors.Wait)
+            if (Mouse.OverrideCursor != Cursors.Wait)
                 Mouse.OverrideCursor = Cursors.Arrow;
         }
 

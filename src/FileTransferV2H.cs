@@ -358,7 +358,7 @@ namespace ObbeZa
             SocketCommunication.GetInstance.Send(destPathBytes, destPathLength, con1, bUDPtransfer);
             RPCFTLog.WriteLogFile(con1 + " -> V2H Enumeration Sent m_strDest_parent_path : " + m_strDest_parent_path);
 
-            if (Convert.ToInt32(App.hostVersion.Replace(".", "").Trim()) > 731 || App.hostOsType == "6" || App.hostOsType == "4")
+            if (new Version(App.hostVersion.Trim()) > new Version("7.3.1") || App.hostOsType == "6" || App.hostOsType == "4")
             {
                 int permissionStatus = 0;
                 byte[] permissionBytes = new byte[4];
@@ -1264,7 +1264,7 @@ namespace ObbeZa
                 try
                 {
                     SocketCommunication.GetInstance.Send(buffer, 1, con1, true);
-                    if (Convert.ToInt32(App.hostVersion.Replace(".", "").Trim()) > 731 || BInstance.JALVERA_FT_H_OSTYPE == 7 || App.hostOsType == "4")
+                    if (new Version(App.hostVersion.Trim()) > new Version("7.3.1") || BInstance.JALVERA_FT_H_OSTYPE == 7 || App.hostOsType == "4")
                     {
                         byte[] lenBytes = new byte[4];
                         RPCFTLog.WriteLogFile(con1 + " -> Waiting for ack from host (V2H)");

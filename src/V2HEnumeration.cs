@@ -79,12 +79,12 @@ namespace ObbeZa
         // The condition under which send_upload_list_info_to_host reads the status.
         private static bool HostSendsPermissionStatus()
         {
-            int version;
-            if (!int.TryParse(App.hostVersion.Replace(".", "").Trim(), out version))
+            Version version;
+            if (!Version.TryParse(App.hostVersion.Trim(), out version))
             {
                 return true;
             }
-            return version > 731 || App.hostOsType == "6" || App.hostOsType == "4";
+            return version > new Version("7.3.1") || App.hostOsType == "6" || App.hostOsType == "4";
         }
 
         /// <summary>
