@@ -609,19 +609,8 @@ namespace ObbeZa
                         }));
                         if (result1)
                         {
-                            bool response = false;
-                            do
-                            {
-                                try
-                                {
-                                    SocketCommunication.GetInstance.Send(BitConverter.GetBytes((int)JALVERAConstants.V2H_FTP.VIEWER_TO_HOST_RESUME_YES), 4, con, true);
-                                    response = false;
-                                }
-                                catch (Exception)
-                                {
-                                    throw;
-                                }
-                            } while (response);
+                            // A failed send goes to Download_File's catch, which reconnects and resumes the file.
+                            SocketCommunication.GetInstance.Send(BitConverter.GetBytes((int)JALVERAConstants.V2H_FTP.VIEWER_TO_HOST_RESUME_YES), 4, con, true);
 
                             if (!stopwatch.IsRunning)
                             {
@@ -635,19 +624,8 @@ namespace ObbeZa
                         }
                         else
                         {
-                            bool response = false;
-                            do
-                            {
-                                try
-                                {
-                                    SocketCommunication.GetInstance.Send(BitConverter.GetBytes((int)JALVERAConstants.V2H_FTP.VIEWER_TO_HOST_RESUME_NO), 4, con, true);
-                                    response = false;
-                                }
-                                catch (Exception)
-                                {
-                                    throw;
-                                }
-                            } while (response);
+                            // A failed send goes to Download_File's catch, which reconnects and resumes the file.
+                            SocketCommunication.GetInstance.Send(BitConverter.GetBytes((int)JALVERAConstants.V2H_FTP.VIEWER_TO_HOST_RESUME_NO), 4, con, true);
                             break;
                         }
                         break;

@@ -1742,14 +1742,8 @@ namespace ObbeZa
                 byte[] srcfile_buffer = new byte[upper_limit];
                 int len = (int)upper_limit;
 
-                try
-                {
-                    bytesRead = srcfile.Read(srcfile_buffer, 0, len);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                // A read error goes to the IOException handler below, which reports the file as failed.
+                bytesRead = srcfile.Read(srcfile_buffer, 0, len);
 
                 while (bytesRead > 0)
                 {
@@ -1796,14 +1790,7 @@ namespace ObbeZa
                         break;
                     }
 
-                    try
-                    {
-                        bytesRead = srcfile.Read(srcfile_buffer, 0, _bufferSize);
-                    }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
+                    bytesRead = srcfile.Read(srcfile_buffer, 0, _bufferSize);
 
                     if (bytesRead < _bufferSize && bytesRead > 0)
                     {
