@@ -148,20 +148,18 @@ namespace ObbeZa
                 #region 
                 App.CMDLaunch = false;
                 this.lastInput = input;
-                string sData = string.Empty;
-                sData = input;
                 // The frame sent to the host is one command byte, a 4-byte length, then the UTF-8
                 // payload. These go out in three sends whose order must be kept, under sendLock.
-                byte[] TEstCommandNum = new byte[1] { 101 };
-                byte[] buffer1 = Encoding.UTF8.GetBytes(sData);
-                int DataLength = buffer1.Length;
+                byte[] commandByte = new byte[1] { 101 };
+                byte[] inputBytes = Encoding.UTF8.GetBytes(input);
+                int DataLength = inputBytes.Length;
                 lock (sendLock)
                 {
-                    SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
+                    SocketCommunication.GetInstance.Send(commandByte, 1, 0, false);
                     // The length counts UTF-8 bytes, not characters: "dir" is 3 and "é" is 2.
                     // BitConverter uses machine byte order, which is little-endian on x86 and x64.
                     SocketCommunication.GetInstance.Send(BitConverter.GetBytes(DataLength), 4, 0, false);
-                    SocketCommunication.GetInstance.Send(buffer1, (int)DataLength, 0, false);
+                    SocketCommunication.GetInstance.Send(inputBytes, DataLength, 0, false);
                 }
 
                 #endregion
@@ -206,10 +204,10 @@ namespace ObbeZa
         /// </summary>
         internal void LoadWelcome()
         {
-            byte[] TEstCommandNum = new byte[1] { 111 };
+            byte[] commandByte = new byte[1] { 111 };
             lock (sendLock)
             {
-                SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
+                SocketCommunication.GetInstance.Send(commandByte, 1, 0, false);
             }
             RPCFTLog.WriteLogFile("Load Welcome : Sent Start command");
         }
@@ -217,12 +215,12 @@ namespace ObbeZa
         internal void CancelProcess()
         {
             // Sends the single command byte 104 with no length or payload.
-            byte[] TEstCommandNum = new byte[1] { 104 };
+            byte[] commandByte = new byte[1] { 104 };
             try
             {
                 lock (sendLock)
                 {
-                    SocketCommunication.GetInstance.Send(TEstCommandNum, 1, 0, false);
+                    SocketCommunication.GetInstance.Send(commandByte, 1, 0, false);
                 }
             }
             catch (Exception e)
