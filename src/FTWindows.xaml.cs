@@ -132,11 +132,11 @@ namespace ObbeZa
                     {
                         try
                         {
-                        fs.Write(NormalData, 0, (int)NormalData.Length);
+                        fs.Write(NormalData, 0, NormalData.Length);
                         }
                         catch (Exception es)
                         {
-                            RPCFTLog.WriteLogFile("Couldnot write the file at " + filePath + "\n e: " + es.Message.ToString());
+                            RPCFTLog.WriteLogFile("Couldnot write the file at " + filePath + "\n e: " + es.Message);
                         }
                     }
                 }
@@ -220,8 +220,7 @@ namespace ObbeZa
 
         public string GenerateRandomName()
         {
-            string result = Guid.NewGuid().ToString().Replace("-", string.Empty).Substring(0, 10);
-            return result;
+            return Guid.NewGuid().ToString().Replace("-", string.Empty).Substring(0, 10);
         }
         public void PrintImage(string strFilePath)
         {
@@ -229,13 +228,13 @@ namespace ObbeZa
             RPCFTLog.WriteLogFile("Printed File extension  [" + Path.GetExtension(strFilePath) + "]");
             try
             {
-                string PrintDailog = new IniFile("JALVERASettings.ini").Read("DontShowPrintDailoge_" + App.hostMacID, "JALVERAPrinter");
+                string dontShowPrinterDialog = new IniFile("JALVERASettings.ini").Read("DontShowPrintDailoge_" + App.hostMacID, "JALVERAPrinter");
 
-                RPCFTLog.WriteLogFile("PrinterDailogValue : " + PrintDailog);
-                if (string.IsNullOrEmpty(PrintDailog) || PrintDailog == "0")
+                RPCFTLog.WriteLogFile("PrinterDailogValue : " + dontShowPrinterDialog);
+                if (string.IsNullOrEmpty(dontShowPrinterDialog) || dontShowPrinterDialog == "0")
                 {
-                    PrinterDailog pointer = new PrinterDailog();
-                    pointer.ShowDialog();
+                    PrinterDailog printerDialog = new PrinterDailog();
+                    printerDialog.ShowDialog();
 
                     RPCFTLog.WriteLogFile("Selected printer : With Dailog [" + App.SelectedPrinter + "]");
 
@@ -247,8 +246,6 @@ namespace ObbeZa
                         Read_from_INI();
                         App.bContinue = true;
 
-                        var capacity = 256;
-                        StringBuilder result = new StringBuilder(capacity);
                         App.SelectedPrinter = new IniFile("JALVERASettings.ini").Read("DefaultPrinter", "JALVERAPrinter");
                         RPCFTLog.WriteLogFile("Default printer : Without Dailog [" + App.SelectedPrinter + "]");
                     }
@@ -331,18 +328,13 @@ namespace ObbeZa
                                         }
 
                                         RPCFTLog.WriteLogFile("jalvera xps path [" + strFilePath.Trim() + "]");
-                                        string printerName = App.SelectedPrinter;
-
-                                        string targetPath = temppath;
-                                        PrintDocument PD = new PrintDocument();
-
                                         PrintServer ps = new PrintServer();
-                                        PrintQueue pq = new PrintQueue(ps, printerName);
+                                        PrintQueue pq = new PrintQueue(ps, App.SelectedPrinter);
 
                                         //set page orientation, size etc
                                         PrintTicket ticket = pq.UserPrintTicket;
 
-                                        using (XpsDocument xpsDoc = new XpsDocument(targetPath, FileAccess.Read))
+                                        using (XpsDocument xpsDoc = new XpsDocument(temppath, FileAccess.Read))
                                         {
                                             FixedDocumentSequence fixedDocSeq = xpsDoc.GetFixedDocumentSequence();
                                             if (fixedDocSeq != null)
