@@ -427,7 +427,7 @@ namespace ObbeZa
         {
             // Both sides are lower case here. strsearch was lowered in FolderListingSearch, and
             // StartsWith(string) compares using the current culture.
-            return SubItemsList.ToList().FindIndex(x => x.Folder.ToLower().StartsWith(strsearch));
+            return SubItemsList.FindIndex(x => x.Folder.ToLower().StartsWith(strsearch));
         }
         private void StartRemotePrint()
         {
