@@ -168,20 +168,20 @@ namespace ObbeZa
                 {
                     string sFtSessionId = string.Empty;
 
-                    StartTimeAPIV4 sTarterObj = new StartTimeAPIV4();
+                    StartTimeAPIV4 startTimeReply = new StartTimeAPIV4();
                     try
                     {
-                        // A malformed reply is swallowed here; sTarterObj then holds either the
+                        // A malformed reply is swallowed here; startTimeReply then holds either the
                         // empty default or null, and either way no session id is stored.
-                        sTarterObj = JsonConvert.DeserializeObject<StartTimeAPIV4>(sResult);
+                        startTimeReply = JsonConvert.DeserializeObject<StartTimeAPIV4>(sResult);
                     }
                     catch(Exception)
                     {
                     }
 
-                    if (sTarterObj != null && sTarterObj.status == "OK" && sTarterObj.code == 200 && sTarterObj.message != null)
+                    if (startTimeReply != null && startTimeReply.status == "OK" && startTimeReply.code == 200 && startTimeReply.message != null)
                     {
-                        sFtSessionId = sTarterObj.message.log_session_id;
+                        sFtSessionId = startTimeReply.message.log_session_id;
                     }
                   
                     // The returned log_session_id is stored under the host machine's section; the
@@ -451,9 +451,9 @@ namespace ObbeZa
 
                         // The upload runs on its own thread so the transfer path is not held up by
                         // the 30-second web call.
-                        Thread OnPutServiceInBackgroundSO = new Thread(() => { StartFTLogAPI(sFTJsonFullPath,sType); });
-                        OnPutServiceInBackgroundSO.SetApartmentState(ApartmentState.STA);
-                        OnPutServiceInBackgroundSO.Start();
+                        Thread logUploadThread = new Thread(() => { StartFTLogAPI(sFTJsonFullPath,sType); });
+                        logUploadThread.SetApartmentState(ApartmentState.STA);
+                        logUploadThread.Start();
                     }
                 }
             }
@@ -568,14 +568,14 @@ namespace ObbeZa
                 }
 
                 var t = time.TotalSeconds;
-                var BackedupSize = GetTotalBackupSetSize(itransferindex);
+                var transferTotalSize = GetTotalBackupSetSize(itransferindex);
 
-                var totalsizeleft = BackedupSize - CurrentBackedupsize;
+                var totalsizeleft = transferTotalSize - CurrentBackedupsize;
                 string sDisplayString = string.Empty;
 
                 // Speed is average bytes per second since the start; for example 50 MB done in 10
                 // s with 150 MB total gives 5 MB/s and 20 s left.
-                if (CurrentBackedupsize < BackedupSize && t != 0.0)
+                if (CurrentBackedupsize < transferTotalSize && t != 0.0)
                 {
                     var bytessec = (double)CurrentBackedupsize / t;
 
@@ -584,7 +584,7 @@ namespace ObbeZa
                     {
                         // When less than one byte per second has moved the cast gives 0 and the
                         // division throws; timeLeft then stays 0.
-                        timeLeft = (BackedupSize - CurrentBackedupsize) / (long)bytessec;
+                        timeLeft = (transferTotalSize - CurrentBackedupsize) / (long)bytessec;
                     }
                     catch (Exception e1)
                     {
@@ -592,11 +592,11 @@ namespace ObbeZa
                     }
                     RemainingTimeDic[itransferindex] = timeLeft;
 
-                    if (BackedupSize > 0)
+                    if (transferTotalSize > 0)
                     {
                         // Integer percentage: 30 of 120 bytes gives 25; the multiply happens
                         // before the divide to keep precision.
-                        progress = (CurrentBackedupsize * 100 / BackedupSize);
+                        progress = (CurrentBackedupsize * 100 / transferTotalSize);
                     }
 
                     var filesremaining = GetTotalBackupFileCount(itransferindex) - GetCurrentBackupFileCount(itransferindex);

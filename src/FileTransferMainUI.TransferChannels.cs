@@ -93,17 +93,17 @@ namespace ObbeZa
                                 {
                                     freeport = GetOpenPort();
                                     RPCFTLog.WriteLogFile(channelnumber.ToString() + " -> FreePort : " + freeport.ToString());
-                                    byte[] sockets_array = BitConverter.GetBytes(freeport);
-                                    SocketCommunication.GetInstance.Send(sockets_array, 4, 0);
+                                    byte[] lanPortBytes = BitConverter.GetBytes(freeport);
+                                    SocketCommunication.GetInstance.Send(lanPortBytes, 4, 0);
                                 }
                                 else if (lanConnectionType == LanConnectionType.dynamicclient)
                                 {
-                                    byte[] sockets_array = new byte[4];
+                                    byte[] lanPortBytes = new byte[4];
                                     // This blocks until the remote side sends its 4 bytes, and it
                                     // does so while still holding the send lock.
-                                    SocketCommunication.GetInstance.Receive(ref sockets_array, 4, 0);
+                                    SocketCommunication.GetInstance.Receive(ref lanPortBytes, 4, 0);
 
-                                    freeport = BitConverter.ToInt32(sockets_array, 0);
+                                    freeport = BitConverter.ToInt32(lanPortBytes, 0);
                                     RPCFTLog.WriteLogFile(channelnumber.ToString() + " -> Get FreePort : " + freeport.ToString());
                                 }
                             }
@@ -111,8 +111,8 @@ namespace ObbeZa
                             {
                                 freeport = GetOpenPort();
                                 RPCFTLog.WriteLogFile(channelnumber.ToString() + " -> FreePort : " + freeport.ToString());
-                                byte[] sockets_array = BitConverter.GetBytes(freeport);
-                                SocketCommunication.GetInstance.Send(sockets_array, 4, 0);
+                                byte[] lanPortBytes = BitConverter.GetBytes(freeport);
+                                SocketCommunication.GetInstance.Send(lanPortBytes, 4, 0);
                             }
                       
                         }
@@ -124,12 +124,12 @@ namespace ObbeZa
                             // number.
                             if (VersionCheckForDynamicBestProxySupport())
                             {
-                                byte[] byteArrayptope = System.Text.Encoding.UTF8.GetBytes(optimal_proxy);
-                                int size_pkt = byteArrayptope.Length;
+                                byte[] proxyUtf8Bytes = System.Text.Encoding.UTF8.GetBytes(optimal_proxy);
+                                int size_pkt = proxyUtf8Bytes.Length;
 
-                                byte[] pool_size_pkt = BitConverter.GetBytes(size_pkt);
-                                SocketCommunication.GetInstance.Send(pool_size_pkt, 4, 0);
-                                SocketCommunication.GetInstance.Send(byteArrayptope, size_pkt, 0);
+                                byte[] proxyLengthPrefix = BitConverter.GetBytes(size_pkt);
+                                SocketCommunication.GetInstance.Send(proxyLengthPrefix, 4, 0);
+                                SocketCommunication.GetInstance.Send(proxyUtf8Bytes, size_pkt, 0);
                                 RPCFTLog.WriteLogFile(channelnumber.ToString() + " -> vproxy : " + optimal_proxy);
                             }
                         }
@@ -263,29 +263,29 @@ namespace ObbeZa
         /// </summary>
         private string GetTransferInfoNameWithFolderAndFileCount(long nfolders, long nfiles)
         {
-            string ByteSizeString = string.Empty;
+            string countLabel = string.Empty;
             try
             {
-                string extension1 = "Folders", extension2 = "Files";
+                string folderWord = "Folders", fileWord = "Files";
                 if (nfolders == 1)
-                    extension1 = "Folder";
+                    folderWord = "Folder";
                 if (nfiles == 1)
-                    extension2 = "File";
+                    fileWord = "File";
                 if (nfolders > 0)
                 {
                     if (nfiles > 0)
-                        ByteSizeString = nfolders.ToString() + " " + extension1 + ", " + nfiles.ToString() + " " + extension2;
+                        countLabel = nfolders.ToString() + " " + folderWord + ", " + nfiles.ToString() + " " + fileWord;
                     else
-                        ByteSizeString = nfolders.ToString() + " " + extension1;
+                        countLabel = nfolders.ToString() + " " + folderWord;
                 }
                 else if (nfiles > 0)
-                    ByteSizeString = nfiles.ToString() + " " + extension2;
+                    countLabel = nfiles.ToString() + " " + fileWord;
             }
             catch (Exception ex)
             {
                 RPCFTLog.WriteLogFile("E @ GetTransferInfoNameWithFolderAndFileCount : " + ex.ToString());
             }
-            return ByteSizeString;
+            return countLabel;
         }
 
         /// <summary>
@@ -429,9 +429,9 @@ namespace ObbeZa
                                 // channel lets any handle opened under the same name see the stop
                                 // signal; the channel's listener holds it and resets it, so this
                                 // handle is closed once set. The entry itself is not removed here.
-                                System.Threading.EventWaitHandle myUAPauseEvent = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, "Global\\StopFileTransfer" + App.uniqueid + "_" + SelectedProgressBarViewModel.ChannelNumber.ToString());
-                                myUAPauseEvent.Set();
-                                myUAPauseEvent.Dispose();
+                                System.Threading.EventWaitHandle stopTransferEvent = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, "Global\\StopFileTransfer" + App.uniqueid + "_" + SelectedProgressBarViewModel.ChannelNumber.ToString());
+                                stopTransferEvent.Set();
+                                stopTransferEvent.Dispose();
                             }
                             else
                             {

@@ -1179,15 +1179,15 @@ namespace ObbeZa
                 {
                     // A named event in the Global namespace, one per unique id and channel, so
                     // another process can stop this channel's transfer by setting it.
-                    EventWaitHandle m_WaitEventClientProcessClose = new EventWaitHandle(false, EventResetMode.ManualReset, "Global\\StopFileTransfer" + App.uniqueid + "_" + ichannelnumber);
+                    EventWaitHandle stopTransferWaitEvent = new EventWaitHandle(false, EventResetMode.ManualReset, "Global\\StopFileTransfer" + App.uniqueid + "_" + ichannelnumber);
                     while (true)
                     {
                         try
                         {
-                            m_WaitEventClientProcessClose.WaitOne();
+                            stopTransferWaitEvent.WaitOne();
                             // The event is manual-reset, so it has to be reset by hand, or the
                             // next WaitOne would return at once and the stop would repeat.
-                            m_WaitEventClientProcessClose.Reset();
+                            stopTransferWaitEvent.Reset();
 
                             this.Dispatcher.Invoke(new Action(() =>
                             {
@@ -1198,7 +1198,7 @@ namespace ObbeZa
                         }
                         catch (ThreadAbortException)
                         {
-                            m_WaitEventClientProcessClose.Close();
+                            stopTransferWaitEvent.Close();
                             return;
                         }
                         catch (Exception e)
