@@ -40,7 +40,7 @@ namespace ObbeZa
                             if(SocketCommunication.GetInstance.CheckIfWebSock1Connected())
                             {
                                 byte[] bsendData = new byte[1];
-                                bsendData[0] = (byte)171;
+                                bsendData[0] = 171;
                                 SocketCommunication.GetInstance.Send(bsendData, 1, 0, false);
                             }
                             else
@@ -577,7 +577,7 @@ namespace ObbeZa
                 // s with 150 MB total gives 5 MB/s and 20 s left.
                 if (CurrentBackedupsize < transferTotalSize && t != 0.0)
                 {
-                    var bytessec = (double)CurrentBackedupsize / t;
+                    var bytessec = CurrentBackedupsize / t;
 
                     long timeLeft = 0;
                     try
@@ -913,7 +913,7 @@ namespace ObbeZa
 
                     if (TotalBackupSetSize > 0)
                     {
-                        progressPercentage = (double)CurrentBackedUpSize / (double)TotalBackupSetSize;
+                        progressPercentage = (double)CurrentBackedUpSize / TotalBackupSetSize;
                     }
                     else
                     {

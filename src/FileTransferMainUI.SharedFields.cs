@@ -72,7 +72,7 @@ namespace ObbeZa
         private void SettleCompletedItemInList(int itransferindex, bool bStopped)
         {
             // The configured period is in seconds, so 30 gives 30000 ms.
-            int timer = Convert.ToInt32(ToolPlatform.Instance.GetRemoveGuiCompletedTimerPeriod()) * 1000;
+            int timer = ToolPlatform.Instance.GetRemoveGuiCompletedTimerPeriod() * 1000;
             // This blocks the calling thread, so it must never run on the UI thread. Callers start
             // it on its own thread.
             Thread.Sleep(timer);

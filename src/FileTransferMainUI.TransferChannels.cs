@@ -71,7 +71,7 @@ namespace ObbeZa
                     lock (_lockSend75Object)
                     {
                         byte[] b = new byte[1];
-                        b[0] = (byte)75;
+                        b[0] = 75;
                         SocketCommunication.GetInstance.Send(b, 1, 0);
 
                         // BitConverter uses machine byte order, little-endian on x86. Channel 3

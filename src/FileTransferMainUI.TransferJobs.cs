@@ -215,8 +215,7 @@ namespace ObbeZa
                 // nothing moves.
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    var progressBars = MultipleFTList.Where(x => x.TransferIndex == itansferindex);
-                    var elementToMoveToTop = progressBars?.FirstOrDefault();
+                    var elementToMoveToTop = MultipleFTList.Where(x => x.TransferIndex == itansferindex).FirstOrDefault();
 
                     if (elementToMoveToTop != null)
                     {
@@ -237,8 +236,7 @@ namespace ObbeZa
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    var progressBars = MultipleFTList.Where(x => x.TransferIndex == itansferindex);
-                    var elementToMoveToTop = progressBars?.FirstOrDefault();
+                    var elementToMoveToTop = MultipleFTList.Where(x => x.TransferIndex == itansferindex).FirstOrDefault();
 
                     if (elementToMoveToTop != null)
                     {
