@@ -97,7 +97,7 @@ namespace ObbeZa
 
                 // Operator precedence makes this (suiteLaunch && !SuiteReconnect && connType == 3)
                 // || connType == 4, so connType 4 passes regardless of the launch flags.
-                if ((App.suiteLaunch && App.SuiteReconnect == false) && App.connType == 3 || App.connType == 4)
+                if ((App.suiteLaunch && App.SuiteReconnect == false) && App.connType == (int)App.ConnectionType.PeerToProxyToTcpTun || App.connType == (int)App.ConnectionType.WebEnv)
                 {
                     if (VersionCheckForSessionId() >= 0)
                     {
@@ -149,7 +149,7 @@ namespace ObbeZa
                 // For connTypes 2 and 4 the start-time call waits up to 30 seconds for
                 // TriggerUpdateSessionStartTimeEvent, which must be signalled first because the
                 // post data reads bSessionSwitchedToUDP to choose UDP or TCP.
-                if (App.connType == 2 || App.connType == 4)
+                if (App.connType == (int)App.ConnectionType.PMPWebSocket || App.connType == (int)App.ConnectionType.WebEnv)
                 {
                     RPCFTLog.WriteLogFile("Wait UpdateSessionStartTime Start");
                     UpdateSessionStartTimeEvent();
@@ -219,7 +219,7 @@ namespace ObbeZa
             string sViewerIP = string.Empty;
             string sFtConnType = string.Empty;
 
-            if (App.connType == 2 || App.connType == 4)
+            if (App.connType == (int)App.ConnectionType.PMPWebSocket || App.connType == (int)App.ConnectionType.WebEnv)
             {
                 sViewerIP = ini.Read("IP", "General Settings");
                 RPCFTLog.WriteLogFile("GetSessionStartTimePostData bSessionSwitchedToUDP : " + bSessionSwitchedToUDP.ToString());
@@ -321,7 +321,7 @@ namespace ObbeZa
 
                     // Precedence again: connType 4 passes on its own, skipping the version and
                     // product checks.
-                    if (VersionCheckForSessionId() >= 0 && App.strProductname != "Helpdesk" && App.connType == 3 || App.connType == 4)
+                    if (VersionCheckForSessionId() >= 0 && App.strProductname != "Helpdesk" && App.connType == (int)App.ConnectionType.PeerToProxyToTcpTun || App.connType == (int)App.ConnectionType.WebEnv)
                     {
                         RPCFTLog.WriteLogFile("Before UpdateSessionEndTime");
 

@@ -336,19 +336,19 @@ namespace ObbeZa
             }
             if (bIsChannel1Free)
             {
-                ichannelnumber = 3;
+                ichannelnumber = (int)JALVERAConstants.ConFTChannels.FTChannel1;
                 bIsChannel1Free = false;
                 return true;
             }
             else if (bIsChannel2Free)
             {
-                ichannelnumber = 5;
+                ichannelnumber = (int)JALVERAConstants.ConFTChannels.ShareFilesBetweenColleaguesChannel;
                 bIsChannel2Free = false;
                 return true;
             }
             else if (bIsChannel3Free)
             {
-                ichannelnumber = 7;
+                ichannelnumber = (int)JALVERAConstants.ConFTChannels.ExchangeUserDetailsChannel;
                 bIsChannel3Free = false;
                 return true;
             }
@@ -373,12 +373,12 @@ namespace ObbeZa
         /// </summary>
         public int GetIndexWithChannel(int channelnumber)
         {
-            if (channelnumber == 4)
-                channelnumber = 3;
-            else if (channelnumber == 6)
-                channelnumber = 5;
-            else if (channelnumber == 8)
-                channelnumber = 7;
+            if (channelnumber == (int)JALVERAConstants.ConFTChannels.FTChannel12)
+                channelnumber = (int)JALVERAConstants.ConFTChannels.FTChannel1;
+            else if (channelnumber == (int)JALVERAConstants.ConFTChannels.ShareFilesBetweenColleaguesChannel2)
+                channelnumber = (int)JALVERAConstants.ConFTChannels.ShareFilesBetweenColleaguesChannel;
+            else if (channelnumber == (int)JALVERAConstants.ConFTChannels.ExchangeUserDetailsChannel2)
+                channelnumber = (int)JALVERAConstants.ConFTChannels.ExchangeUserDetailsChannel;
 
             ProgressBarViewModel SelectedProgressBarViewModel = MultipleFTList.Where(x => x.ChannelNumber == channelnumber && x.IsTransferGoingOn).FirstOrDefault();
             if (SelectedProgressBarViewModel != null)
@@ -392,11 +392,11 @@ namespace ObbeZa
         /// </summary>
         private void UpdateMultipleTransferChannel(int channelnumber)
         {
-            if (channelnumber == 3)
+            if (channelnumber == (int)JALVERAConstants.ConFTChannels.FTChannel1)
                 bIsChannel1Free = true;
-            else if (channelnumber == 5)
+            else if (channelnumber == (int)JALVERAConstants.ConFTChannels.ShareFilesBetweenColleaguesChannel)
                 bIsChannel2Free = true;
-            else if (channelnumber == 7)
+            else if (channelnumber == (int)JALVERAConstants.ConFTChannels.ExchangeUserDetailsChannel)
                 bIsChannel3Free = true;
             RPCFTLog.WriteLogFile("UpdateMultipleTransferChannel channelnumber : " + channelnumber.ToString());
         }
@@ -671,7 +671,7 @@ namespace ObbeZa
             {
                 if (App.bSupportMultipleFT)
                 {
-                    int channelnumber = 3;
+                    int channelnumber = (int)JALVERAConstants.ConFTChannels.FTChannel1;
                     if (!ViewerMainClassDic.ContainsKey(channelnumber))
                     {
                         ViewerMainClassDic[channelnumber] = new ViewerMainClass(this, channelnumber);
@@ -781,7 +781,7 @@ namespace ObbeZa
 
                 // Only con 0 and channel 3 count as a host response, and only when the info is
                 // non-empty.
-                if (con == 0 || con == 3)
+                if (con == 0 || con == (int)JALVERAConstants.ConFTChannels.FTChannel1)
                 {
                     if (!String.IsNullOrEmpty(remotepairinfo))
                         bRecievedUDPResposnseFromHost = true;
