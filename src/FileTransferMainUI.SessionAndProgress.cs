@@ -40,7 +40,7 @@ namespace ObbeZa
                             if(SocketCommunication.GetInstance.CheckIfWebSock1Connected())
                             {
                                 byte[] bsendData = new byte[1];
-                                bsendData[0] = (byte)171;
+                                bsendData[0] = 171;
                                 SocketCommunication.GetInstance.Send(bsendData, 1, 0, false);
                             }
                             else
@@ -97,7 +97,7 @@ namespace ObbeZa
 
                 // Operator precedence makes this (suiteLaunch && !SuiteReconnect && connType == 3)
                 // || connType == 4, so connType 4 passes regardless of the launch flags.
-                if ((App.suiteLaunch && App.SuiteReconnect == false) && App.connType == 3 || App.connType == 4)
+                if ((App.suiteLaunch && App.SuiteReconnect == false) && App.connType == (int)App.ConnectionType.PeerToProxyToTcpTun || App.connType == (int)App.ConnectionType.WebEnv)
                 {
                     if (VersionCheckForSessionId() >= 0)
                     {
@@ -149,7 +149,7 @@ namespace ObbeZa
                 // For connTypes 2 and 4 the start-time call waits up to 30 seconds for
                 // TriggerUpdateSessionStartTimeEvent, which must be signalled first because the
                 // post data reads bSessionSwitchedToUDP to choose UDP or TCP.
-                if (App.connType == 2 || App.connType == 4)
+                if (App.connType == (int)App.ConnectionType.PMPWebSocket || App.connType == (int)App.ConnectionType.WebEnv)
                 {
                     RPCFTLog.WriteLogFile("Wait UpdateSessionStartTime Start");
                     UpdateSessionStartTimeEvent();
@@ -168,20 +168,20 @@ namespace ObbeZa
                 {
                     string sFtSessionId = string.Empty;
 
-                    StartTimeAPIV4 sTarterObj = new StartTimeAPIV4();
+                    StartTimeAPIV4 startTimeReply = new StartTimeAPIV4();
                     try
                     {
-                        // A malformed reply is swallowed here; sTarterObj then holds either the
+                        // A malformed reply is swallowed here; startTimeReply then holds either the
                         // empty default or null, and either way no session id is stored.
-                        sTarterObj = JsonConvert.DeserializeObject<StartTimeAPIV4>(sResult);
+                        startTimeReply = JsonConvert.DeserializeObject<StartTimeAPIV4>(sResult);
                     }
                     catch(Exception)
                     {
                     }
 
-                    if (sTarterObj != null && sTarterObj.status == "OK" && sTarterObj.code == 200 && sTarterObj.message != null)
+                    if (startTimeReply != null && startTimeReply.status == "OK" && startTimeReply.code == 200 && startTimeReply.message != null)
                     {
-                        sFtSessionId = sTarterObj.message.log_session_id;
+                        sFtSessionId = startTimeReply.message.log_session_id;
                     }
                   
                     // The returned log_session_id is stored under the host machine's section; the
@@ -219,7 +219,7 @@ namespace ObbeZa
             string sViewerIP = string.Empty;
             string sFtConnType = string.Empty;
 
-            if (App.connType == 2 || App.connType == 4)
+            if (App.connType == (int)App.ConnectionType.PMPWebSocket || App.connType == (int)App.ConnectionType.WebEnv)
             {
                 sViewerIP = ini.Read("IP", "General Settings");
                 RPCFTLog.WriteLogFile("GetSessionStartTimePostData bSessionSwitchedToUDP : " + bSessionSwitchedToUDP.ToString());
@@ -321,7 +321,7 @@ namespace ObbeZa
 
                     // Precedence again: connType 4 passes on its own, skipping the version and
                     // product checks.
-                    if (VersionCheckForSessionId() >= 0 && App.strProductname != "Helpdesk" && App.connType == 3 || App.connType == 4)
+                    if (VersionCheckForSessionId() >= 0 && App.strProductname != "Helpdesk" && App.connType == (int)App.ConnectionType.PeerToProxyToTcpTun || App.connType == (int)App.ConnectionType.WebEnv)
                     {
                         RPCFTLog.WriteLogFile("Before UpdateSessionEndTime");
 
@@ -451,9 +451,9 @@ namespace ObbeZa
 
                         // The upload runs on its own thread so the transfer path is not held up by
                         // the 30-second web call.
-                        Thread OnPutServiceInBackgroundSO = new Thread(() => { StartFTLogAPI(sFTJsonFullPath,sType); });
-                        OnPutServiceInBackgroundSO.SetApartmentState(ApartmentState.STA);
-                        OnPutServiceInBackgroundSO.Start();
+                        Thread logUploadThread = new Thread(() => { StartFTLogAPI(sFTJsonFullPath,sType); });
+                        logUploadThread.SetApartmentState(ApartmentState.STA);
+                        logUploadThread.Start();
                     }
                 }
             }
@@ -568,23 +568,23 @@ namespace ObbeZa
                 }
 
                 var t = time.TotalSeconds;
-                var BackedupSize = GetTotalBackupSetSize(itransferindex);
+                var transferTotalSize = GetTotalBackupSetSize(itransferindex);
 
-                var totalsizeleft = BackedupSize - CurrentBackedupsize;
+                var totalsizeleft = transferTotalSize - CurrentBackedupsize;
                 string sDisplayString = string.Empty;
 
                 // Speed is average bytes per second since the start; for example 50 MB done in 10
                 // s with 150 MB total gives 5 MB/s and 20 s left.
-                if (CurrentBackedupsize < BackedupSize && t != 0.0)
+                if (CurrentBackedupsize < transferTotalSize && t != 0.0)
                 {
-                    var bytessec = (double)CurrentBackedupsize / t;
+                    var bytessec = CurrentBackedupsize / t;
 
                     long timeLeft = 0;
                     try
                     {
                         // When less than one byte per second has moved the cast gives 0 and the
                         // division throws; timeLeft then stays 0.
-                        timeLeft = (BackedupSize - CurrentBackedupsize) / (long)bytessec;
+                        timeLeft = (transferTotalSize - CurrentBackedupsize) / (long)bytessec;
                     }
                     catch (Exception e1)
                     {
@@ -592,11 +592,11 @@ namespace ObbeZa
                     }
                     RemainingTimeDic[itransferindex] = timeLeft;
 
-                    if (BackedupSize > 0)
+                    if (transferTotalSize > 0)
                     {
                         // Integer percentage: 30 of 120 bytes gives 25; the multiply happens
                         // before the divide to keep precision.
-                        progress = (CurrentBackedupsize * 100 / BackedupSize);
+                        progress = (CurrentBackedupsize * 100 / transferTotalSize);
                     }
 
                     var filesremaining = GetTotalBackupFileCount(itransferindex) - GetCurrentBackupFileCount(itransferindex);
@@ -913,7 +913,7 @@ namespace ObbeZa
 
                     if (TotalBackupSetSize > 0)
                     {
-                        progressPercentage = (double)CurrentBackedUpSize / (double)TotalBackupSetSize;
+                        progressPercentage = (double)CurrentBackedUpSize / TotalBackupSetSize;
                     }
                     else
                     {
