@@ -265,7 +265,7 @@ namespace ObbeZa
 
                 if (App.ViewerModule == ModuleType.Viewer)
                 {
-                    bool IsfileFilg = false;
+                    bool isTransferRunning = false;
                     // The keys are copied first, so changes to stopFTDic during the loop do not
                     // invalidate the enumeration.
                     List<int> lstkeys = new List<int>(App.stopFTDic.Keys);
@@ -277,12 +277,12 @@ namespace ObbeZa
                         {
                             if (GetViewerToHost(key) || GetHostToViewer(key))
                             {
-                                IsfileFilg = true;
+                                isTransferRunning = true;
                             }
                         }
                     }
 
-                    if (IsfileFilg)
+                    if (isTransferRunning)
                     {
                         if (!CommonUtilityFunctions.ShowMsgBox(this, global::ObbeZa.Properties.strings.Messagr_FiletransferisinprogressDoyouwanttoabortFileTransfer, MsgBoxIcon.Information, ""))
                         {
@@ -835,7 +835,7 @@ namespace ObbeZa
                 // Everything else, including a total at or above the set size, is shown as 100%.
                 if (CurrentBackedUpSize < TotalsetSize && duration != 0)
                 {
-                    double rateOfspeed_UBD = CurrentBackedUpSize / duration;
+                    double bytesPerSecond = CurrentBackedUpSize / duration;
                     if (prevbackupPath == string.Empty || prevbackupPath.Trim() != path.Trim())
                     {
                         prevbackupPath = path.Trim();
@@ -849,7 +849,7 @@ namespace ObbeZa
                         // after 10 s gives 3,000,000 B/s, and 90,000,000 / 3,000,000 = 30 s. Below
                         // 1 byte per second the cast makes the divisor 0, the
                         // DivideByZeroException is logged, and remainingTime stays 0.
-                        remainingTime = (TotalsetSize - CurrentBackedUpSize) / (long)rateOfspeed_UBD;
+                        remainingTime = (TotalsetSize - CurrentBackedUpSize) / (long)bytesPerSecond;
                     }
                     catch (Exception ex)
                     {
