@@ -348,7 +348,7 @@ namespace ObbeZa
                 // OnClose writes to ClientPipe whenever suiteLaunch is false, so with other
                 // connection types that write depends on ClientPipe having been set somewhere
                 // else.
-                if (App.connType == 1 || App.connType == 2)
+                if (App.connType == (int)ConnectionType.JALVERAPrivateLan || App.connType == (int)ConnectionType.JALVERAPrivateDirect)
                 {
                     //Server Pipe
                     this.ServerPipe = new NamedPipeServer(this);
@@ -521,9 +521,9 @@ namespace ObbeZa
                     this.InitializeGeneralFlow(reconection: true);
                 }
 
-                if (App.connType == 2)
+                if (App.connType == (int)ConnectionType.JALVERAPrivateDirect)
                 {
-                    App.connType = 4;
+                    App.connType = (int)ConnectionType.JALVERASuiteDirect;
                     RPCFTLog.WriteLogFile("StartConnection 1");
                     this.StartConnection(isReconnection: true);
                 }
@@ -658,7 +658,7 @@ namespace ObbeZa
 
                     if (GetHostToViewer(itansferindex))
                     {
-                        if (App.connType == 1 || App.connType == 3) //LAN
+                        if (App.connType == (int)ConnectionType.JALVERAPrivateLan || App.connType == (int)ConnectionType.JALVERASuiteLan) //LAN
                         {
                             if (LANStringSocket != null && LANStringSocket.Connected)
                             {
@@ -670,13 +670,13 @@ namespace ObbeZa
                                 Thread.Sleep(100);
 
                                 byte[] message = new byte[1];
-                                message[0] = (byte)45;
+                                message[0] = (byte)FTStringMsgType.StopAllFT;
                                 LANStringSocket.Send(message, 1, SocketFlags.None);
                                 RPCFTLog.WriteLogFile("LAN: H2V FileTransfer aborted by user");
 
                             }
                         }
-                        else if (App.connType == 2 || App.connType == 4) //WEB
+                        else if (App.connType == (int)ConnectionType.JALVERAPrivateDirect || App.connType == (int)ConnectionType.JALVERASuiteDirect) //WEB
                         {
                             if (webSock != null && webSock.isConnected)
                             {
@@ -686,7 +686,7 @@ namespace ObbeZa
 
                                 // Over a web socket, the cancel code goes as the text "45" instead
                                 // of a raw byte.
-                                webSock.SendData(45.ToString());
+                                webSock.SendData(((int)FTStringMsgType.StopAllFT).ToString());
                                 RPCFTLog.WriteLogFile("WS: H2V FileTransfer aborted by user");
                             }
                             RPCFTLog.WriteLogFile("websock connection");
@@ -702,22 +702,22 @@ namespace ObbeZa
                         App.stopFTDic[itansferindex] = true;
 
                         Thread.Sleep(100);
-                        if (App.connType == 1 || App.connType == 3) //LAN
+                        if (App.connType == (int)ConnectionType.JALVERAPrivateLan || App.connType == (int)ConnectionType.JALVERASuiteLan) //LAN
                         {
                             if (LANStringSocket != null && LANStringSocket.Connected)
                             {
                                 byte[] message = new byte[1];
-                                message[0] = (byte)45;
+                                message[0] = (byte)FTStringMsgType.StopAllFT;
                                 LANStringSocket.Send(message, 1, SocketFlags.None);
                                 RPCFTLog.WriteLogFile("LAN: V2H FileTransfer aborted by user");
 
                             }
                         }
-                        else if (App.connType == 2 || App.connType == 4) //WEB
+                        else if (App.connType == (int)ConnectionType.JALVERAPrivateDirect || App.connType == (int)ConnectionType.JALVERASuiteDirect) //WEB
                         {
                             if (webSock != null && webSock.isConnected)
                             {
-                                webSock.SendData(45.ToString());
+                                webSock.SendData(((int)FTStringMsgType.StopAllFT).ToString());
                                 RPCFTLog.WriteLogFile("WS: V2H FileTransfer aborted by user");
                             }
                         }
