@@ -213,10 +213,10 @@ namespace ObbeZa
                     // Confirmation text longer than 41 characters is cut to 32 characters plus
                     // "...", and the full text moves to the tooltip. Text of 41 characters or
                     // fewer is shown as it is.
-                    if (CancelConfirmation.Text.ToString().Length > 41)
+                    if (CancelConfirmation.Text.Length > 41)
                     {
-                        CancelConfirmation.ToolTip = CancelConfirmation.Text.ToString();
-                        CancelConfirmation.Text = CancelConfirmation.Text.ToString().Substring(0, 32) + "...";
+                        CancelConfirmation.ToolTip = CancelConfirmation.Text;
+                        CancelConfirmation.Text = CancelConfirmation.Text.Substring(0, 32) + "...";
                     }
                     else
                     {
@@ -757,7 +757,7 @@ namespace ObbeZa
             {
                 RPCFTLog.WriteLogFile("UserClose Send 47");
                 byte[] message = new byte[1];
-                message[0] = (byte)47;
+                message[0] = 47;
 
                 try
                 {
@@ -829,7 +829,7 @@ namespace ObbeZa
             if (!bH2VClose)
             {
                 byte[] message = new byte[1];
-                message[0] = (byte)37;
+                message[0] = 37;
 
                 try
                 {

@@ -366,7 +366,7 @@ namespace ObbeZa
             // Moves the caret to the end after every change, so the newest text stays in view.
             try
             {
-                (sender as TextBox).CaretIndex = (sender as TextBox).Text.ToString().Length;
+                (sender as TextBox).CaretIndex = (sender as TextBox).Text.Length;
             }
             catch (Exception ex)
             {
