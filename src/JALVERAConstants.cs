@@ -10,7 +10,7 @@ namespace ObbeZa
     public static class JALVERAConstants
     {
         // transfer_type and transfer_status of the transfer log: the direction names that
-        // UploadTransferLogsToWeb is called with, and the status that it sends (FileTransferMainUI.8.xaml.cs).
+        // UploadTransferLogsToWeb is called with, and the status that it sends.
         public const string FT_DOWNLOAD = "DOWNLOAD";
         public const string FT_UPLOAD = "UPLOAD";
         public const string FT_SUCCESS = "SUCCESS";
@@ -63,16 +63,16 @@ namespace ObbeZa
             END_OF_FT_H2V = 52,
             // -50 is the switch to UDP, in both directions (FileTransferH2V.cs log, FileTransferV2H.cs CheckForUDPSwitch).
             H2V_UDP_SWITCH = -50,
-            // -5 is the stop marker of a file (nStopFlag in FileTransferV2H.cs, "recieved -5" in FileTransferH2V.2.cs).
+            // -5 is the stop marker of a file (nStopFlag in FileTransferV2H.cs, "recieved -5" in FileTransferH2V ReceiveEnumeratedItemListFromHost).
             H2V_STARTRESUME_FAILURE = -5,
-            // -8 is the host's answer for missing permissions (FileTransferMainUI.5.xaml.cs delete).
+            // -8 is the host's answer for missing permissions (RemoteDeleteFolderAsync, RemoteDeleteFileAsync).
             H2V_HOST_PERMISSION_ERROR = -8
         }
 
         /// <summary>
         /// A download's exchange. FILE_UPLOAD_FILE_CMD is 17, the upload-file command
         /// (FileTransferV2H.cs InitiateV2HNormalTransfer); the rest are chosen after 21, the
-        /// download request (FileTransferH2V.2.cs).
+        /// download request (FileTransferH2V SendDatatoHost).
         /// </summary>
         public enum H2V_FTP
         {
