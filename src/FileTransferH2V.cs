@@ -373,7 +373,7 @@ namespace ObbeZa
                 {
                     if (!App.GetH2VPartialTransferFailure(itansferindex))
                     {
-                        bool isSkipedRentSingleItem = false;
+                        bool isSkippedCurrentItem = false;
                         if (bOverrideCancelled)
                         {
                             BInstance.UpdateProgress(ObbeZa.Properties.strings.Text_SkippedFiletransfer, channelnumber);
@@ -385,7 +385,7 @@ namespace ObbeZa
                                 {
                                     BInstance.MultipleFTList.Remove(currentpgv);
                                 });
-                                isSkipedRentSingleItem = true;
+                                isSkippedCurrentItem = true;
                                 BInstance.UpdateMultipleTransferLogsUI(currentpgv.DisplayName + " set remote to local transfer skipped");
                             }
 
@@ -406,7 +406,7 @@ namespace ObbeZa
                         }
                         else
                         {
-                            if (!isSkipedRentSingleItem)
+                            if (!isSkippedCurrentItem)
                             {
                                 BInstance.UpdateMultipleTransferLogsUI(BInstance.GetMultipleTransferProgressItemDisplayName(itansferindex) + " set remote to local transfer completed");
                             }
@@ -951,7 +951,7 @@ namespace ObbeZa
             bool bTransferSuccess = true;
 
             bool bh2vNoPermission = false;
-            bool bhosterror = false;
+            bool bUncompressedChunk = false;
             string strFilePath = filePath;
 
             bool EOFSent = false;
@@ -1063,12 +1063,12 @@ namespace ObbeZa
                     SocketCommunication.GetInstance.Receive(ref b_bCompressed, 4, 0, con, true);
                     int ibCompressedByte = BitConverter.ToInt32(b_bCompressed, 0);
                     if (ibCompressedByte == 0)
-                        bhosterror = true;
+                        bUncompressedChunk = true;
                     else
-                        bhosterror = false;
+                        bUncompressedChunk = false;
                     if (App.connType == 2 || App.connType == 4 || (App.ISHostMAC == true && BInstance.VersionCheckForRemoveEncryption() >= 0))
                     {
-                        if (!bhosterror)
+                        if (!bUncompressedChunk)
                         {
                             byte[] rDataBuffer = new byte[ibCompressedByte];
                             SocketCommunication.GetInstance.Receive(ref rDataBuffer, ibCompressedByte, 0, con, true);
@@ -1117,16 +1117,16 @@ namespace ObbeZa
                     else
                     {
                         //Compress800 Header Info
-                        byte[] b_desizeCompressed3 = new byte[4];
-                        SocketCommunication.GetInstance.Receive(ref b_desizeCompressed3, 4, 0, con, true);
-                        int desizeCompressed = BitConverter.ToInt32(b_desizeCompressed3, 0);
-                        if (!bhosterror)
+                        byte[] b_encryptedLength = new byte[4];
+                        SocketCommunication.GetInstance.Receive(ref b_encryptedLength, 4, 0, con, true);
+                        int encryptedLength = BitConverter.ToInt32(b_encryptedLength, 0);
+                        if (!bUncompressedChunk)
                         {
-                            byte[] rDataBuffer = new byte[desizeCompressed];
-                            SocketCommunication.GetInstance.Receive(ref rDataBuffer, desizeCompressed, 0, con, true);
+                            byte[] rDataBuffer = new byte[encryptedLength];
+                            SocketCommunication.GetInstance.Receive(ref rDataBuffer, encryptedLength, 0, con, true);
                             //Decryption
-                            byte[] encryptedbuffer = encryptTool.DecryptData(rDataBuffer);
-                            byte[] actualData = compressTool.UncompressData(encryptedbuffer);
+                            byte[] decryptedChunk = encryptTool.DecryptData(rDataBuffer);
+                            byte[] actualData = compressTool.UncompressData(decryptedChunk);
                             if (actualData.Length != 0)
                             {
                                 try
@@ -1143,8 +1143,8 @@ namespace ObbeZa
                         }
                         else
                         {
-                            byte[] rDataBuffer = new byte[desizeCompressed];
-                            SocketCommunication.GetInstance.Receive(ref rDataBuffer, desizeCompressed, 0, con, true);
+                            byte[] rDataBuffer = new byte[encryptedLength];
+                            SocketCommunication.GetInstance.Receive(ref rDataBuffer, encryptedLength, 0, con, true);
                             byte[] decryptbuffer = encryptTool.DecryptData(rDataBuffer);
                             if (decryptbuffer.Length != 0)
                             {
