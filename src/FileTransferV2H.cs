@@ -932,10 +932,10 @@ namespace ObbeZa
 
                     if (fIndex >= 0)
                     {
-                        LatestFileDetails GetServertFilelist = V2HResumeTransferList[fIndex];
-                        if (GetServertFilelist != null)
+                        LatestFileDetails resumeFileDetails = V2HResumeTransferList[fIndex];
+                        if (resumeFileDetails != null)
                         {
-                            string strSourceFilePath = GetServertFilelist.filepath;
+                            string strSourceFilePath = resumeFileDetails.filepath;
 
                             RPCFTLog.WriteLogFile(con + " -> v2h viewer resume path : " + strSourceFilePath);
 
@@ -945,7 +945,7 @@ namespace ObbeZa
                                 {
                                     Rfiledetails = GetFileDetailsInfo(strSourceFilePath);
 
-                                    if ((GetServertFilelist.lmd == Rfiledetails.lmd) && (GetServertFilelist.size == Rfiledetails.size))
+                                    if ((resumeFileDetails.lmd == Rfiledetails.lmd) && (resumeFileDetails.size == Rfiledetails.size))
                                     {
                                         bResume = false;
                                         V2HResumeTransferList.RemoveAt(fIndex);
@@ -1674,13 +1674,13 @@ namespace ObbeZa
             // Get File details (size,lmd)
             if (System.IO.File.Exists(strPath))
             {
-                LatestFileDetails GetServefile = GetFileDetailsInfo(strPath);
-                CommonEnum.GetInstance.UpdateLatestTransferFilesQueue(GetServefile, con);
+                LatestFileDetails sourceFileDetails = GetFileDetailsInfo(strPath);
+                CommonEnum.GetInstance.UpdateLatestTransferFilesQueue(sourceFileDetails, con);
 
                 // Send Protocol
                 SocketCommunication.GetInstance.SendOneByteProtocol(17, con, true);
 
-                istransfersuccess = StartFileTransfer(strPath, GetServefile, false, 0, con, itansferindex, _bufferSize, bBigChuckTransfer, bSingleAckTransfer, b25AckTransfer, ref AckCounter, ref AdvancePacketCount);
+                istransfersuccess = StartFileTransfer(strPath, sourceFileDetails, false, 0, con, itansferindex, _bufferSize, bBigChuckTransfer, bSingleAckTransfer, b25AckTransfer, ref AckCounter, ref AdvancePacketCount);
             }
             else
             {
