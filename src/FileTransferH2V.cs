@@ -567,8 +567,7 @@ namespace ObbeZa
             App.IsEnableUdpConnectionDic[con] = true;
             App.IsUdpConnectionDic[con] = true;
             RPCFTLog.WriteLogFile("Switch to UDP download file 2 : " + con.ToString());
-            string SyncLMDpath = "[H2V] - Switch to UDP Sync ack";
-            CommonEnum.GetInstance.Send172AliveACK(con, -1, false, SyncLMDpath);
+            CommonEnum.GetInstance.Send172AliveACK(con, -1, false, "[H2V] - Switch to UDP Sync ack");
         }
 
 
@@ -604,8 +603,7 @@ namespace ObbeZa
                         BInstance.Dispatcher.Invoke(DispatcherPriority.Normal,
                         new MethodInvoker(delegate ()
                         {
-                            Window wnd = BInstance;
-                            result1 = CommonUtilityFunctions.ShowMsgBox(wnd, ObbeZa.Properties.strings.Message_FileexitsinRemoteComputerDoyouwanttooverwritetheexistingfile, 3, "RemotePC");
+                            result1 = CommonUtilityFunctions.ShowMsgBox(BInstance, ObbeZa.Properties.strings.Message_FileexitsinRemoteComputerDoyouwanttooverwritetheexistingfile, 3, "RemotePC");
                         }));
                         if (result1)
                         {

@@ -1439,8 +1439,7 @@ namespace ObbeZa
                     //100 Files Sync
                     if (!bBigChuckTransfer && JALVERA_FT_jsonEnumerationFlow && i % itemcountsync == 0 && i != 0)
                     {
-                        string ErrMsg1 = "[V2H] - 100 files Sync 1 ack : " + i;
-                        CommonEnum.GetInstance.Send172AliveACK(con, -1, true, ErrMsg1);
+                        CommonEnum.GetInstance.Send172AliveACK(con, -1, true, "[V2H] - 100 files Sync 1 ack : " + i);
                     }
                 }
 
@@ -1455,8 +1454,7 @@ namespace ObbeZa
                 {
                     if (App.GetIsUdpConnection(con))
                     {
-                        string ErrMsg3 = "[V2H] - UDP End Sync 1 ack";
-                        CommonEnum.GetInstance.Send172AliveACK(con, -1, true, ErrMsg3);
+                        CommonEnum.GetInstance.Send172AliveACK(con, -1, true, "[V2H] - UDP End Sync 1 ack");
                     }
                 }
                 catch (Exception ex)
@@ -1665,8 +1663,7 @@ namespace ObbeZa
             Thread.Sleep(100);
             RPCFTLog.WriteLogFile("Switch to UDP upload file con 2 : " + con);
 
-            string ErrMsg3 = "[V2H] - Switch to UDP Sync ack";
-            CommonEnum.GetInstance.Send172AliveACK(con, -1, false, ErrMsg3);
+            CommonEnum.GetInstance.Send172AliveACK(con, -1, false, "[V2H] - Switch to UDP Sync ack");
         }
 
         private void InitiateV2HNormalTransfer(string strPath, int con, int itansferindex, int _bufferSize, bool bBigChuckTransfer, bool bSingleAckTransfer, bool b25AckTransfer, ref int AckCounter, ref int AdvancePacketCount, ref bool istransfersuccess)
@@ -1875,8 +1872,7 @@ namespace ObbeZa
                 {
                     if (stopFTstatus && App.GetIsUdpConnection(con))
                     {
-                        string ErrMsg1 = "[V2H] - Abort 2 ack";
-                        CommonEnum.GetInstance.Send172AliveACK(con, 0, true, ErrMsg1);
+                        CommonEnum.GetInstance.Send172AliveACK(con, 0, true, "[V2H] - Abort 2 ack");
                     }
                 }
                 catch (Exception ee)
