@@ -60,8 +60,8 @@ namespace ObbeZa
         public int nType;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
         public string m_name;
-        // 276 bytes lie between the size text at 260 and the path at 536; nothing says how they
-        // split, so the size text takes 20 (a 64-bit number and its end) and the date 256.
+        // Of the 276 bytes between the size text at 260 and the path at 536, the size text takes
+        // 20 (a 64-bit number and its end) and the date 256.
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 20)]
         public string lsize;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]

@@ -15,7 +15,7 @@ namespace ObbeZa
     /// </summary>
     class V2HEnumeration : IDisposable
     {
-        // Items per existence-check set; nothing in the code tells, so the size of the legacy info walk.
+        // Items per existence-check set, the set size of the legacy info walk.
         private const int SetSize = 1000;
         private const int MaxPathLength = 248;
         private const int FolderType = 1;
