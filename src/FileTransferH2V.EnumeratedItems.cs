@@ -315,7 +315,7 @@ namespace ObbeZa
             if (b_response_ack != null)
             {
                 TotalBackupSetSize = BitConverter.ToInt64(b_response_ack, 0);
-                TotalBackupSetSize = TotalBackupSetSize - (long)TotalSizeToSkipH2V;
+                TotalBackupSetSize = TotalBackupSetSize - TotalSizeToSkipH2V;
                 RPCFTLog.WriteLogFile("Total size recieved from host: " + TotalBackupSetSize.ToString() + "  Skipped: " + TotalSizeToSkipH2V.ToString());
                 // Check if disk is capable of storing data
                 try

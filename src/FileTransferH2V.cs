@@ -359,7 +359,7 @@ namespace ObbeZa
         private void SendAndWaitForH2VAck(int itansferindex, int channelnumber, int con)
         {
             byte[] packetType = new byte[1];
-            packetType[0] = (byte)52; //FT_H2V_END  
+            packetType[0] = (byte)JALVERAConstants.COMMAND.END_OF_FT_H2V;
             SocketCommunication.GetInstance.Send(packetType, 1, con, true);
 
             if (new Version(App.hostVersion.Trim()) > new Version("7.3.1") || BInstance.JALVERA_FT_H_OSTYPE == 7 || App.hostOsType == "6" || App.hostOsType == "4")

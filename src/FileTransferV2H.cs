@@ -843,7 +843,7 @@ namespace ObbeZa
                             if (V2HResumeStatus)
                             {
                                 V2HEnumItemsInfoWithStatus v2henum_status = new V2HEnumItemsInfoWithStatus();
-                                List<V2HEnumItemsInfo> v2henum_checkexistence_list = ResumePathsList.Select(x => new V2HEnumItemsInfo { filepath = GetConvertedHostFilePath(x.filepath), type = 0 }).ToList();
+                                List<V2HEnumItemsInfo> v2henum_checkexistence_list = ResumePathsList.Select(x => new V2HEnumItemsInfo { filepath = GetConvertedHostFilePath(x.filepath), type = (int)SharedConstant.NodeType.PLAIN_FILE }).ToList();
                                 v2henum_status.v2h_items_details_for_existence_check = v2henum_checkexistence_list;
                                 v2henum_status.status = "completed";
                                 string jsonData = JsonConvert.SerializeObject(v2henum_status);
@@ -2034,7 +2034,7 @@ namespace ObbeZa
             fd.transfer_status = string.Empty;
             fd.host_ip = App.HostPublicIP;
             fd.viewer_name = App.ViewerHostDec;
-            if (App.connType == 1 || App.connType == 3)
+            if (App.connType == (int)JALVERAConstants.CONN.LAN || App.connType == (int)JALVERAConstants.CONN.P2P)
             {
                 fd.viewer_ip = App.ViewerLocalIP;
             }
