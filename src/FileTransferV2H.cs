@@ -843,7 +843,7 @@ namespace ObbeZa
                             if (V2HResumeStatus)
                             {
                                 V2HEnumItemsInfoWithStatus v2henum_status = new V2HEnumItemsInfoWithStatus();
-                                List<V2HEnumItemsInfo> v2henum_checkexistence_list = ResumePathsList.Select(x => new V2HEnumItemsInfo { filepath = GetConvertedHostFilePath(x.filepath), type = 0 }).ToList();
+                                List<V2HEnumItemsInfo> v2henum_checkexistence_list = ResumePathsList.Select(x => new V2HEnumItemsInfo { filepath = GetConvertedHostFilePath(x.filepath), type = (int)SharedConstant.NodeType.PLAIN_FILE }).ToList();
                                 v2henum_status.v2h_items_details_for_existence_check = v2henum_checkexistence_list;
                                 v2henum_status.status = "completed";
                                 string jsonData = JsonConvert.SerializeObject(v2henum_status);
@@ -932,10 +932,10 @@ namespace ObbeZa
 
                     if (fIndex >= 0)
                     {
-                        LatestFileDetails GetServertFilelist = V2HResumeTransferList[fIndex];
-                        if (GetServertFilelist != null)
+                        LatestFileDetails resumeFileDetails = V2HResumeTransferList[fIndex];
+                        if (resumeFileDetails != null)
                         {
-                            string strSourceFilePath = GetServertFilelist.filepath;
+                            string strSourceFilePath = resumeFileDetails.filepath;
 
                             RPCFTLog.WriteLogFile(con + " -> v2h viewer resume path : " + strSourceFilePath);
 
@@ -945,7 +945,7 @@ namespace ObbeZa
                                 {
                                     Rfiledetails = GetFileDetailsInfo(strSourceFilePath);
 
-                                    if ((GetServertFilelist.lmd == Rfiledetails.lmd) && (GetServertFilelist.size == Rfiledetails.size))
+                                    if ((resumeFileDetails.lmd == Rfiledetails.lmd) && (resumeFileDetails.size == Rfiledetails.size))
                                     {
                                         bResume = false;
                                         V2HResumeTransferList.RemoveAt(fIndex);
@@ -1439,8 +1439,7 @@ namespace ObbeZa
                     //100 Files Sync
                     if (!bBigChuckTransfer && JALVERA_FT_jsonEnumerationFlow && i % itemcountsync == 0 && i != 0)
                     {
-                        string ErrMsg1 = "[V2H] - 100 files Sync 1 ack : " + i;
-                        CommonEnum.GetInstance.Send172AliveACK(con, -1, true, ErrMsg1);
+                        CommonEnum.GetInstance.Send172AliveACK(con, -1, true, "[V2H] - 100 files Sync 1 ack : " + i);
                     }
                 }
 
@@ -1455,8 +1454,7 @@ namespace ObbeZa
                 {
                     if (App.GetIsUdpConnection(con))
                     {
-                        string ErrMsg3 = "[V2H] - UDP End Sync 1 ack";
-                        CommonEnum.GetInstance.Send172AliveACK(con, -1, true, ErrMsg3);
+                        CommonEnum.GetInstance.Send172AliveACK(con, -1, true, "[V2H] - UDP End Sync 1 ack");
                     }
                 }
                 catch (Exception ex)
@@ -1665,8 +1663,7 @@ namespace ObbeZa
             Thread.Sleep(100);
             RPCFTLog.WriteLogFile("Switch to UDP upload file con 2 : " + con);
 
-            string ErrMsg3 = "[V2H] - Switch to UDP Sync ack";
-            CommonEnum.GetInstance.Send172AliveACK(con, -1, false, ErrMsg3);
+            CommonEnum.GetInstance.Send172AliveACK(con, -1, false, "[V2H] - Switch to UDP Sync ack");
         }
 
         private void InitiateV2HNormalTransfer(string strPath, int con, int itansferindex, int _bufferSize, bool bBigChuckTransfer, bool bSingleAckTransfer, bool b25AckTransfer, ref int AckCounter, ref int AdvancePacketCount, ref bool istransfersuccess)
@@ -1674,13 +1671,13 @@ namespace ObbeZa
             // Get File details (size,lmd)
             if (System.IO.File.Exists(strPath))
             {
-                LatestFileDetails GetServefile = GetFileDetailsInfo(strPath);
-                CommonEnum.GetInstance.UpdateLatestTransferFilesQueue(GetServefile, con);
+                LatestFileDetails sourceFileDetails = GetFileDetailsInfo(strPath);
+                CommonEnum.GetInstance.UpdateLatestTransferFilesQueue(sourceFileDetails, con);
 
                 // Send Protocol
                 SocketCommunication.GetInstance.SendOneByteProtocol(17, con, true);
 
-                istransfersuccess = StartFileTransfer(strPath, GetServefile, false, 0, con, itansferindex, _bufferSize, bBigChuckTransfer, bSingleAckTransfer, b25AckTransfer, ref AckCounter, ref AdvancePacketCount);
+                istransfersuccess = StartFileTransfer(strPath, sourceFileDetails, false, 0, con, itansferindex, _bufferSize, bBigChuckTransfer, bSingleAckTransfer, b25AckTransfer, ref AckCounter, ref AdvancePacketCount);
             }
             else
             {
@@ -1875,8 +1872,7 @@ namespace ObbeZa
                 {
                     if (stopFTstatus && App.GetIsUdpConnection(con))
                     {
-                        string ErrMsg1 = "[V2H] - Abort 2 ack";
-                        CommonEnum.GetInstance.Send172AliveACK(con, 0, true, ErrMsg1);
+                        CommonEnum.GetInstance.Send172AliveACK(con, 0, true, "[V2H] - Abort 2 ack");
                     }
                 }
                 catch (Exception ee)
@@ -2038,7 +2034,7 @@ namespace ObbeZa
             fd.transfer_status = string.Empty;
             fd.host_ip = App.HostPublicIP;
             fd.viewer_name = App.ViewerHostDec;
-            if (App.connType == 1 || App.connType == 3)
+            if (App.connType == (int)JALVERAConstants.CONN.LAN || App.connType == (int)JALVERAConstants.CONN.P2P)
             {
                 fd.viewer_ip = App.ViewerLocalIP;
             }
