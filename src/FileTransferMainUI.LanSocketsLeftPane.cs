@@ -410,13 +410,13 @@ namespace ObbeZa
         public byte[] Serialize(object obj)
         {
             Type objectType = obj.GetType();
-            int num = Marshal.SizeOf(obj);
-            IntPtr intPtr = Marshal.AllocHGlobal(num);
-            Marshal.StructureToPtr(obj, intPtr, false);
-            byte[] array = new byte[num];
-            Marshal.Copy(intPtr, array, 0, num);
-            Marshal.FreeHGlobal(intPtr);
-            return array;
+            int size = Marshal.SizeOf(obj);
+            IntPtr unmanaged = Marshal.AllocHGlobal(size);
+            Marshal.StructureToPtr(obj, unmanaged, false);
+            byte[] bytes = new byte[size];
+            Marshal.Copy(unmanaged, bytes, 0, size);
+            Marshal.FreeHGlobal(unmanaged);
+            return bytes;
         }
 
         public void SetTimeoutForSocket(Socket sock)

@@ -736,14 +736,14 @@ namespace ObbeZa
                 Point point = e.GetPosition((UIElement)sender);
                 HitTestResult result = VisualTreeHelper.HitTest(this.RightFolderListing, point);
 
-                var isclicked = VisualHelperClass.GetParentOfType<ListBoxItem>(result.VisualHit);
+                var clickedItem = VisualHelperClass.GetParentOfType<ListBoxItem>(result.VisualHit);
                 var columnheaders = VisualHelperClass.GetParentOfType<GridViewColumnHeader>(result.VisualHit);
                 var scrollbar = VisualHelperClass.GetParentOfType<ScrollViewer>(result.VisualHit);
 
                 // A click on empty space clears the selection and returns early, so the drag flags
                 // keep their earlier values. If the hit test finds nothing, the exception is
                 // logged and the flags below are still set.
-                if (isclicked == null && columnheaders == null && scrollbar == null)
+                if (clickedItem == null && columnheaders == null && scrollbar == null)
                 {
                     IsManualKeyBoardFocus = true;
                     Keyboard.ClearFocus();
@@ -768,13 +768,13 @@ namespace ObbeZa
                 Point point = e.GetPosition((UIElement)sender);
                 HitTestResult result = VisualTreeHelper.HitTest(this.LeftFolderListing, point);
 
-                var isclicked = VisualHelperClass.GetParentOfType<ListBoxItem>(result.VisualHit);
+                var clickedItem = VisualHelperClass.GetParentOfType<ListBoxItem>(result.VisualHit);
                 var columnheaders = VisualHelperClass.GetParentOfType<GridViewColumnHeader>(result.VisualHit);
                 var scrollbar = VisualHelperClass.GetParentOfType<ScrollViewer>(result.VisualHit);
 
                 // Unlike the right listing, this side keeps keyboard focus and does nothing while
                 // a name is in edit mode, so the edit box is not interrupted.
-                if (isclicked == null && columnheaders == null && IsFolderAndFileInEditMode == false && scrollbar == null)
+                if (clickedItem == null && columnheaders == null && IsFolderAndFileInEditMode == false && scrollbar == null)
                 {
                     IsManualKeyBoardFocus = true;
                     LeftFolderListing.SelectedItem = null;
@@ -977,17 +977,17 @@ namespace ObbeZa
                 Thread tempThread = new Thread(() => InitializeServerSocketForLan(Port));
                 tempThread.SetApartmentState(ApartmentState.STA);
                 tempThread.Start();
-                int secscounter = 0;
+                int sleepCount = 0;
                 while (!LANFailed)
                 {
-                    secscounter++;
+                    sleepCount++;
                     if (IsLanConnSuccess)
                     {
                         break;
                     }
 
                     // 30 passes of 100 ms give the 3 second limit.
-                    if (secscounter == 30)
+                    if (sleepCount == 30)
                     {
                         RPCFTLog.WriteLogFile("DynamicServer 3 secs Timeout");
                         break;

@@ -310,7 +310,7 @@ namespace ObbeZa
         }
 
         /// <summary>
-        /// delayMilisecs counts 100 ms sleeps, not milliseconds. The limits are 30 ticks (about 3
+        /// sleepCount counts 100 ms sleeps. The limits are 30 ticks (about 3
         /// s) for SuiteFT, 100 ticks (about 10 s) for Mac hosts and 20 ticks (about 2 s) for other
         /// hosts. This blocks the calling thread while it polls.
         /// </summary>
@@ -318,16 +318,16 @@ namespace ObbeZa
         {
             try
             {
-                long delayMilisecs = 0;
+                long sleepCount = 0;
                 while (this.IsLanConnSuccess == false)
                 {
                     System.Threading.Thread.Sleep(100);
-                    delayMilisecs++;
+                    sleepCount++;
                     // SuiteFT never falls back here. After about 3 s it reports failure and
                     // returns false, which ends the connect loop.
                     if (App.connType == (int)ConnectionMode.SuiteFT)
                     {
-                        if (delayMilisecs > 30)
+                        if (sleepCount > 30)
                         {
                             UpdateConnectionStatus(Properties.strings.ReconnectionMessage_Connectionfailed);
                             this.Dispatcher.Invoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
@@ -338,7 +338,7 @@ namespace ObbeZa
                         }
                         continue;
                     }
-                    if ((App.ISHostMAC && delayMilisecs > 100) || (!App.ISHostMAC && delayMilisecs > 20))
+                    if ((App.ISHostMAC && sleepCount > 100) || (!App.ISHostMAC && sleepCount > 20))
                     {
                         retryCount++;
                         // retryCount survives across calls through ref. The third timeout in one

@@ -49,7 +49,7 @@ namespace WebSocketClient
 
         public JALVERAWebSocketClient(string url, string urlProxy, string usernameProxy, string passwordProxy, bool broker = false, int con = 0)
         {
-            SslProtocols self = SslProtocols.Tls |
+            SslProtocols enabledProtocols = SslProtocols.Tls |
                                    SslProtocols.Tls11 |
                                    SslProtocols.Tls12;
             ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
@@ -68,7 +68,7 @@ namespace WebSocketClient
 
                     _binaryMessageQueue = new ConcurrentQueue<byte[]>();
                     _textMessageQueue = new ConcurrentQueue<string>();
-                    this.ws.SslConfiguration.EnabledSslProtocols = self;
+                    this.ws.SslConfiguration.EnabledSslProtocols = enabledProtocols;
                     this.ws.SslConfiguration.ServerCertificateValidationCallback = ValidateServerCertificate;
 
                     if (urlProxy != null)
