@@ -42,7 +42,6 @@ namespace ObbeZa
             try
             {
                 RPCFTLog.WriteLogFile("AcceptCallback LAN Connection Accept");
-                byte[] buffer = new byte[1024];
                 Socket listener = (Socket)ar.AsyncState;
                 LANMainSocket = listener.EndAccept(ar);
                 RPCFTLog.WriteLogFile("Main LAN Connection Success AcceptCallback : " + LANMainSocket.Connected.ToString());
@@ -409,7 +408,6 @@ namespace ObbeZa
 
         public byte[] Serialize(object obj)
         {
-            Type objectType = obj.GetType();
             int size = Marshal.SizeOf(obj);
             IntPtr unmanaged = Marshal.AllocHGlobal(size);
             Marshal.StructureToPtr(obj, unmanaged, false);
@@ -568,9 +566,7 @@ namespace ObbeZa
                     {
                         System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
 
-                        SelectedItemForDelete = new List<FolderItem>();
-                        System.Collections.IList RemoteList = LeftFolderListing.SelectedItems;
-                        SelectedItemForDelete = RemoteList.Cast<FolderItem>().ToList();
+                        SelectedItemForDelete = LeftFolderListing.SelectedItems.Cast<FolderItem>().ToList();
 
                         if (SelectedItemForDelete != null && SelectedItemForDelete.Count > 0)
                         {
@@ -870,7 +866,7 @@ namespace ObbeZa
                 }
                 else if (e.Key == Key.F2) // Rename
                 {
-                    if (LeftHeader.Text.ToString() != global::ObbeZa.Properties.strings.Header_Computer)
+                    if (LeftHeader.Text != global::ObbeZa.Properties.strings.Header_Computer)
                     {
                         if (!SetCurrentItemInEditMode(true, sender))
                         {
@@ -888,19 +884,18 @@ namespace ObbeZa
 
                             if (LeftFolderListing.SelectedItem != null)
                             {
-                                FolderItem selectedItem = new FolderItem();
-                                selectedItem = LeftFolderListing.SelectedItem as FolderItem;
+                                FolderItem selectedItem = LeftFolderListing.SelectedItem as FolderItem;
 
                                 if (selectedItem.isFolder)
                                 {
-                                    string parentFolderPath = (LeftFolderListing.SelectedItem as FolderItem).Path;
+                                    string parentFolderPath = selectedItem.Path;
                                     JALVERAConstants.LeftSourcePath = parentFolderPath;
                                     LeftHeader.Text = parentFolderPath;
                                     LocalFilesFolderListing(parentFolderPath, true, true);
                                 }
                                 else
                                 {
-                                    string filepath = (LeftFolderListing.SelectedItem as FolderItem).Path;
+                                    string filepath = selectedItem.Path;
                                     RPCFTLog.WriteLogFile(selectedItem.Path + " is a file");
                                     System.Diagnostics.Process.Start(filepath);
                                 }

@@ -359,13 +359,10 @@ namespace ObbeZa
                     SendTextJsonData(json);
 
                     string json1 = GetTextJsonData();
-                    LanRequestStruct retobj = null;
-                    retobj = JsonConvert.DeserializeObject<LanRequestStruct>(json1);
+                    LanRequestStruct retobj = JsonConvert.DeserializeObject<LanRequestStruct>(json1);
                     if (retobj != null)
                     {
-                        string ip = HostIp;
-                        int port = retobj.port;
-                        InitializeDynamicClientSocketForLan(ip, port);
+                        InitializeDynamicClientSocketForLan(HostIp, retobj.port);
                     }
                 }
                 else
@@ -385,8 +382,7 @@ namespace ObbeZa
 
                     string json = GetTextJsonData();
                     RPCFTLog.WriteLogFile("receivejson : " + json);
-                    LanRequestStruct retobj = null;
-                    retobj = JsonConvert.DeserializeObject<LanRequestStruct>(json);
+                    LanRequestStruct retobj = JsonConvert.DeserializeObject<LanRequestStruct>(json);
 
                     if (retobj.ping)
                     {
@@ -949,10 +945,9 @@ namespace ObbeZa
                         this.LANServerSocket.Bind(serverEndPoint);
                         RPCFTLog.WriteLogFile("Listening for LAN Connection");
                         this.LANServerSocket.Listen(10);
-                        AsyncCallback temp = new AsyncCallback(AcceptCallback);
                         // A single BeginAccept is posted here with a backlog of 10. The listening
                         // socket is passed as state to AcceptCallback.
-                        this.LANServerSocket.BeginAccept(temp, this.LANServerSocket);
+                        this.LANServerSocket.BeginAccept(new AsyncCallback(AcceptCallback), this.LANServerSocket);
                     }
                 }
             }

@@ -556,7 +556,6 @@ namespace ObbeZa
 
         private void ShowConnectionFailedTryAgainPopup()
         {
-            Window popup = this;
             try
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
@@ -580,11 +579,11 @@ namespace ObbeZa
                     // process exits after the box closes, whichever button was pressed.
                     if (System.Globalization.CultureInfo.CurrentCulture.Name == "de-DE")
                     {
-                        CommonUtilityFunctions.ShowMsgBox(popup, Properties.strings.Text_Connectionfailedtryagain, CommonUtilityFunctions.MessageBoxTypeButton.OKRETRY, "CalvaBex");
+                        CommonUtilityFunctions.ShowMsgBox(this, Properties.strings.Text_Connectionfailedtryagain, CommonUtilityFunctions.MessageBoxTypeButton.OKRETRY, "CalvaBex");
                     }
                     else
                     {
-                        CommonUtilityFunctions.ShowMsgBox(popup, Properties.strings.Text_Connectionfailedtryagain, CommonUtilityFunctions.MessageBoxTypeButton.RETRYOK, "CalvaBex");
+                        CommonUtilityFunctions.ShowMsgBox(this, Properties.strings.Text_Connectionfailedtryagain, CommonUtilityFunctions.MessageBoxTypeButton.RETRYOK, "CalvaBex");
                     }
                     Environment.Exit(0);
                 }));

@@ -101,7 +101,7 @@ namespace WebSocketClient
 
                 if (e.Reason != null)
                 {
-                    responseMsg = e.Reason.ToString();
+                    responseMsg = e.Reason;
                 }
 
                 RPCFTLog.WriteLogFile(index.ToString() + " -> ws_OnClose code : " + e.Code + ", Reason : " + responseMsg);
