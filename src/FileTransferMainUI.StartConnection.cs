@@ -110,14 +110,14 @@ namespace ObbeZa
                 // connType is no longer LAN, and the TCP block below also runs.
                 if (isLanFlow)
                 {
-                    if ((int)App.ViewerModule == 0 && App.connType == (int)ConnectionMode.SuiteFT)
+                    if (App.ViewerModule == ModuleType.FileTransfer && App.connType == (int)ConnectionMode.SuiteFT)
                     {
                         CheckPreviousEndSessionAndCurrentStartTime();
                     }
 
                     RPCFTLog.WriteLogFile("LAN Connection Established : " + IsLanConnSuccess);
                     Connectionestablished = true;
-                    if ((int)App.ViewerModule == 0)
+                    if (App.ViewerModule == ModuleType.FileTransfer)
                     {
                         UpdateMultipleTransferLogsUI("Connected");
                         UpdateConnectionStatus("");
@@ -250,7 +250,7 @@ namespace ObbeZa
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
                     {
-                        if ((int)App.ViewerModule == 0)
+                        if (App.ViewerModule == ModuleType.FileTransfer)
                         {
                             FTGrid.IsEnabled = false;
                         }
@@ -489,7 +489,7 @@ namespace ObbeZa
                     RPCFTLog.WriteLogFile("FT-Initiator InitializeGeneralFlow : reconection is " + reconection);
                     ProtocolExchange(false, true);
                 }
-                if ((int)App.ViewerModule == 0)
+                if (App.ViewerModule == ModuleType.FileTransfer)
                 {
                     this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
                     {
@@ -561,7 +561,7 @@ namespace ObbeZa
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
                 {
                     // The session end time is recorded before the process exits.
-                    if ((int)App.ViewerModule == 0 && IsStartSession && App.suiteLaunch)
+                    if (App.ViewerModule == ModuleType.FileTransfer && IsStartSession && App.suiteLaunch)
                     {
                         UpdateSessionEndTime(false);
                     }
@@ -632,11 +632,11 @@ namespace ObbeZa
                                 opcode = data[0];
                                 switch (opcode)
                                 {
-                                    case 44://Stop Remain Viewer Ask Host App
+                                    case (int)FTStringMsgType.StopFT://Stop Remain Viewer Ask Host App
                                         CloseFTWindow(true);
                                         RPCFTLog.WriteLogFile("Stop request From Host.");
                                         break;
-                                    case 45://Stop All Transfer
+                                    case (int)FTStringMsgType.StopAllFT://Stop All Transfer
                                         HostStopTransferClearTransfers();
                                         // The keys are copied first, because StopFileTransfer can
                                         // change stopFTDic while the loop runs.
@@ -795,7 +795,7 @@ namespace ObbeZa
                 }
 
                 SendViewerVer_GetHostVer();
-                if ((int)App.ViewerModule == 0)
+                if (App.ViewerModule == ModuleType.FileTransfer)
                 {
                     SendViewer_OSType();
                     if (App.connType == (int)ConnectionMode.AllSession || App.connType == (int)ConnectionMode.TCP)
