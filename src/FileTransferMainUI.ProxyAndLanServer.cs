@@ -355,14 +355,14 @@ namespace ObbeZa
 
                     LanRequestStruct lanRequest = new LanRequestStruct() { ping = true,  server = true };
 
-                    string json = JsonConvert.SerializeObject(lanRequest);
-                    SendTextJsonData(json);
+                    string requestJson = JsonConvert.SerializeObject(lanRequest);
+                    SendTextJsonData(requestJson);
 
-                    string json1 = GetTextJsonData();
-                    LanRequestStruct retobj = JsonConvert.DeserializeObject<LanRequestStruct>(json1);
-                    if (retobj != null)
+                    string replyJson = GetTextJsonData();
+                    LanRequestStruct lanReply = JsonConvert.DeserializeObject<LanRequestStruct>(replyJson);
+                    if (lanReply != null)
                     {
-                        InitializeDynamicClientSocketForLan(HostIp, retobj.port);
+                        InitializeDynamicClientSocketForLan(HostIp, lanReply.port);
                     }
                 }
                 else
@@ -376,15 +376,15 @@ namespace ObbeZa
 
                     LanRequestStruct lanRequest = new LanRequestStruct() { server = false, IP = viewerIP, port = port };
 
-                    string json1 = JsonConvert.SerializeObject(lanRequest);
-                    SendTextJsonData(json1);
-                    RPCFTLog.WriteLogFile("sendjson : " + json1);
+                    string requestJson = JsonConvert.SerializeObject(lanRequest);
+                    SendTextJsonData(requestJson);
+                    RPCFTLog.WriteLogFile("sendjson : " + requestJson);
 
-                    string json = GetTextJsonData();
-                    RPCFTLog.WriteLogFile("receivejson : " + json);
-                    LanRequestStruct retobj = JsonConvert.DeserializeObject<LanRequestStruct>(json);
+                    string replyJson = GetTextJsonData();
+                    RPCFTLog.WriteLogFile("receivejson : " + replyJson);
+                    LanRequestStruct lanReply = JsonConvert.DeserializeObject<LanRequestStruct>(replyJson);
 
-                    if (retobj.ping)
+                    if (lanReply.ping)
                     {
                         InitializeDynamicServerSocketForLan(port);
                     }
