@@ -110,14 +110,14 @@ namespace ObbeZa
                 // connType is no longer LAN, and the TCP block below also runs.
                 if (isLanFlow)
                 {
-                    if ((int)App.ViewerModule == 0 && App.connType == (int)ConnectionMode.SuiteFT)
+                    if (App.ViewerModule == ModuleType.FileTransfer && App.connType == (int)ConnectionMode.SuiteFT)
                     {
                         CheckPreviousEndSessionAndCurrentStartTime();
                     }
 
                     RPCFTLog.WriteLogFile("LAN Connection Established : " + IsLanConnSuccess);
                     Connectionestablished = true;
-                    if ((int)App.ViewerModule == 0)
+                    if (App.ViewerModule == ModuleType.FileTransfer)
                     {
                         UpdateMultipleTransferLogsUI("Connected");
                         UpdateConnectionStatus("");
@@ -250,7 +250,7 @@ namespace ObbeZa
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
                     {
-                        if ((int)App.ViewerModule == 0)
+                        if (App.ViewerModule == ModuleType.FileTransfer)
                         {
                             FTGrid.IsEnabled = false;
                         }
@@ -310,7 +310,7 @@ namespace ObbeZa
         }
 
         /// <summary>
-        /// delayMilisecs counts 100 ms sleeps, not milliseconds. The limits are 30 ticks (about 3
+        /// sleepCount counts 100 ms sleeps. The limits are 30 ticks (about 3
         /// s) for SuiteFT, 100 ticks (about 10 s) for Mac hosts and 20 ticks (about 2 s) for other
         /// hosts. This blocks the calling thread while it polls.
         /// </summary>
@@ -318,16 +318,16 @@ namespace ObbeZa
         {
             try
             {
-                long delayMilisecs = 0;
+                long sleepCount = 0;
                 while (this.IsLanConnSuccess == false)
                 {
                     System.Threading.Thread.Sleep(100);
-                    delayMilisecs++;
+                    sleepCount++;
                     // SuiteFT never falls back here. After about 3 s it reports failure and
                     // returns false, which ends the connect loop.
                     if (App.connType == (int)ConnectionMode.SuiteFT)
                     {
-                        if (delayMilisecs > 30)
+                        if (sleepCount > 30)
                         {
                             UpdateConnectionStatus(Properties.strings.ReconnectionMessage_Connectionfailed);
                             this.Dispatcher.Invoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
@@ -338,7 +338,7 @@ namespace ObbeZa
                         }
                         continue;
                     }
-                    if ((App.ISHostMAC && delayMilisecs > 100) || (!App.ISHostMAC && delayMilisecs > 20))
+                    if ((App.ISHostMAC && sleepCount > 100) || (!App.ISHostMAC && sleepCount > 20))
                     {
                         retryCount++;
                         // retryCount survives across calls through ref. The third timeout in one
@@ -489,7 +489,7 @@ namespace ObbeZa
                     RPCFTLog.WriteLogFile("FT-Initiator InitializeGeneralFlow : reconection is " + reconection);
                     ProtocolExchange(false, true);
                 }
-                if ((int)App.ViewerModule == 0)
+                if (App.ViewerModule == ModuleType.FileTransfer)
                 {
                     this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
                     {
@@ -556,13 +556,12 @@ namespace ObbeZa
 
         private void ShowConnectionFailedTryAgainPopup()
         {
-            Window popup = this;
             try
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, new System.Windows.Forms.MethodInvoker(() =>
                 {
                     // The session end time is recorded before the process exits.
-                    if ((int)App.ViewerModule == 0 && IsStartSession && App.suiteLaunch)
+                    if (App.ViewerModule == ModuleType.FileTransfer && IsStartSession && App.suiteLaunch)
                     {
                         UpdateSessionEndTime(false);
                     }
@@ -580,11 +579,11 @@ namespace ObbeZa
                     // process exits after the box closes, whichever button was pressed.
                     if (System.Globalization.CultureInfo.CurrentCulture.Name == "de-DE")
                     {
-                        CommonUtilityFunctions.ShowMsgBox(popup, Properties.strings.Text_Connectionfailedtryagain, CommonUtilityFunctions.MessageBoxTypeButton.OKRETRY, "CalvaBex");
+                        CommonUtilityFunctions.ShowMsgBox(this, Properties.strings.Text_Connectionfailedtryagain, CommonUtilityFunctions.MessageBoxTypeButton.OKRETRY, "CalvaBex");
                     }
                     else
                     {
-                        CommonUtilityFunctions.ShowMsgBox(popup, Properties.strings.Text_Connectionfailedtryagain, CommonUtilityFunctions.MessageBoxTypeButton.RETRYOK, "CalvaBex");
+                        CommonUtilityFunctions.ShowMsgBox(this, Properties.strings.Text_Connectionfailedtryagain, CommonUtilityFunctions.MessageBoxTypeButton.RETRYOK, "CalvaBex");
                     }
                     Environment.Exit(0);
                 }));
@@ -633,11 +632,11 @@ namespace ObbeZa
                                 opcode = data[0];
                                 switch (opcode)
                                 {
-                                    case 44://Stop Remain Viewer Ask Host App
+                                    case (int)FTStringMsgType.StopFT://Stop Remain Viewer Ask Host App
                                         CloseFTWindow(true);
                                         RPCFTLog.WriteLogFile("Stop request From Host.");
                                         break;
-                                    case 45://Stop All Transfer
+                                    case (int)FTStringMsgType.StopAllFT://Stop All Transfer
                                         HostStopTransferClearTransfers();
                                         // The keys are copied first, because StopFileTransfer can
                                         // change stopFTDic while the loop runs.
@@ -796,7 +795,7 @@ namespace ObbeZa
                 }
 
                 SendViewerVer_GetHostVer();
-                if ((int)App.ViewerModule == 0)
+                if (App.ViewerModule == ModuleType.FileTransfer)
                 {
                     SendViewer_OSType();
                     if (App.connType == (int)ConnectionMode.AllSession || App.connType == (int)ConnectionMode.TCP)

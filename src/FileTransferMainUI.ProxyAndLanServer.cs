@@ -355,17 +355,14 @@ namespace ObbeZa
 
                     LanRequestStruct lanRequest = new LanRequestStruct() { ping = true,  server = true };
 
-                    string json = JsonConvert.SerializeObject(lanRequest);
-                    SendTextJsonData(json);
+                    string requestJson = JsonConvert.SerializeObject(lanRequest);
+                    SendTextJsonData(requestJson);
 
-                    string json1 = GetTextJsonData();
-                    LanRequestStruct retobj = null;
-                    retobj = JsonConvert.DeserializeObject<LanRequestStruct>(json1);
-                    if (retobj != null)
+                    string replyJson = GetTextJsonData();
+                    LanRequestStruct lanReply = JsonConvert.DeserializeObject<LanRequestStruct>(replyJson);
+                    if (lanReply != null)
                     {
-                        string ip = HostIp;
-                        int port = retobj.port;
-                        InitializeDynamicClientSocketForLan(ip, port);
+                        InitializeDynamicClientSocketForLan(HostIp, lanReply.port);
                     }
                 }
                 else
@@ -379,16 +376,15 @@ namespace ObbeZa
 
                     LanRequestStruct lanRequest = new LanRequestStruct() { server = false, IP = viewerIP, port = port };
 
-                    string json1 = JsonConvert.SerializeObject(lanRequest);
-                    SendTextJsonData(json1);
-                    RPCFTLog.WriteLogFile("sendjson : " + json1);
+                    string requestJson = JsonConvert.SerializeObject(lanRequest);
+                    SendTextJsonData(requestJson);
+                    RPCFTLog.WriteLogFile("sendjson : " + requestJson);
 
-                    string json = GetTextJsonData();
-                    RPCFTLog.WriteLogFile("receivejson : " + json);
-                    LanRequestStruct retobj = null;
-                    retobj = JsonConvert.DeserializeObject<LanRequestStruct>(json);
+                    string replyJson = GetTextJsonData();
+                    RPCFTLog.WriteLogFile("receivejson : " + replyJson);
+                    LanRequestStruct lanReply = JsonConvert.DeserializeObject<LanRequestStruct>(replyJson);
 
-                    if (retobj.ping)
+                    if (lanReply.ping)
                     {
                         InitializeDynamicServerSocketForLan(port);
                     }
@@ -736,14 +732,14 @@ namespace ObbeZa
                 Point point = e.GetPosition((UIElement)sender);
                 HitTestResult result = VisualTreeHelper.HitTest(this.RightFolderListing, point);
 
-                var isclicked = VisualHelperClass.GetParentOfType<ListBoxItem>(result.VisualHit);
+                var clickedItem = VisualHelperClass.GetParentOfType<ListBoxItem>(result.VisualHit);
                 var columnheaders = VisualHelperClass.GetParentOfType<GridViewColumnHeader>(result.VisualHit);
                 var scrollbar = VisualHelperClass.GetParentOfType<ScrollViewer>(result.VisualHit);
 
                 // A click on empty space clears the selection and returns early, so the drag flags
                 // keep their earlier values. If the hit test finds nothing, the exception is
                 // logged and the flags below are still set.
-                if (isclicked == null && columnheaders == null && scrollbar == null)
+                if (clickedItem == null && columnheaders == null && scrollbar == null)
                 {
                     IsManualKeyBoardFocus = true;
                     Keyboard.ClearFocus();
@@ -768,13 +764,13 @@ namespace ObbeZa
                 Point point = e.GetPosition((UIElement)sender);
                 HitTestResult result = VisualTreeHelper.HitTest(this.LeftFolderListing, point);
 
-                var isclicked = VisualHelperClass.GetParentOfType<ListBoxItem>(result.VisualHit);
+                var clickedItem = VisualHelperClass.GetParentOfType<ListBoxItem>(result.VisualHit);
                 var columnheaders = VisualHelperClass.GetParentOfType<GridViewColumnHeader>(result.VisualHit);
                 var scrollbar = VisualHelperClass.GetParentOfType<ScrollViewer>(result.VisualHit);
 
                 // Unlike the right listing, this side keeps keyboard focus and does nothing while
                 // a name is in edit mode, so the edit box is not interrupted.
-                if (isclicked == null && columnheaders == null && IsFolderAndFileInEditMode == false && scrollbar == null)
+                if (clickedItem == null && columnheaders == null && IsFolderAndFileInEditMode == false && scrollbar == null)
                 {
                     IsManualKeyBoardFocus = true;
                     LeftFolderListing.SelectedItem = null;
@@ -949,10 +945,9 @@ namespace ObbeZa
                         this.LANServerSocket.Bind(serverEndPoint);
                         RPCFTLog.WriteLogFile("Listening for LAN Connection");
                         this.LANServerSocket.Listen(10);
-                        AsyncCallback temp = new AsyncCallback(AcceptCallback);
                         // A single BeginAccept is posted here with a backlog of 10. The listening
                         // socket is passed as state to AcceptCallback.
-                        this.LANServerSocket.BeginAccept(temp, this.LANServerSocket);
+                        this.LANServerSocket.BeginAccept(new AsyncCallback(AcceptCallback), this.LANServerSocket);
                     }
                 }
             }
@@ -977,17 +972,17 @@ namespace ObbeZa
                 Thread tempThread = new Thread(() => InitializeServerSocketForLan(Port));
                 tempThread.SetApartmentState(ApartmentState.STA);
                 tempThread.Start();
-                int secscounter = 0;
+                int sleepCount = 0;
                 while (!LANFailed)
                 {
-                    secscounter++;
+                    sleepCount++;
                     if (IsLanConnSuccess)
                     {
                         break;
                     }
 
                     // 30 passes of 100 ms give the 3 second limit.
-                    if (secscounter == 30)
+                    if (sleepCount == 30)
                     {
                         RPCFTLog.WriteLogFile("DynamicServer 3 secs Timeout");
                         break;
