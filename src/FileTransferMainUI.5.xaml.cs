@@ -206,7 +206,7 @@ namespace ObbeZa
 							int incomingOffset = 0;
 							do
 							{
-								byte[] bbbReceivedData;
+								byte[] recordBuffer;
 								int copySize;
 
 
@@ -214,11 +214,11 @@ namespace ObbeZa
 								{
 									// A full 59400-byte chunk holds 75 records (75 × 792 = 59400).
 									// The fresh array zero-pads the last slot of a shorter chunk.
-									bbbReceivedData = new byte[792];
+									recordBuffer = new byte[792];
 
-									copySize = Math.Min(bbbReceivedData.Length, bReceivedData.Length - incomingOffset);
-									Buffer.BlockCopy(bReceivedData, incomingOffset, bbbReceivedData, 0, copySize);
-									DeSerialize(bbbReceivedData, ref hv);
+									copySize = Math.Min(recordBuffer.Length, bReceivedData.Length - incomingOffset);
+									Buffer.BlockCopy(bReceivedData, incomingOffset, recordBuffer, 0, copySize);
+									DeSerialize(recordBuffer, ref hv);
 
 									// copySize is zero only when the chunk itself is empty,
 									// because the loop stops once incomingOffset reaches the chunk
@@ -244,30 +244,30 @@ namespace ObbeZa
 								nType = hv.nType;
 								if (hv.nType == 1 || hv.nType == 4)
 								{
-									bool bNameStringValid1 = false;
-									bool bNameStringValid = false;
+									bool bNameStringInvalid1 = false;
+									bool bNameStringInvalid = false;
 									// A name holding any control character, a slash, a backslash,
 									// or one of * ? " < > | is dropped and not counted. The two
 									// flags are only combined below, so it does not matter which
 									// one a character sets.
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\a");
-									bNameStringValid |= hv.m_name.ToString().Contains("\b");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\f");
-									bNameStringValid |= hv.m_name.ToString().Contains("\n");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\r");
-									bNameStringValid |= hv.m_name.ToString().Contains("\t");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\v");
-									bNameStringValid |= hv.m_name.ToString().Contains("\0");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\\");
-									bNameStringValid |= hv.m_name.ToString().Contains("/");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("*");
-									bNameStringValid |= hv.m_name.ToString().Contains("?");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\"");
-									bNameStringValid |= hv.m_name.ToString().Contains("<");
-									bNameStringValid1 |= hv.m_name.ToString().Contains(">");
-									bNameStringValid |= hv.m_name.ToString().Contains("|");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\a");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("\b");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\f");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("\n");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\r");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("\t");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\v");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("\0");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\\");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("/");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("*");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("?");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\"");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("<");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains(">");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("|");
 
-									if (!bNameStringValid1 && !bNameStringValid)
+									if (!bNameStringInvalid1 && !bNameStringInvalid)
 									{
 										FolderItem fi = new FolderItem();
 
@@ -413,25 +413,25 @@ namespace ObbeZa
 								}
 								else if (hv.nType == 0)
 								{
-									bool bNameStringValid1 = false;
-									bool bNameStringValid = false;
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\a");
-									bNameStringValid |= hv.m_name.ToString().Contains("\b");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\f");
-									bNameStringValid |= hv.m_name.ToString().Contains("\n");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\r");
-									bNameStringValid |= hv.m_name.ToString().Contains("\t");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\v");
-									bNameStringValid |= hv.m_name.ToString().Contains("\0");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\\");
-									bNameStringValid |= hv.m_name.ToString().Contains("/");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("*");
-									bNameStringValid |= hv.m_name.ToString().Contains("?");
-									bNameStringValid1 |= hv.m_name.ToString().Contains("\"");
-									bNameStringValid |= hv.m_name.ToString().Contains("<");
-									bNameStringValid1 |= hv.m_name.ToString().Contains(">");
-									bNameStringValid |= hv.m_name.ToString().Contains("|");
-									if (!bNameStringValid1 && !bNameStringValid)
+									bool bNameStringInvalid1 = false;
+									bool bNameStringInvalid = false;
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\a");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("\b");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\f");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("\n");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\r");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("\t");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\v");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("\0");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\\");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("/");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("*");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("?");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains("\"");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("<");
+									bNameStringInvalid1 |= hv.m_name.ToString().Contains(">");
+									bNameStringInvalid |= hv.m_name.ToString().Contains("|");
+									if (!bNameStringInvalid1 && !bNameStringInvalid)
 									{
 										FolderItem newEntry = new FolderItem();
 
@@ -678,18 +678,18 @@ namespace ObbeZa
 				Marshal.Copy(buffer, 0, buff, rawsize);
 				obj = (HtoVStruct)Marshal.PtrToStructure(buff, obj.GetType());
 
-				byte[] bbbReceivedData = new byte[256];
-				byte[] bbbReceivedData1 = new byte[256];
-				byte[] bbbReceivedData2 = new byte[256];
+				byte[] nameBuffer = new byte[256];
+				byte[] fullPathBuffer = new byte[256];
+				byte[] sizeBuffer = new byte[256];
 				// The copy length is the length of the marshalled string. The 256-byte scratch
 				// buffers start zero-filled, so Trim('\0') removes the unused tail.
-				Buffer.BlockCopy(buffer, 4, bbbReceivedData, 0, obj.m_name.Length);
+				Buffer.BlockCopy(buffer, 4, nameBuffer, 0, obj.m_name.Length);
 
-				obj.m_name = Encoding.UTF8.GetString(bbbReceivedData).Trim('\0');
-				Buffer.BlockCopy(buffer, 536, bbbReceivedData1, 0, obj.m_FullPath.Length);
-				obj.m_FullPath = Encoding.UTF8.GetString(bbbReceivedData1).Trim('\0');
-				Buffer.BlockCopy(buffer, 260, bbbReceivedData2, 0, obj.lsize.Length);
-				obj.lsize = Encoding.UTF8.GetString(bbbReceivedData2).Trim('\0');
+				obj.m_name = Encoding.UTF8.GetString(nameBuffer).Trim('\0');
+				Buffer.BlockCopy(buffer, 536, fullPathBuffer, 0, obj.m_FullPath.Length);
+				obj.m_FullPath = Encoding.UTF8.GetString(fullPathBuffer).Trim('\0');
+				Buffer.BlockCopy(buffer, 260, sizeBuffer, 0, obj.lsize.Length);
+				obj.lsize = Encoding.UTF8.GetString(sizeBuffer).Trim('\0');
 
 				Marshal.FreeHGlobal(buff);
 			}
