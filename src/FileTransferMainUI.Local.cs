@@ -344,34 +344,34 @@ namespace ObbeZa
                     // Trailing separators are removed so that LastIndexOf finds the separator
                     // before the last segment. For example, "C:\Data\Logs\" becomes
                     // "C:\Data\Logs", and the parent becomes "C:\Data".
-                    string styemp = LeftHeader.Text.TrimEnd('\\');
-                    string sEmptystring = string.Empty;
+                    string trimmedPath = LeftHeader.Text.TrimEnd('\\');
+                    string parentPath = string.Empty;
                     // A string of 2 characters or fewer, such as "C:" left after trimming "C:\",
                     // is a drive root, so going up leads to the drives view.
-                    if (styemp.Length > 2)
+                    if (trimmedPath.Length > 2)
                     {
-                        if (styemp.LastIndexOf(@"\") > 0)
+                        if (trimmedPath.LastIndexOf(@"\") > 0)
                         {
-                            sEmptystring = styemp.Substring(0, styemp.LastIndexOf(@"\"));
+                            parentPath = trimmedPath.Substring(0, trimmedPath.LastIndexOf(@"\"));
                         }
                         else
                         {
                             // A path with no separator after index 0 also has no parent folder and
                             // maps to the drives view.
-                            sEmptystring = @"\";
+                            parentPath = @"\";
                         }
                     }
                     else
                     {
-                        sEmptystring = @"\";
+                        parentPath = @"\";
                     }
                     string strParentDIrectory = string.Empty;
                     // A trailing separator is ensured, so "C:\Data" is listed as "C:\Data\". This
                     // also keeps a drive root like "C:" from being read as a drive-relative path.
-                    if (!sEmptystring.EndsWith(@"\"))
-                        strParentDIrectory = sEmptystring + @"\";
+                    if (!parentPath.EndsWith(@"\"))
+                        strParentDIrectory = parentPath + @"\";
                     else
-                        strParentDIrectory = sEmptystring;
+                        strParentDIrectory = parentPath;
 
                     // "\" is the internal marker for the drives view, not a folder to list.
                     if (strParentDIrectory == @"\")
@@ -895,20 +895,20 @@ namespace ObbeZa
                         // nothing moved, or the new path after a successful move.
                         if (!isFolderlistUpdate)
                         {
-                            FolderItem currentItema = new FolderItem();
+                            FolderItem reselectedItem = new FolderItem();
                             // First throws when no item has that path, and the empty catch below
                             // then leaves the selection unset.
-                            currentItema = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).ToList().First() as FolderItem;
-                            LeftFolderListing.SelectedItem = LeftCurrentContextItem = currentItema;
+                            reselectedItem = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).ToList().First() as FolderItem;
+                            LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
                         }
 
                         else
                         {
-                            FolderItem currentItema = new FolderItem();
-                            currentItema = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).ToList().First() as FolderItem;
-                            LeftFolderListing.SelectedItem = LeftCurrentContextItem = currentItema;
+                            FolderItem reselectedItem = new FolderItem();
+                            reselectedItem = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).ToList().First() as FolderItem;
+                            LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
                             if (sFileRename)
@@ -985,18 +985,18 @@ namespace ObbeZa
 
                         if (!isFolderlistUpdate)
                         {
-                            FolderItem currentItema = new FolderItem();
-                            currentItema = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).ToList().First() as FolderItem;
-                            LeftFolderListing.SelectedItem = LeftCurrentContextItem = currentItema;
+                            FolderItem reselectedItem = new FolderItem();
+                            reselectedItem = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).ToList().First() as FolderItem;
+                            LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
                         }
 
                         else
                         {
-                            FolderItem currentItema = new FolderItem();
-                            currentItema = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).ToList().First() as FolderItem;
-                            LeftFolderListing.SelectedItem = LeftCurrentContextItem = currentItema;
+                            FolderItem reselectedItem = new FolderItem();
+                            reselectedItem = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).ToList().First() as FolderItem;
+                            LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
                             if (sFileRename)

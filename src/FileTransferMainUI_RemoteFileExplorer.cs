@@ -59,17 +59,17 @@ namespace ObbeZa
             {
                 if (RightHeader.Text.ToString() != global::ObbeZa.Properties.strings.Header_Computer)
                 {
-                    string RemotePath1 = RightHeader.Text.ToString().TrimEnd('\\');
+                    string trimmedRemotePath = RightHeader.Text.ToString().TrimEnd('\\');
                     string ParentFolder = string.Empty;
 
                     // Worked example: "C:\Data\Logs\" trims to "C:\Data\Logs" and gives parent
                     // "C:\Data", so strPath is "C:\Data\". "C:\" trims to "C:", which is only 2
                     // characters, so it goes to "\", the Computer listing.
-                    if (RemotePath1.Length > 2)
+                    if (trimmedRemotePath.Length > 2)
                     {
-                        if (RemotePath1.LastIndexOf("\\") > 0)
+                        if (trimmedRemotePath.LastIndexOf("\\") > 0)
                         {
-                            ParentFolder = RemotePath1.Substring(0, RemotePath1.LastIndexOf("\\"));
+                            ParentFolder = trimmedRemotePath.Substring(0, trimmedRemotePath.LastIndexOf("\\"));
                         }
                         else
                         {
@@ -396,11 +396,11 @@ namespace ObbeZa
 
                 Application.Current.Dispatcher.Invoke((Action)(delegate
                 {
-                    FolderItem foox = new FolderItem();
-                    foox = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == newName).First();
-                    RPCFTLog.WriteLogFile("remote new folder name: " + foox.Folder + " path: " + foox.Path + " displayName: " + foox.DisplayName);
+                    FolderItem newFolderItem = new FolderItem();
+                    newFolderItem = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == newName).First();
+                    RPCFTLog.WriteLogFile("remote new folder name: " + newFolderItem.Folder + " path: " + newFolderItem.Path + " displayName: " + newFolderItem.DisplayName);
 
-                    RightFolderListing.SelectedItem = RightCurrentContextItem = foox;
+                    RightFolderListing.SelectedItem = RightCurrentContextItem = newFolderItem;
                     RightFolderListing.ScrollIntoView(RightFolderListing.SelectedItem);
                     RightFolderListing.UpdateLayout();
                     // The new folder is put straight into edit mode so the user can type its name.
@@ -754,11 +754,11 @@ namespace ObbeZa
                     {
                         InitiateReconnection("RemoteRename Folder ObjectDisposedException", 0, Objectdispose.ToString());
                     }
-                    catch (Exception sirExp)
+                    catch (Exception renameException)
                     {
                         IsFolderAndFileInEditMode = false;
                         CommonUtilityFunctions.ShowSmallMsgBox(this, global::ObbeZa.Properties.strings.Message_CouldnotrenametheRemotefolder, 1, "");
-                        RPCFTLog.WriteLogFile("Exception in EditableTextBlockRight_KeyDown  " + sirExp.ToString());
+                        RPCFTLog.WriteLogFile("Exception in EditableTextBlockRight_KeyDown  " + renameException.ToString());
 
                         try
                         {
@@ -797,10 +797,10 @@ namespace ObbeZa
                     {
                         InitiateReconnection("RemoteRename File ObjectDisposedException", 0, Objectdispose.ToString());
                     }
-                    catch (Exception sirExp)
+                    catch (Exception renameException)
                     {
                         CommonUtilityFunctions.ShowSmallMsgBox(this, global::ObbeZa.Properties.strings.Message_CouldnotRenametheRemoteFile, 1, "");
-                        RPCFTLog.WriteLogFile("Exception in EditableTextBlockRight_KeyDown  " + sirExp.ToString());
+                        RPCFTLog.WriteLogFile("Exception in EditableTextBlockRight_KeyDown  " + renameException.ToString());
                     }
                 }
             }
@@ -874,20 +874,20 @@ namespace ObbeZa
                         // destination path is selected, provided the list is not empty.
                         if (!RenameSuccessFlag)
                         {
-                            FolderItem foox = new FolderItem();
-                            foox = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).First();
-                            RightFolderListing.SelectedItem = RightCurrentContextItem = foox;
+                            FolderItem reselectedItem = new FolderItem();
+                            reselectedItem = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).First();
+                            RightFolderListing.SelectedItem = RightCurrentContextItem = reselectedItem;
                             RightFolderListing.UpdateLayout();
                             RightFolderListing.ScrollIntoView(RightFolderListing.SelectedItem);
                         }
                         else
                         {
 
-                            FolderItem foox = new FolderItem();
+                            FolderItem reselectedItem = new FolderItem();
                             if (RightFolderList.Count > 0)
                             {
-                                foox = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).First();
-                                RightFolderListing.SelectedItem = RightCurrentContextItem = foox;
+                                reselectedItem = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).First();
+                                RightFolderListing.SelectedItem = RightCurrentContextItem = reselectedItem;
                                 RightFolderListing.UpdateLayout();
                                 RightFolderListing.ScrollIntoView(RightFolderListing.SelectedItem);
                             }
