@@ -555,26 +555,26 @@ namespace ObbeZa
             List<FolderItem> Files = new List<FolderItem>();
             List<FolderItem> Folders = new List<FolderItem>();
             IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
-            WIN32_FIND_DATAW findplotdata;
-            IntPtr findplothandle = INVALID_HANDLE_VALUE;
+            WIN32_FIND_DATAW findData;
+            IntPtr findHandle = INVALID_HANDLE_VALUE;
             try
             {
                 // The "*" wildcard returns every entry, including the "." and ".." entries skipped
                 // below.
-                findplothandle = FindFirstFileW(path + "\\*", out findplotdata);
-                if (findplothandle != INVALID_HANDLE_VALUE)
+                findHandle = FindFirstFileW(path + "\\*", out findData);
+                if (findHandle != INVALID_HANDLE_VALUE)
                 {
                     do
                     {
-                        if (findplotdata.cFileName == "." || findplotdata.cFileName == "..")
+                        if (findData.cFileName == "." || findData.cFileName == "..")
                             continue;
                         // The separator is added only when the folder path lacks one, so "C:\" and
                         // "C:\dir" both give single-separator child paths.
-                        string fullpath = path + (path.EndsWith("\\") ? "" : "\\") + findplotdata.cFileName;
+                        string fullpath = path + (path.EndsWith("\\") ? "" : "\\") + findData.cFileName;
                         FolderItem fileitem = new FolderItem();
-                        if ((findplotdata.dwFileAttributes & System.IO.FileAttributes.Directory) != 0)
+                        if ((findData.dwFileAttributes & System.IO.FileAttributes.Directory) != 0)
                         {
-                            fileitem.Folder = findplotdata.cFileName;
+                            fileitem.Folder = findData.cFileName;
                             fileitem.Path = fullpath;
                             fileitem.isFolder = true;
                             fileitem.Image = GetLocalFileImage(fileitem.DisplayName, 1);
@@ -582,34 +582,34 @@ namespace ObbeZa
                             // shifted up and the low half is cast to uint so a negative low value
                             // does not sign-extend. For example, high 1 and low -1 give
                             // 0x1FFFFFFFF.
-                            long highbits = findplotdata.ftLastWriteTime.dwHighDateTime;
+                            long highbits = findData.ftLastWriteTime.dwHighDateTime;
                             highbits = highbits << 32;
-                            fileitem.ModifiedDate = DateTime.FromFileTime(highbits + (uint)findplotdata.ftLastWriteTime.dwLowDateTime).ToString();
+                            fileitem.ModifiedDate = DateTime.FromFileTime(highbits + (uint)findData.ftLastWriteTime.dwLowDateTime).ToString();
                             Folders.Add(fileitem);
                         }
                         else
                         {
-                            fileitem.Folder = findplotdata.cFileName;
+                            fileitem.Folder = findData.cFileName;
                             fileitem.Path = fullpath;
                             fileitem.isFolder = false;
-                            fileitem.Image = GetLocalFileImage(findplotdata.cFileName, 0);
+                            fileitem.Image = GetLocalFileImage(findData.cFileName, 0);
                             // The size halves arrive as signed ints. A negative low half is moved
                             // back into the unsigned range, e.g. -2 + 4294967296 = 4294967294. The
                             // high half counts 4 GiB units.
-                            long filesize = findplotdata.nFileSizeLow;
-                            if (findplotdata.nFileSizeLow < 0)
+                            long filesize = findData.nFileSizeLow;
+                            if (findData.nFileSizeLow < 0)
                                 filesize += 4294967296;
-                            if (findplotdata.nFileSizeHigh > 0)
-                                filesize += (findplotdata.nFileSizeHigh * 4294967296);
+                            if (findData.nFileSizeHigh > 0)
+                                filesize += (findData.nFileSizeHigh * 4294967296);
                             fileitem.Size = filesize.ToString();
                             fileitem.SizeInBytes = filesize;
-                            long highbits = findplotdata.ftLastWriteTime.dwHighDateTime;
+                            long highbits = findData.ftLastWriteTime.dwHighDateTime;
                             highbits = highbits << 32;
-                            fileitem.ModifiedDate = DateTime.FromFileTime(highbits + (uint)findplotdata.ftLastWriteTime.dwLowDateTime).ToString();
+                            fileitem.ModifiedDate = DateTime.FromFileTime(highbits + (uint)findData.ftLastWriteTime.dwLowDateTime).ToString();
                             Files.Add(fileitem);
                         }
                     }
-                    while (FindNextFile((findplothandle), out findplotdata));
+                    while (FindNextFile((findHandle), out findData));
                 }
                 else //Donothavepermissiontoaccess
                 {
@@ -625,8 +625,8 @@ namespace ObbeZa
             {
                 // The find handle must be closed even when enumeration throws part way, so
                 // FindClose runs in finally and only for a handle that was actually opened.
-                if (findplothandle != INVALID_HANDLE_VALUE)
-                    FindClose(findplothandle);
+                if (findHandle != INVALID_HANDLE_VALUE)
+                    FindClose(findHandle);
             }
             
             // Folders are added before files, so the list shows all folders first and each group
@@ -906,12 +906,12 @@ namespace ObbeZa
 
         public Icon ExtractIconsFromPath(string path)
         {
-            SHFILEINFO hIcn = new SHFILEINFO();
+            SHFILEINFO shellFileInfo = new SHFILEINFO();
             // 0x101 requests the small shell icon for the path.
-            SHGetFileInfo(path, 0, ref hIcn, (uint)Marshal.SizeOf(hIcn), 0x101u); // SHGFI_ICON | SHGFI_SMALLICON
+            SHGetFileInfo(path, 0, ref shellFileInfo, (uint)Marshal.SizeOf(shellFileInfo), 0x101u); // SHGFI_ICON | SHGFI_SMALLICON
             // The caller gets a copy that owns its handle, so the shell's handle is destroyed here.
-            System.Drawing.Icon icon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(hIcn.hIcon).Clone();
-            DestroyIcon(hIcn.hIcon);
+            System.Drawing.Icon icon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(shellFileInfo.hIcon).Clone();
+            DestroyIcon(shellFileInfo.hIcon);
             return icon;
         }
 
