@@ -242,7 +242,7 @@ namespace ObbeZa
 								// nType keeps the type of the last record read. The outer receive
 								// loop runs until a type 3 record arrives.
 								nType = hv.nType;
-								if (hv.nType == 1 || hv.nType == 4)
+								if (hv.nType == 1 || hv.nType == (int)SharedConstant.NodeType.DRIVE)
 								{
 									bool bNameStringInvalid1 = false;
 									bool bNameStringInvalid = false;
@@ -305,7 +305,7 @@ namespace ObbeZa
 												fi.Image = icon;
 
 											}
-											else if (nType == 4)
+											else if (nType == (int)SharedConstant.NodeType.DRIVE)
 											{
 												ImageSource wpfBitmap;
 												if (localIconCollection.ContainsKey("Drive"))
@@ -411,7 +411,7 @@ namespace ObbeZa
 										}));
 									}
 								}
-								else if (hv.nType == 0)
+								else if (hv.nType == (int)SharedConstant.NodeType.PLAIN_FILE)
 								{
 									bool bNameStringInvalid1 = false;
 									bool bNameStringInvalid = false;
@@ -727,7 +727,7 @@ namespace ObbeZa
 					byte[] bufAck = new byte[4];
 					SocketCommunication.GetInstance.Receive(ref bufAck, sizeof(int), -1, 0);
 					int ack = BitConverter.ToInt32(bufAck, 0);
-					if (ack == 9)
+					if (ack == (int)Status.FILE_SUCCESS)
 					{
 						ret = 1;
 					}
@@ -801,7 +801,7 @@ namespace ObbeZa
                     byte[] buffer = new byte[4];
                     SocketCommunication.GetInstance.Receive(ref buffer, 4, -1, 0);
                     int ack = BitConverter.ToInt32(buffer, 0);
-                    if (ack == 9)
+                    if (ack == (int)Status.FILE_SUCCESS)
                     {
                         ret = 1;
                     }

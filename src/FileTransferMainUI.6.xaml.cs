@@ -261,7 +261,7 @@ namespace ObbeZa
                     returnImage.Freeze();
                     return returnImage;
                 }
-                if (nType == 4)         // for drives
+                if (nType == (int)SharedConstant.NodeType.DRIVE)         // for drives
                 {
                     if (RemoteIconCollection.ContainsKey("Drive"))
                     {
@@ -275,7 +275,7 @@ namespace ObbeZa
                     returnImage.Freeze();
                     return returnImage;
                 }
-                if (nType == 0)         // for files
+                if (nType == (int)SharedConstant.NodeType.PLAIN_FILE)         // for files
                 {
                     string sMName = m_name.Substring(m_name.LastIndexOf("."));
 

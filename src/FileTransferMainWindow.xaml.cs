@@ -389,7 +389,7 @@ namespace ObbeZa
                         Drive.isFolder = true;
                         // Drive items all share the cached generic drive icon, not a per-drive
                         // icon.
-                        Drive.Image = GetLocalFileImage(Drive.DisplayName, 4);
+                        Drive.Image = GetLocalFileImage(Drive.DisplayName, (int)SharedConstant.NodeType.DRIVE);
                         LocalDrivers.Add(Drive);
                     }
                 }
@@ -592,7 +592,7 @@ namespace ObbeZa
                             fileitem.Folder = findData.cFileName;
                             fileitem.Path = fullpath;
                             fileitem.isFolder = false;
-                            fileitem.Image = GetLocalFileImage(findData.cFileName, 0);
+                            fileitem.Image = GetLocalFileImage(findData.cFileName, (int)SharedConstant.NodeType.PLAIN_FILE);
                             // The size halves arrive as signed ints. A negative low half is moved
                             // back into the unsigned range, e.g. -2 + 4294967296 = 4294967294. The
                             // high half counts 4 GiB units.
@@ -690,7 +690,7 @@ namespace ObbeZa
                     ImgSource.Freeze();
                     return ImgSource;
                 }
-                else if (nType == 4)//"systemDirectory")
+                else if (nType == (int)SharedConstant.NodeType.DRIVE)//"systemDirectory")
                 {
                     if (localIconCollection.ContainsKey("Drive"))
                     {
@@ -704,7 +704,7 @@ namespace ObbeZa
                     ImgSource.Freeze();
                     return ImgSource;
                 }
-                else if (nType == 0)//"files")
+                else if (nType == (int)SharedConstant.NodeType.PLAIN_FILE)//"files")
                 {
                     // The extension runs from the last dot, so "a.tar.gz" gives ".gz" and
                     // shares an icon cache entry with every name of that extension. A name with
