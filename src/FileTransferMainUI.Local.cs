@@ -830,7 +830,7 @@ namespace ObbeZa
                 }
                 if (LeftCurrentContextItem.isFolder)
                 {
-                    sourceDirectory = (LeftCurrentContextItem as FolderItem).Path;
+                    sourceDirectory = LeftCurrentContextItem.Path;
                     sourceDirectory = sourceDirectory.Trim();
 
                     //get the parent directory of selected file/folder
@@ -898,7 +898,7 @@ namespace ObbeZa
                             FolderItem reselectedItem = new FolderItem();
                             // First throws when no item has that path, and the empty catch below
                             // then leaves the selection unset.
-                            reselectedItem = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).ToList().First() as FolderItem;
+                            reselectedItem = LeftFolderList.ToList().Where(x => x.Path == sourceDirectory).ToList().First();
                             LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
@@ -907,7 +907,7 @@ namespace ObbeZa
                         else
                         {
                             FolderItem reselectedItem = new FolderItem();
-                            reselectedItem = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).ToList().First() as FolderItem;
+                            reselectedItem = LeftFolderList.ToList().Where(x => x.Path == destinationDirectory).ToList().First();
                             LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
@@ -924,7 +924,7 @@ namespace ObbeZa
                 }
                 else
                 {
-                    sourceDirectory = (LeftCurrentContextItem as FolderItem).Path;
+                    sourceDirectory = LeftCurrentContextItem.Path;
                     sourceDirectory = sourceDirectory.Trim();
 
                     //get the parent directory of selected file/folder
@@ -986,7 +986,7 @@ namespace ObbeZa
                         if (!isFolderlistUpdate)
                         {
                             FolderItem reselectedItem = new FolderItem();
-                            reselectedItem = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).ToList().First() as FolderItem;
+                            reselectedItem = LeftFolderList.ToList().Where(x => x.Path == sourceDirectory).ToList().First();
                             LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
@@ -995,7 +995,7 @@ namespace ObbeZa
                         else
                         {
                             FolderItem reselectedItem = new FolderItem();
-                            reselectedItem = LeftFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).ToList().First() as FolderItem;
+                            reselectedItem = LeftFolderList.ToList().Where(x => x.Path == destinationDirectory).ToList().First();
                             LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
@@ -1014,8 +1014,8 @@ namespace ObbeZa
                 RPCFTLog.WriteLogFile("E @ LocalRename : " + ex.ToString());
             }
 
-            // The cursor reset happens after all branches, including the early return for a null
-            // context item only through the outer try ending.
+            // The cursor is reset after all branches, but not after the early return for a null
+            // context item.
             Mouse.OverrideCursor = Cursors.Arrow;
         }
 

@@ -397,7 +397,7 @@ namespace ObbeZa
                 Application.Current.Dispatcher.Invoke((Action)(delegate
                 {
                     FolderItem newFolderItem = new FolderItem();
-                    newFolderItem = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == newName).First();
+                    newFolderItem = RightFolderList.ToList().Where(x => x.Path == newName).First();
                     RPCFTLog.WriteLogFile("remote new folder name: " + newFolderItem.Folder + " path: " + newFolderItem.Path + " displayName: " + newFolderItem.DisplayName);
 
                     RightFolderListing.SelectedItem = RightCurrentContextItem = newFolderItem;
@@ -875,7 +875,7 @@ namespace ObbeZa
                         if (!RenameSuccessFlag)
                         {
                             FolderItem reselectedItem = new FolderItem();
-                            reselectedItem = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == sourceDirectory).First();
+                            reselectedItem = RightFolderList.ToList().Where(x => x.Path == sourceDirectory).First();
                             RightFolderListing.SelectedItem = RightCurrentContextItem = reselectedItem;
                             RightFolderListing.UpdateLayout();
                             RightFolderListing.ScrollIntoView(RightFolderListing.SelectedItem);
@@ -886,7 +886,7 @@ namespace ObbeZa
                             FolderItem reselectedItem = new FolderItem();
                             if (RightFolderList.Count > 0)
                             {
-                                reselectedItem = RightFolderList.ToList().Cast<FolderItem>().Where(x => x.Path == destinationDirectory).First();
+                                reselectedItem = RightFolderList.ToList().Where(x => x.Path == destinationDirectory).First();
                                 RightFolderListing.SelectedItem = RightCurrentContextItem = reselectedItem;
                                 RightFolderListing.UpdateLayout();
                                 RightFolderListing.ScrollIntoView(RightFolderListing.SelectedItem);

@@ -419,7 +419,6 @@ namespace ObbeZa
                     {
                         FolderItem Drive = new FolderItem();
                         Drive.Folder = foldername;
-                        ImageSourceConverter imageConvert = new ImageSourceConverter();
                         Drive.isFolder = true;
                         Drive.Path = folderpath;
                         Drive.Image = GetLocalSpecialFolderIcon(foldername, folderpath);
@@ -441,7 +440,6 @@ namespace ObbeZa
                     {
                         FolderItem Drive = new FolderItem();
                         Drive.Folder = foldername;
-                        ImageSourceConverter imageConvert = new ImageSourceConverter();
                         Drive.isFolder = true;
                         Drive.Path = folderpath;
                         Drive.Image = GetLocalSpecialFolderIcon(foldername, folderpath);
@@ -465,7 +463,6 @@ namespace ObbeZa
                     {
                         FolderItem Drive = new FolderItem();
                         Drive.Folder = foldername;
-                        ImageSourceConverter imageConvert = new ImageSourceConverter();
                         Drive.isFolder = true;
                         Drive.Path = folderpath;
                         Drive.Image = GetLocalSpecialFolderIcon(foldername, folderpath);
@@ -486,7 +483,6 @@ namespace ObbeZa
                     {
                         FolderItem Drive = new FolderItem();
                         Drive.Folder = foldername;
-                        ImageSourceConverter imageConvert = new ImageSourceConverter();
                         Drive.isFolder = true;
                         Drive.Path = folderpath;
                         Drive.Image = GetLocalSpecialFolderIcon(foldername, folderpath);
@@ -508,7 +504,6 @@ namespace ObbeZa
                     {
                         FolderItem Drive = new FolderItem();
                         Drive.Folder = foldername;
-                        ImageSourceConverter imageConvert = new ImageSourceConverter();
                         Drive.isFolder = true;
                         Drive.Path = folderpath;
                         Drive.Image = GetLocalSpecialFolderIcon(foldername, folderpath);
@@ -530,7 +525,6 @@ namespace ObbeZa
                     {
                         FolderItem Drive = new FolderItem();
                         Drive.Folder = foldername;
-                        ImageSourceConverter imageConvert = new ImageSourceConverter();
                         Drive.isFolder = true;
                         Drive.Path = folderpath;
                         Drive.Image = GetLocalSpecialFolderIcon(foldername, folderpath);
@@ -924,7 +918,7 @@ namespace ObbeZa
                 // bare separator.
                 if (sFolderPath == "Computer" || sFolderPath == ObbeZa.Properties.strings.Header_Computer || sFolderPath == "\\")
                 {
-                    ImgForComboBox = LocalRemotePCImage as ImageSource;
+                    ImgForComboBox = LocalRemotePCImage;
                 }
                 else
                 {
