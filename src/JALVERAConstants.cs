@@ -65,7 +65,7 @@ namespace ObbeZa
             H2V_UDP_SWITCH = -50,
             // -5 is the stop marker of a file (nStopFlag in FileTransferV2H.cs, "recieved -5" in FileTransferH2V.2.cs).
             H2V_STARTRESUME_FAILURE = -5,
-            // -8 is the host's answer for missing permissions (FileTransferMainUI.5.xaml.cs delete).
+            // -8 is the host's answer for missing permissions (FileTransferMainUI.RemoteListAndDelete.cs delete).
             H2V_HOST_PERMISSION_ERROR = -8
         }
 

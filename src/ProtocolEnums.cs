@@ -22,7 +22,7 @@ namespace ObbeZa
             DeleteFileFolder = 125
         }
 
-        /// <summary>nType of a listed entry: 0 files, 4 drives (GetHostFileImage in FileTransferMainUI.6.xaml.cs).</summary>
+        /// <summary>nType of a listed entry: 0 files, 4 drives (GetHostFileImage in FileTransferMainUI.RemoteBrowsing.cs).</summary>
         public enum NodeType
         {
             PLAIN_FILE = 0,
@@ -48,7 +48,7 @@ namespace ObbeZa
         FtDualengineviewerConfirmation = 134
     }
 
-    /// <summary>The host's answer to a delete: 9, as the delete commands 4 and 5 get (FileTransferMainUI.5.xaml.cs).</summary>
+    /// <summary>The host's answer to a delete: 9, as the delete commands 4 and 5 get (FileTransferMainUI.RemoteListAndDelete.cs).</summary>
     public enum Status
     {
         FILE_SUCCESS = 9
