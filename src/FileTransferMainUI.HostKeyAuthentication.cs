@@ -536,13 +536,13 @@ namespace ObbeZa
                     SocketCommunication.GetInstance.Send(hostkeyarray, lengthhostkey, 0, false);
 
                     //Receive acknowledgement from host
-                    var Hostkeyviewerarray = new byte[4];
-                    SocketCommunication.GetInstance.Receive(ref Hostkeyviewerarray, 4, 0, 0, false);
-                    int Hostkeyviewer = BitConverter.ToInt32(Hostkeyviewerarray, 0);
-                    RPCFTLog.WriteLogFile("PK ACk : " + Hostkeyviewer);
+                    var hostKeyReplyArray = new byte[4];
+                    SocketCommunication.GetInstance.Receive(ref hostKeyReplyArray, 4, 0, 0, false);
+                    int hostKeyReply = BitConverter.ToInt32(hostKeyReplyArray, 0);
+                    RPCFTLog.WriteLogFile("PK ACk : " + hostKeyReply);
                     // A block reply clears the saved key so it will not be retried, then ends the
                     // process. No return follows because Kill ends execution.
-                    if (Hostkeyviewer == BLOCK)
+                    if (hostKeyReply == BLOCK)
                     {
                         AddToHostDescriptionXML(App.decodedhostdesc, "");//Clearing Personal Key in XML if it pk correct and host give block respose.
                         if (App.strProductname == "JALVERA")
@@ -558,7 +558,7 @@ namespace ObbeZa
                                                     Process.GetCurrentProcess().Kill();
                                                 });
                     }
-                    else if (Hostkeyviewer == CANCEL_MSG)
+                    else if (hostKeyReply == CANCEL_MSG)
                     {
 
                         this.Dispatcher.Invoke(DispatcherPriority.Normal,
@@ -600,7 +600,7 @@ namespace ObbeZa
 
 
                     }
-                    else if (Hostkeyviewer == PK_WRONG_MSG)
+                    else if (hostKeyReply == PK_WRONG_MSG)
                     {
                         State = 1;
                         // On the last attempt, a wrong key ends the session, also on the single
@@ -643,7 +643,7 @@ namespace ObbeZa
                             returnValue = false;
                         }
                     }
-                    else if (Hostkeyviewer == PK_MATCHED)
+                    else if (hostKeyReply == PK_MATCHED)
                     {
                         State = 0;
                         // Empty OS username and password means the key alone authenticated; only
@@ -670,7 +670,7 @@ namespace ObbeZa
                         returnValue = true;
                         break;
                     }
-                    else if (Hostkeyviewer == PK_WRONG)
+                    else if (hostKeyReply == PK_WRONG)
                     {
                         State = 2;
 
@@ -716,7 +716,7 @@ namespace ObbeZa
                             returnValue = false;
                         }
                     }
-                    else if (Hostkeyviewer == OS_WRONG)
+                    else if (hostKeyReply == OS_WRONG)
                     {
                         // Sets the OS-credential failure flag for this host before the exit.
                         // Unlike a wrong key, this ends the session on the first occurrence.

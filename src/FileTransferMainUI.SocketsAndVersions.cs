@@ -67,10 +67,10 @@ namespace ObbeZa
                     // whether another attempt is made.
                     updconnectionretry = updconnectionretry + 1;
                     udpsocket.ConnectToHostUDP();
-                    WebSockDataString objdatastrlicense1 = new WebSockDataString();
-                    objdatastrlicense1.protocol = 139;
-                    objdatastrlicense1.con = 0;
-                    string sentdata1 = JsonConvert.SerializeObject(objdatastrlicense1);
+                    WebSockDataString udpConnectedMessage = new WebSockDataString();
+                    udpConnectedMessage.protocol = 139;
+                    udpConnectedMessage.con = 0;
+                    string sentdata1 = JsonConvert.SerializeObject(udpConnectedMessage);
                     webSock.SendData(sentdata1);
                     RPCFTLog.WriteLogFile("sent 139 at WaitForUdpConnection : " + con + "");
 
@@ -178,10 +178,10 @@ namespace ObbeZa
                     // leaves bSessionSwitchedToUDP and the session start time untouched.
                     updsecondconnectionretry = updsecondconnectionretry + 1;
                     udpsocket2.ConnectToHostUDP();
-                    WebSockDataString objdatastrlicense1 = new WebSockDataString();
-                    objdatastrlicense1.protocol = 139;
-                    objdatastrlicense1.con = 1;
-                    string sentdata1 = JsonConvert.SerializeObject(objdatastrlicense1);
+                    WebSockDataString udpConnectedMessage = new WebSockDataString();
+                    udpConnectedMessage.protocol = 139;
+                    udpConnectedMessage.con = 1;
+                    string sentdata1 = JsonConvert.SerializeObject(udpConnectedMessage);
                     webSock.SendData(sentdata1);
                     RPCFTLog.WriteLogFile("sent 139 at WaitForUdpConnection : " + con + "");
 
@@ -404,7 +404,7 @@ namespace ObbeZa
         //For Logout and Switch account
         public static int VersionCheckForlogOut()//7.6.37
         {
-            System.Version minimumLogoutVersion = new System.Version("7.6.37");
+            System.Version minimumVersion = new System.Version("7.6.37");
             // A hostVersion that System.Version cannot parse throws out of this method, since
             // there is no catch.
             System.Version hostVersion = new System.Version(App.hostVersion);
@@ -414,17 +414,17 @@ namespace ObbeZa
                 return 1;
             }
 
-            return hostVersion.CompareTo(minimumLogoutVersion);
+            return hostVersion.CompareTo(minimumVersion);
         }
 
         public int VersionCheckForUnicodeSupport()//7.6.37
         {
-            System.Version minimumLogoutVersion = new System.Version("7.6.49");
+            System.Version minimumVersion = new System.Version("7.6.49");
             System.Version hostVersion = new System.Version(App.hostVersion);
 
             if (App.ISHostMAC || App.hostOsType == "2")
             {
-                minimumLogoutVersion = new System.Version("7.6.34");    //Mac
+                minimumVersion = new System.Version("7.6.34");    //Mac
             }
             IniFile global = new IniFile("JALVERASettings.ini");
             // For host type "1" the host OS version in the settings file must also be above 6.0.
@@ -449,21 +449,21 @@ namespace ObbeZa
                 return 1;
             }
 
-            return hostVersion.CompareTo(minimumLogoutVersion);
+            return hostVersion.CompareTo(minimumVersion);
         }
 
         public int VersionCheckForManyToOne()
         {
-            System.Version minimumLogoutVersion = new System.Version("7.6.63");
+            System.Version minimumVersion = new System.Version("7.6.63");
             System.Version hostVersion = new System.Version(App.hostVersion);
 
             if (App.hostOsType == "6")
             {
-                minimumLogoutVersion = new System.Version("4.6.0");
+                minimumVersion = new System.Version("4.6.0");
             }
             else if (App.ISHostMAC || App.hostOsType == "2")
             {
-                minimumLogoutVersion = new System.Version("7.7.10");
+                minimumVersion = new System.Version("7.7.10");
             }
 
             IniFile global = new IniFile("JALVERASettings.ini");
@@ -482,7 +482,7 @@ namespace ObbeZa
                 }
             }
 
-            return hostVersion.CompareTo(minimumLogoutVersion);
+            return hostVersion.CompareTo(minimumVersion);
         }
         public int VersionCheckForAckFix()
         {           
@@ -493,60 +493,60 @@ namespace ObbeZa
                 return 1;
             }
 
-            System.Version minimumLogoutVersion = new System.Version("7.6.24");
+            System.Version minimumVersion = new System.Version("7.6.24");
             System.Version hostVersion = new System.Version(App.hostVersion);
 
             if (App.ISHostMAC)
             {
-                minimumLogoutVersion = new System.Version("7.6.17");    //Mac
+                minimumVersion = new System.Version("7.6.17");    //Mac
             }
 
-            return hostVersion.CompareTo(minimumLogoutVersion);
+            return hostVersion.CompareTo(minimumVersion);
         }
 
         public int VersionCheckForAllowDeny()
         {
-            System.Version minimumLogoutVersion = new System.Version("7.6.44");
+            System.Version minimumVersion = new System.Version("7.6.44");
             System.Version hostVersion = new System.Version(App.hostVersion);
 
             if (App.ISHostMAC || App.hostOsType == "2")
             {
-                minimumLogoutVersion = new System.Version("7.6.30");
+                minimumVersion = new System.Version("7.6.30");
             }
-            RPCFTLog.WriteLogFile("Host Type " + App.ISHostMAC.ToString() + App.hostOsType + "result" + hostVersion.CompareTo(minimumLogoutVersion).ToString());
-            return hostVersion.CompareTo(minimumLogoutVersion);
+            RPCFTLog.WriteLogFile("Host Type " + App.ISHostMAC.ToString() + App.hostOsType + "result" + hostVersion.CompareTo(minimumVersion).ToString());
+            return hostVersion.CompareTo(minimumVersion);
         }
 
         public int VersionCheckForSessionId()
         {
-            System.Version minimumLogoutVersion = new System.Version("7.6.45");
+            System.Version minimumVersion = new System.Version("7.6.45");
             System.Version hostVersion = new System.Version(App.hostVersion);
 
             if (App.hostOsType == "6")
             {
-                minimumLogoutVersion = new System.Version("4.6.0");
+                minimumVersion = new System.Version("4.6.0");
             }
             else if (App.ISHostMAC || App.hostOsType == "2")
             {
-                minimumLogoutVersion = new System.Version("7.6.31");    //Mac
+                minimumVersion = new System.Version("7.6.31");    //Mac
             }
             else if (App.hostOsType == "4")
             {
-                minimumLogoutVersion = new System.Version("1.0.5");    //Linux
+                minimumVersion = new System.Version("1.0.5");    //Linux
             }
-            return hostVersion.CompareTo(minimumLogoutVersion);
+            return hostVersion.CompareTo(minimumVersion);
         }
         public int VersionCheckForLanValidation()
         {
-            System.Version minimumLogoutVersion = new System.Version("7.6.48");
+            System.Version minimumVersion = new System.Version("7.6.48");
             System.Version hostVersion = new System.Version(App.hostVersion);
 
             if (App.ISHostMAC || App.hostOsType == "2")
             {
-                minimumLogoutVersion = new System.Version("7.6.33");    //Mac
+                minimumVersion = new System.Version("7.6.33");    //Mac
 
             }
-            return hostVersion.CompareTo(minimumLogoutVersion);
+            return hostVersion.CompareTo(minimumVersion);
         }
         public int VersionCheckForRemoveEncryption()
         {
@@ -554,8 +554,8 @@ namespace ObbeZa
             if (App.ISHostMAC || App.hostOsType == "2")
             {
                 System.Version hostVersion = new System.Version(App.hostVersion);
-                System.Version minimumLogoutVersion = new System.Version("7.7.16");
-                return hostVersion.CompareTo(minimumLogoutVersion);
+                System.Version minimumVersion = new System.Version("7.7.16");
+                return hostVersion.CompareTo(minimumVersion);
             }
 
             return -1;
@@ -569,15 +569,15 @@ namespace ObbeZa
                 return 1;
             }
 
-            System.Version minimumLogoutVersion = new System.Version("7.6.33");
+            System.Version minimumVersion = new System.Version("7.6.33");
             System.Version hostVersion = new System.Version(App.hostVersion);
 
             if (App.ISHostMAC || App.hostOsType == "2")
             {
-                minimumLogoutVersion = new System.Version("7.6.25");    //Mac
+                minimumVersion = new System.Version("7.6.25");    //Mac
             }
 
-            return hostVersion.CompareTo(minimumLogoutVersion);
+            return hostVersion.CompareTo(minimumVersion);
         }
 
         /// <summary>
@@ -604,10 +604,10 @@ namespace ObbeZa
             // Only host OS type 1 can pass on its version, from 7.6.45 on.
             if (JALVERA_FT_H_OSTYPE == 1)
             {
-                System.Version minimumLogoutVersion = new System.Version("7.6.45");
+                System.Version minimumVersion = new System.Version("7.6.45");
                 System.Version hostVersion = new System.Version(App.hostVersion);
 
-                return hostVersion.CompareTo(minimumLogoutVersion);
+                return hostVersion.CompareTo(minimumVersion);
             }
             return -1;
         }

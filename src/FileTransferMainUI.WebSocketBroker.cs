@@ -871,20 +871,20 @@ namespace ObbeZa
 
                             if (!string.IsNullOrEmpty(type))
                             {
-                                string deviceType = string.Empty, bestProxy;
+                                string proxyHostDesc = string.Empty, bestProxy;
                                 switch (type.ToLower())
                                 {
                                     case "host_details":
                                     case "connect":
                                         break;
                                     case "bestproxy":
-                                        deviceType = string.Empty;
+                                        proxyHostDesc = string.Empty;
                                         bestProxy = string.Empty;
                                         foreach (System.Collections.Generic.KeyValuePair<string, object> dd in resultObjects)
                                         {
                                             if (dd.Key.ToLower() == "hostdesc")
                                             {
-                                                deviceType = dd.Value.ToString();
+                                                proxyHostDesc = dd.Value.ToString();
                                             }
                                             else if (dd.Key.ToLower() == "bestproxy")
                                             {
@@ -896,11 +896,11 @@ namespace ObbeZa
                                                 f.Write("Connected Best Proxy", bestProxy, "General Settings");
                                             }
                                         }
-                                        RPCFTLog.WriteLogFile("HD: " + deviceType + " BP: " + bestProxy);
+                                        RPCFTLog.WriteLogFile("HD: " + proxyHostDesc + " BP: " + bestProxy);
                                         // Keys are matched case-insensitively, but hostdesc must
                                         // equal App.hostdesc exactly.
-                                        if (!string.IsNullOrEmpty(deviceType) && !string.IsNullOrEmpty(bestProxy) &&
-                                            deviceType == App.hostdesc)
+                                        if (!string.IsNullOrEmpty(proxyHostDesc) && !string.IsNullOrEmpty(bestProxy) &&
+                                            proxyHostDesc == App.hostdesc)
                                         {
                                             RPCFTLog.WriteLogFile("Assigned BP: " + bestProxy);
                                             App.proxy = bestProxy.Trim();
@@ -985,12 +985,12 @@ namespace ObbeZa
                     // so they are disposed when the loop leaves them.
                     using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("Select MACAddress,PNPDeviceID FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL AND PNPDeviceID IS NOT NULL"))
                     using (System.Management.ManagementObjectCollection adapters = searcher.Get())
-                    foreach (System.Management.ManagementObject result1 in adapters)
-                    using (result1)
+                    foreach (System.Management.ManagementObject adapter in adapters)
+                    using (adapter)
                     {
-                        if (result1["PNPDeviceID"].ToString().Contains("PCI\\"))
+                        if (adapter["PNPDeviceID"].ToString().Contains("PCI\\"))
                         {
-                            result = result1["MACAddress"].ToString();
+                            result = adapter["MACAddress"].ToString();
                             result = result.Replace(":", String.Empty);
                             // A match with the previous address wins and keeps result non-empty.
                             // Otherwise the first PCI address is remembered in outputMacId and
@@ -1058,12 +1058,12 @@ namespace ObbeZa
                     // so they are disposed when the loop leaves them.
                     using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("Select MACAddress,PNPDeviceID FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL AND PNPDeviceID IS NOT NULL"))
                     using (System.Management.ManagementObjectCollection adapters = searcher.Get())
-                    foreach (System.Management.ManagementObject result1 in adapters)
-                    using (result1)
+                    foreach (System.Management.ManagementObject adapter in adapters)
+                    using (adapter)
                     {
-                        if (result1["PNPDeviceID"].ToString().Contains("PCI\\"))
+                        if (adapter["PNPDeviceID"].ToString().Contains("PCI\\"))
                         {
-                            result = result1["MACAddress"].ToString();
+                            result = adapter["MACAddress"].ToString();
                             result = result.Replace(":", String.Empty);
                             break;
                         }

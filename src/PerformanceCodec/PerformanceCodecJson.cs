@@ -13,7 +13,7 @@ namespace PerformanceCodec
         {
         }
 
-        private static object _lockMoveObject = new object();
+        private static object _lockInstanceObject = new object();
         private static PerformanceCodecJson instance = null;
         public static string tempPath = App.dataPath.Substring(0, App.dataPath.LastIndexOf("\\"));
         public static string pathForCodec = tempPath.Substring(0, tempPath.LastIndexOf("\\"));
@@ -27,7 +27,7 @@ namespace PerformanceCodec
                 {
                     if (instance == null)
                     {
-                        lock (_lockMoveObject)
+                        lock (_lockInstanceObject)
                         {
                             if (instance == null)
                                 instance = new PerformanceCodecJson();
@@ -128,8 +128,8 @@ namespace PerformanceCodec
             try
             {
 
-                bool ReadJsonSettingsFile = false;
-                PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
+                bool settingsRead = false;
+                PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out settingsRead);
 
                 if (jsonObject != null)
                 {
@@ -176,7 +176,7 @@ namespace PerformanceCodec
                         CreateJsonPerformanceSettingFiles(jsonObject);
                     }
                 }
-                else if (ReadJsonSettingsFile)
+                else if (settingsRead)
                 {
                     //Create new json file if file doesn't exits and update PK
                     PerformanceSettingsJsonData newJsonObject = new PerformanceSettingsJsonData();
@@ -229,8 +229,8 @@ namespace PerformanceCodec
             lock (lockMethodCreateJsonPerformanceSettingFiles)
             try
             {
-                bool ReadJsonSettingsFile = false;
-                PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out ReadJsonSettingsFile);
+                bool settingsRead = false;
+                PerformanceSettingsJsonData jsonObject = this.ReadJsonSettingsFile(out settingsRead);
 
 
                 if (jsonObject != null)
