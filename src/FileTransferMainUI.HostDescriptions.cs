@@ -110,7 +110,6 @@ namespace ObbeZa
                     {
                         xmlDoc.Load(App.dataPath + "HostDescriptions.xml");
                         XmlNodeList RemotePCNodeList = xmlDoc.SelectNodes("/RemotePC");
-                        string HostDescription = string.Empty, HostKey = string.Empty;
                         XmlNode RemotePCNode = RemotePCNodeList[0];
                         string userName = MyIniFile.Read("Username", "DesktopIconClick");
                         string encUsername1 = Convert.ToBase64String(Encoding.UTF8.GetBytes(userName));
@@ -259,7 +258,6 @@ namespace ObbeZa
             encUsername1 = XmlConvert.EncodeName(encUsername1);
 
             string[] temp = null;
-            string HostDescription = String.Empty, HostKey = String.Empty;
             if (modifyValue == "modifyUser")
             {
                 foreach (string hdListForInterval in hDList)
@@ -280,7 +278,6 @@ namespace ObbeZa
                 }
                 else
                 {
-                    XmlElement Element = oldxmlDoc.DocumentElement;
                     XmlElement root = oldxmlDoc.CreateElement(string.Empty, "RemotePC", string.Empty);
                     oldxmlDoc.AppendChild(root);
                     XmlElement root1 = oldxmlDoc.CreateElement(string.Empty, encUsername1, string.Empty);
@@ -433,7 +430,6 @@ namespace ObbeZa
                     {
                         dom.Load(App.dataPath + "HostDescRM.xml");
                         XmlNodeList PCan = dom.SelectNodes("/RemotePC");
-                        string HostDescription = string.Empty, HostKey = string.Empty;
                         XmlNode PCnode = PCan[0];
                         string userName = MyIniFile.Read("Username", "DesktopIconClick");
                         string encUsername1 = Convert.ToBase64String(Encoding.UTF8.GetBytes(userName));
@@ -520,7 +516,6 @@ namespace ObbeZa
                 wr.WriteStartElement(encUsername1);
                 foreach (string hdListForInterval in hDList)
                 {
-                    string HostDescription = string.Empty, HostKey = string.Empty;
                     string[] temp = hdListForInterval.Split('|');
                     wr.WriteStartElement("HostDesc");
                     wr.WriteAttributeString("Hostname", temp[0]);
@@ -584,8 +579,7 @@ namespace ObbeZa
                 PerformanceCodec.PerformanceCodecJson.Instance.RemoveJsonSettingAuthentication(HostMacID);
                 return;
             }
-            List<PerformanceCodec.SessionSettings> SessionSettingList = new List<PerformanceCodec.SessionSettings>();
-            SessionSettingList = GetSessionSettingList();
+            List<PerformanceCodec.SessionSettings> SessionSettingList = GetSessionSettingList();
 
             if (SessionSettingList != null && SessionSettingList.Count > 0)
             {
@@ -631,7 +625,6 @@ namespace ObbeZa
                 FTPrint.Visibility = System.Windows.Visibility.Hidden;
                 CommandLineGrid.Visibility = System.Windows.Visibility.Visible;
 
-                var chromeWindow = System.Windows.Shell.WindowChrome.GetWindowChrome(this);
                 System.Windows.Shell.WindowChrome.SetWindowChrome(this, null);
             }
             catch (Exception e)
@@ -680,7 +673,7 @@ namespace ObbeZa
                         RPCFTLog.WriteLogFile("WEBSOCK: Ready to Receive Data");
                         byte[] ReadBuf = new byte[1];
                         SocketCommunication.GetInstance.Receive(ref ReadBuf, 1, -1, 0);
-                        if (ReadBuf[0] == (byte)(113))
+                        if (ReadBuf[0] == 113)
                         {
                             byte[] lengthBuf = new byte[4];
                             SocketCommunication.GetInstance.Receive(ref lengthBuf, 4, 0, 0);

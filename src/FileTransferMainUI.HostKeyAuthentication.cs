@@ -507,9 +507,7 @@ namespace ObbeZa
 
                     // The key is captured before any Base64 conversion, so the plain key is what
                     // gets remembered on a match.
-                    string Hostkey = string.Empty;
-
-                    Hostkey = App.hostkey;
+                    string Hostkey = App.hostkey;
 
                     SocketCommunication.GetInstance.Send(methodtype, 1, 0, false);
 

@@ -393,7 +393,7 @@ namespace ObbeZa
         {
             try
             {             
-                return (long)FileTransferMainUI.rand9.Next(100000000, 999999999);
+                return FileTransferMainUI.rand9.Next(100000000, 999999999);
             }
             catch (Exception ex)
             {
@@ -976,7 +976,7 @@ namespace ObbeZa
                 // One-shot 20-second timeout (period -1 disables repeats) that ends the wait by
                 // setting WSFailed. It is held in a field so the timer is not collected before it
                 // fires.
-                timerws = new System.Threading.Timer(TimeOutForWS, null, (int)20000, -1);
+                timerws = new System.Threading.Timer(TimeOutForWS, null, 20000, -1);
 
                 while (!webSock.isConnected)
                 {
@@ -1186,7 +1186,7 @@ namespace ObbeZa
                 RPCFTLog.WriteLogFile("Waiting for websocket 2 connection.");
 
                 WS2Failed = false;
-                System.Threading.Timer timerws2 = new System.Threading.Timer(TimeOutForWS_Con2, null, (int)20000, -1);
+                System.Threading.Timer timerws2 = new System.Threading.Timer(TimeOutForWS_Con2, null, 20000, -1);
                 while (!webSock2.isConnected)
                 {
                     if (WS2Failed)

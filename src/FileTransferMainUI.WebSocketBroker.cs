@@ -759,8 +759,7 @@ namespace ObbeZa
                         // Shutdown is followed by Kill, which ends the process at once, so nothing
                         // queued after this dialog runs.
                         System.Windows.Application.Current.Shutdown();
-                        System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess();
-                        p.Kill();
+                        System.Diagnostics.Process.GetCurrentProcess().Kill();
                     });
                 }
             }
@@ -855,7 +854,6 @@ namespace ObbeZa
                             JavaScriptSerializer js = new JavaScriptSerializer();
                             System.Collections.ICollection resultObjects = js.DeserializeObject(output) as
                                             System.Collections.ICollection;
-                            object values = new object();
                             string type = string.Empty;
                             // A non-object reply such as a bare string gives a null collection,
                             // and an array reply fails the KeyValuePair cast. Both throw here and

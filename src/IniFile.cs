@@ -29,8 +29,7 @@ namespace ObbeZa
         {
             lock (_lock)
             {
-                Encoding encoding;
-                List<string> lines = ReadLines(out encoding);
+                List<string> lines = ReadLines(out _);
                 int index = FindKey(lines, key, section, out _);
                 return index < 0 ? string.Empty : lines[index].Substring(lines[index].IndexOf('=') + 1).Trim();
             }

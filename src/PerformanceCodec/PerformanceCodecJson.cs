@@ -202,7 +202,6 @@ namespace PerformanceCodec
 
         public string AESEncrypted(string personalKey)
         {
-            string encrypted = string.Empty;
             try
             {
 
@@ -213,9 +212,7 @@ namespace PerformanceCodec
                 string actualPassword = System.Text.Encoding.ASCII.GetString(data);
 
                 CryptLib _crypt = new CryptLib();
-                encrypted = _crypt.PKencrypt(personalKey, actualPassword, "");
-
-                return encrypted;
+                return _crypt.PKencrypt(personalKey, actualPassword, "");
             }
             catch (Exception ex)
             {
