@@ -1048,10 +1048,8 @@ namespace ObbeZa
         /// </summary>
         public string GetViewerWebsocketUrl(bool isheldesk,string susername,string stokenowner ,string conindex)
         {
-            string strServerName = string.Empty;
             string helpdesk = string.Empty;
             string helpdeskURL = "&helpdesk=yes";
-            string token_owner = string.Empty;
             string token_ownerURL = string.Empty;
             string connid = string.Empty;
             string ping = string.Empty;

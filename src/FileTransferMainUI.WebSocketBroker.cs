@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -42,9 +41,7 @@ namespace ObbeZa
         /// </summary>
         public string ConvertSize(long currentSize, long originalSize)
         {
-            string unit = string.Empty;
             var ss = new StringBuilder();
-            NumberFormatInfo nfi = CultureInfo.CurrentCulture.NumberFormat;
 
             if (currentSize != 0 && originalSize != 0 && currentSize <= originalSize)
             {
@@ -428,8 +425,6 @@ namespace ObbeZa
                         if (!string.IsNullOrEmpty(strProxyIP))
                             strProxySvrAddress = "http://" + strProxyIP + ":" + strProxyPort;
                     }
-
-                    string userName = App.username;
 
                     // Any previous broker client is closed and dropped before a new one is
                     // created, so only one connection is held at a time.
