@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -42,9 +41,7 @@ namespace ObbeZa
         /// </summary>
         public string ConvertSize(long currentSize, long originalSize)
         {
-            string unit = string.Empty;
             var ss = new StringBuilder();
-            NumberFormatInfo nfi = CultureInfo.CurrentCulture.NumberFormat;
 
             if (currentSize != 0 && originalSize != 0 && currentSize <= originalSize)
             {
@@ -429,8 +426,6 @@ namespace ObbeZa
                             strProxySvrAddress = "http://" + strProxyIP + ":" + strProxyPort;
                     }
 
-                    string userName = App.username;
-
                     // Any previous broker client is closed and dropped before a new one is
                     // created, so only one connection is held at a time.
                     if (newWebSockBroker != null)
@@ -759,8 +754,7 @@ namespace ObbeZa
                         // Shutdown is followed by Kill, which ends the process at once, so nothing
                         // queued after this dialog runs.
                         System.Windows.Application.Current.Shutdown();
-                        System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess();
-                        p.Kill();
+                        System.Diagnostics.Process.GetCurrentProcess().Kill();
                     });
                 }
             }
@@ -855,7 +849,6 @@ namespace ObbeZa
                             JavaScriptSerializer js = new JavaScriptSerializer();
                             System.Collections.ICollection resultObjects = js.DeserializeObject(output) as
                                             System.Collections.ICollection;
-                            object values = new object();
                             string type = string.Empty;
                             // A non-object reply such as a bare string gives a null collection,
                             // and an array reply fails the KeyValuePair cast. Both throw here and
@@ -871,20 +864,20 @@ namespace ObbeZa
 
                             if (!string.IsNullOrEmpty(type))
                             {
-                                string deviceType = string.Empty, bestProxy;
+                                string proxyHostDesc = string.Empty, bestProxy;
                                 switch (type.ToLower())
                                 {
                                     case "host_details":
                                     case "connect":
                                         break;
                                     case "bestproxy":
-                                        deviceType = string.Empty;
+                                        proxyHostDesc = string.Empty;
                                         bestProxy = string.Empty;
                                         foreach (System.Collections.Generic.KeyValuePair<string, object> dd in resultObjects)
                                         {
                                             if (dd.Key.ToLower() == "hostdesc")
                                             {
-                                                deviceType = dd.Value.ToString();
+                                                proxyHostDesc = dd.Value.ToString();
                                             }
                                             else if (dd.Key.ToLower() == "bestproxy")
                                             {
@@ -896,11 +889,11 @@ namespace ObbeZa
                                                 f.Write("Connected Best Proxy", bestProxy, "General Settings");
                                             }
                                         }
-                                        RPCFTLog.WriteLogFile("HD: " + deviceType + " BP: " + bestProxy);
+                                        RPCFTLog.WriteLogFile("HD: " + proxyHostDesc + " BP: " + bestProxy);
                                         // Keys are matched case-insensitively, but hostdesc must
                                         // equal App.hostdesc exactly.
-                                        if (!string.IsNullOrEmpty(deviceType) && !string.IsNullOrEmpty(bestProxy) &&
-                                            deviceType == App.hostdesc)
+                                        if (!string.IsNullOrEmpty(proxyHostDesc) && !string.IsNullOrEmpty(bestProxy) &&
+                                            proxyHostDesc == App.hostdesc)
                                         {
                                             RPCFTLog.WriteLogFile("Assigned BP: " + bestProxy);
                                             App.proxy = bestProxy.Trim();
@@ -985,12 +978,12 @@ namespace ObbeZa
                     // so they are disposed when the loop leaves them.
                     using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("Select MACAddress,PNPDeviceID FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL AND PNPDeviceID IS NOT NULL"))
                     using (System.Management.ManagementObjectCollection adapters = searcher.Get())
-                    foreach (System.Management.ManagementObject result1 in adapters)
-                    using (result1)
+                    foreach (System.Management.ManagementObject adapter in adapters)
+                    using (adapter)
                     {
-                        if (result1["PNPDeviceID"].ToString().Contains("PCI\\"))
+                        if (adapter["PNPDeviceID"].ToString().Contains("PCI\\"))
                         {
-                            result = result1["MACAddress"].ToString();
+                            result = adapter["MACAddress"].ToString();
                             result = result.Replace(":", String.Empty);
                             // A match with the previous address wins and keeps result non-empty.
                             // Otherwise the first PCI address is remembered in outputMacId and
@@ -1058,12 +1051,12 @@ namespace ObbeZa
                     // so they are disposed when the loop leaves them.
                     using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("Select MACAddress,PNPDeviceID FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL AND PNPDeviceID IS NOT NULL"))
                     using (System.Management.ManagementObjectCollection adapters = searcher.Get())
-                    foreach (System.Management.ManagementObject result1 in adapters)
-                    using (result1)
+                    foreach (System.Management.ManagementObject adapter in adapters)
+                    using (adapter)
                     {
-                        if (result1["PNPDeviceID"].ToString().Contains("PCI\\"))
+                        if (adapter["PNPDeviceID"].ToString().Contains("PCI\\"))
                         {
-                            result = result1["MACAddress"].ToString();
+                            result = adapter["MACAddress"].ToString();
                             result = result.Replace(":", String.Empty);
                             break;
                         }
