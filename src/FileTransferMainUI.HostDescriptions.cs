@@ -29,7 +29,7 @@ using System.Windows.Forms;
 namespace ObbeZa
 {
     /// <summary>
-    /// Interaction logic for FileTransferMain.xaml
+    /// Interaction logic for FileTransferMainUI.xaml
     /// </summary>
     public partial class FileTransferMainUI : Window, INotifyPropertyChanged, GongSolutions.Wpf.DragDrop.IDropTarget
     {

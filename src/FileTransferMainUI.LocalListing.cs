@@ -19,7 +19,7 @@ using System.Windows.Threading;
 namespace ObbeZa
 {
     /// <summary>
-    /// Interaction logic for FileTransferMainWindow.xaml
+    /// Interaction logic for FileTransferMainUI.xaml
     /// </summary>
     public partial class FileTransferMainUI : Window, INotifyPropertyChanged, GongSolutions.Wpf.DragDrop.IDropTarget
     {
