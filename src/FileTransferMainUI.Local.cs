@@ -906,8 +906,7 @@ namespace ObbeZa
 
                         else
                         {
-                            FolderItem reselectedItem = new FolderItem();
-                            reselectedItem = LeftFolderList.ToList().Where(x => x.Path == destinationDirectory).ToList().First();
+                            FolderItem reselectedItem = LeftFolderList.ToList().Where(x => x.Path == destinationDirectory).ToList().First();
                             LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
@@ -985,8 +984,7 @@ namespace ObbeZa
 
                         if (!isFolderlistUpdate)
                         {
-                            FolderItem reselectedItem = new FolderItem();
-                            reselectedItem = LeftFolderList.ToList().Where(x => x.Path == sourceDirectory).ToList().First();
+                            FolderItem reselectedItem = LeftFolderList.ToList().Where(x => x.Path == sourceDirectory).ToList().First();
                             LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
@@ -994,8 +992,7 @@ namespace ObbeZa
 
                         else
                         {
-                            FolderItem reselectedItem = new FolderItem();
-                            reselectedItem = LeftFolderList.ToList().Where(x => x.Path == destinationDirectory).ToList().First();
+                            FolderItem reselectedItem = LeftFolderList.ToList().Where(x => x.Path == destinationDirectory).ToList().First();
                             LeftFolderListing.SelectedItem = LeftCurrentContextItem = reselectedItem;
                             LeftFolderListing.UpdateLayout();
                             LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);

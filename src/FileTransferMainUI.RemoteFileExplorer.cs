@@ -396,8 +396,7 @@ namespace ObbeZa
 
                 Application.Current.Dispatcher.Invoke((Action)(delegate
                 {
-                    FolderItem newFolderItem = new FolderItem();
-                    newFolderItem = RightFolderList.ToList().Where(x => x.Path == newName).First();
+                    FolderItem newFolderItem = RightFolderList.ToList().Where(x => x.Path == newName).First();
                     RPCFTLog.WriteLogFile("remote new folder name: " + newFolderItem.Folder + " path: " + newFolderItem.Path + " displayName: " + newFolderItem.DisplayName);
 
                     RightFolderListing.SelectedItem = RightCurrentContextItem = newFolderItem;
@@ -874,8 +873,7 @@ namespace ObbeZa
                         // destination path is selected, provided the list is not empty.
                         if (!RenameSuccessFlag)
                         {
-                            FolderItem reselectedItem = new FolderItem();
-                            reselectedItem = RightFolderList.ToList().Where(x => x.Path == sourceDirectory).First();
+                            FolderItem reselectedItem = RightFolderList.ToList().Where(x => x.Path == sourceDirectory).First();
                             RightFolderListing.SelectedItem = RightCurrentContextItem = reselectedItem;
                             RightFolderListing.UpdateLayout();
                             RightFolderListing.ScrollIntoView(RightFolderListing.SelectedItem);
